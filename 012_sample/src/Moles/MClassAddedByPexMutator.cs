@@ -7,9 +7,9 @@ namespace Moles
     /// </summary>
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.Diagnostics.DebuggerDisplay("Mole : ClassAddedByPexMutator")]
-    [MoleClass(typeof(global::Moles.ClassAddedByPexMutator))]
+    [MoleClass(typeof(global::ClassAddedByPexMutator))]
     [global::System.CodeDom.Compiler.GeneratedCode("Moles", "0.90.50303.0")]
-    public class MClassAddedByPexMutator : MoleBase<global::Moles.ClassAddedByPexMutator>
+    public class MClassAddedByPexMutator : MoleBase<global::ClassAddedByPexMutator>
     {
         public MClassAddedByPexMutator()
             : base()
@@ -17,7 +17,7 @@ namespace Moles
         /// <summary>
         /// Moles only the given instance; other objects keep their own behavior.
         /// </summary>
-        public MClassAddedByPexMutator(global::Moles.ClassAddedByPexMutator instance)
+        public MClassAddedByPexMutator(global::ClassAddedByPexMutator instance)
             : base(instance)
         { }
         /// <summary>
@@ -26,12 +26,12 @@ namespace Moles
         /// </summary>
         public static void BehaveAsNotImplemented()
         {
-            global::Microsoft.Moles.Framework.MoleBehaviors.AttachToType(typeof(global::Moles.ClassAddedByPexMutator), global::Microsoft.Moles.Framework.MoleBehaviors.NotImplemented);
+            global::Microsoft.Moles.Framework.MoleBehaviors.AttachToType(typeof(global::ClassAddedByPexMutator), global::Microsoft.Moles.Framework.MoleBehaviors.NotImplemented);
         }
         /// <summary>
         /// Write-only and static: the assigned behavior is attached to the whole type, not to one
         /// object, so it affects every instance until something else is attached.
         /// </summary>
-        public static global::Microsoft.Moles.Framework.Moles.IMoleBehavior Behavior { set { global::Microsoft.Moles.Framework.MoleBehaviors.AttachToType(typeof(global::Moles.ClassAddedByPexMutator), value); } }
+        public static global::Microsoft.Moles.Framework.Moles.IMoleBehavior Behavior { set { global::Microsoft.Moles.Framework.MoleBehaviors.AttachToType(typeof(global::ClassAddedByPexMutator), value); } }
     }
 }
