@@ -1,3 +1,4 @@
+using System;
 using Microsoft.ExtendedReflection.ComponentModel;
 using Microsoft.ExtendedReflection.Utilities;
 using Microsoft.ExtendedReflection.Utilities.Safe.Diagnostics;

@@ -1,6 +1,8 @@
 // Does the test generator's part for the parameterized tests and packages of this repository:
 //   PexHost run ASSEMBLY CLASS METHOD [VALUE...]
-// calls one [PexMethod] with the given values and prints how the run ended.
+// calls one [PexMethod] with the given values and prints how the run ended;
+//   PexHost fitness OverallMinFitnessValueForAllTargets|AlternateForTargets ROUNDROBIN VALUE...
+// explores 001's ExternalMethodsReturnValueTest under 004's fitness package (Fitness.cs).
 using System;
 using System.Linq;
 using System.Reflection;
@@ -20,7 +22,14 @@ namespace PexHost
                 Console.WriteLine(Run(Assembly.LoadFrom(args[1]), args[2], args[3], args.Skip(4).ToArray()));
                 return 0;
             }
+            if (args.Length >= 3 && args[0] == "fitness")
+            {
+                Fitness.Explore((Microsoft.Pex.Fitness.Interfaces.PexFitnessStrategyKind)Enum.Parse(typeof(Microsoft.Pex.Fitness.Interfaces.PexFitnessStrategyKind), args[1]),
+                    bool.Parse(args[2]), args.Skip(3).Select(int.Parse).ToArray(), Console.Out);
+                return 0;
+            }
             Console.WriteLine("usage: PexHost run ASSEMBLY CLASS METHOD [VALUE...]");
+            Console.WriteLine("       PexHost fitness STRATEGY ROUNDROBIN VALUE...");
             return 1;
         }
 

@@ -177,6 +177,7 @@ namespace Microsoft.Pex.Fitness.Implementation
                         }
                     }
                 }
+                successor = node;
             }
 
             // It is must be said， 这里是处理没有 ==运算的情形，如 if (a) {}
