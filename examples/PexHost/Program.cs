@@ -2,7 +2,9 @@
 //   PexHost run ASSEMBLY CLASS METHOD [VALUE...]
 // calls one [PexMethod] with the given values and prints how the run ended;
 //   PexHost fitness OverallMinFitnessValueForAllTargets|AlternateForTargets ROUNDROBIN VALUE...
-// explores 001's ExternalMethodsReturnValueTest under 004's fitness package (Fitness.cs).
+// explores 001's ExternalMethodsReturnValueTest under 004's fitness package (Fitness.cs);
+//   PexHost exclude FRAMES COVERED NODES [FRAMES COVERED NODES...]
+// explores 009's SearchStrategyTest.TestExclude under 009's packages (Exclude.cs).
 using System;
 using System.Linq;
 using System.Reflection;
@@ -28,8 +30,14 @@ namespace PexHost
                     bool.Parse(args[2]), args.Skip(3).Select(int.Parse).ToArray(), Console.Out);
                 return 0;
             }
+            if (args.Length >= 4 && args[0] == "exclude")
+            {
+                Exclude.Explore(args.Skip(1).ToArray(), Console.Out);
+                return 0;
+            }
             Console.WriteLine("usage: PexHost run ASSEMBLY CLASS METHOD [VALUE...]");
             Console.WriteLine("       PexHost fitness STRATEGY ROUNDROBIN VALUE...");
+            Console.WriteLine("       PexHost exclude FRAMES COVERED NODES [FRAMES COVERED NODES...]");
             return 1;
         }
 

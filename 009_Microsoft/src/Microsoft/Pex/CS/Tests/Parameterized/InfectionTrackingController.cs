@@ -5,8 +5,6 @@ using Microsoft.ExtendedReflection.Metadata;
 using Microsoft.ExtendedReflection.Metadata.Names;
 using Microsoft.Pex.Engine.ComponentModel;
 using Microsoft.Pex.Engine;
-using Microsoft.ExtendedReflection.Diagnostics;
-using Microsoft.Pex.Framework.TestFramework;
 using Microsoft.ExtendedReflection.Interpretation;
 using Microsoft.Pex.Engine.SearchFrontiers;
 using PexAvoidBranches;
