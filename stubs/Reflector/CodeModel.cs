@@ -56,6 +56,11 @@ namespace Reflector.CodeModel
         IType ParameterType { get; }
     }
 
+    public interface IParameterReference
+    {
+        IParameterDeclaration Resolve();
+    }
+
     public interface IParameterDeclarationCollection : IList<IParameterDeclaration>, IEnumerable { }
 
     public interface IMethodReference : IMemberReference
@@ -152,9 +157,24 @@ namespace Reflector.CodeModel
     {
         public IList<IAssembly> Assemblies { get; } = new List<IAssembly>();
 
+        /// <summary>The assembly in the file; null when the file holds none.</summary>
         public IAssembly LoadFile(string fileName)
         {
             string location = Path.GetFullPath(fileName);
+            if (!File.Exists(location))
+                throw new FileNotFoundException("no such file", location);
+            try
+            {
+                return Load(location);
+            }
+            catch (BadImageFormatException)
+            {
+                return null;
+            }
+        }
+
+        IAssembly Load(string location)
+        {
             var resolver = new DefaultAssemblyResolver();
             resolver.AddSearchDirectory(Path.GetDirectoryName(location));
             var assembly = new Memory.AssemblyDeclaration(AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(location)),
@@ -185,7 +205,7 @@ namespace Reflector.CodeModel.Memory
             string keyword;
             if (keywords.TryGetValue(type.FullName, out keyword))
                 return keyword;
-            var array = type as ArrayType;
+            var array = type as Mono.Cecil.ArrayType;
             if (array != null)
                 return Of(array.ElementType) + "[" + new string(',', array.Rank - 1) + "]";
             var byReference = type as ByReferenceType;
@@ -268,67 +288,83 @@ namespace Reflector.CodeModel.Memory
         public override string ToString() { return reference.FullName; }
     }
 
+    /// <summary>A type by namespace and name; prints as its C# name.</summary>
     public class TypeReference : ITypeReference
     {
-        internal readonly Mono.Cecil.TypeReference Reference;
+        private readonly string display;
+        private readonly Func<ITypeDeclaration> resolve;
 
-        internal TypeReference(Mono.Cecil.TypeReference reference) { Reference = reference; }
+        public TypeReference(string @namespace, string name, string display, Func<ITypeDeclaration> resolve = null)
+        {
+            Namespace = @namespace;
+            Name = name;
+            this.display = display;
+            this.resolve = resolve;
+        }
 
         internal static IType Of(Mono.Cecil.TypeReference reference)
         {
             if (reference == null)
                 return null;
-            if (reference is ArrayType)
-                return new ArrayTypeReference((ArrayType)reference);
-            return new TypeReference(reference);
+            var array = reference as Mono.Cecil.ArrayType;
+            if (array != null)
+                return new ArrayType(Of(array.ElementType), CSharpNames.Of(reference));
+            var outer = reference;
+            while (outer.DeclaringType != null)
+                outer = outer.DeclaringType;
+            int tick = reference.Name.IndexOf('`');
+            return new TypeReference(outer.Namespace, tick < 0 ? reference.Name : reference.Name.Substring(0, tick), CSharpNames.Of(reference), () =>
+            {
+                TypeDefinition definition = reference.Resolve();
+                return definition == null ? null : new TypeDeclaration(definition, Path.GetFullPath(definition.Module.FileName ?? definition.Module.Name));
+            });
         }
 
-        public virtual string Name { get { return CSharpNames.Of(Reference); } }
-        public virtual string Namespace { get { return Reference.Namespace; } }
-
-        public ITypeDeclaration Resolve()
-        {
-            TypeDefinition definition = Reference.Resolve();
-            return definition == null ? null : new TypeDeclaration(definition, Path.GetFullPath(definition.Module.FileName ?? definition.Module.Name));
-        }
-
-        public override string ToString() { return CSharpNames.Of(Reference); }
-        public override bool Equals(object obj) { var other = obj as TypeReference; return other != null && other.Reference.FullName == Reference.FullName; }
-        public override int GetHashCode() { return Reference.FullName.GetHashCode(); }
+        public string Name { get; }
+        public string Namespace { get; }
+        public ITypeDeclaration Resolve() { return resolve == null ? null : resolve(); }
+        public override string ToString() { return display; }
+        public override bool Equals(object obj) { var other = obj as TypeReference; return other != null && other.Namespace == Namespace && other.display == display; }
+        public override int GetHashCode() { return display.GetHashCode(); }
     }
 
-    public sealed class ArrayTypeReference : TypeReference, IArrayType
+    public sealed class ArrayType : IArrayType
     {
-        internal ArrayTypeReference(ArrayType reference) : base(reference) { }
-        public IType ElementType { get { return Of(((ArrayType)Reference).ElementType); } }
+        private readonly string display;
+        public ArrayType(IType elementType, string display) { ElementType = elementType; this.display = display; }
+        public IType ElementType { get; }
+        public override string ToString() { return display; }
     }
 
-    public sealed class TypeDeclaration : TypeReference, ITypeDeclaration
+    public sealed class TypeDeclaration : ITypeDeclaration
     {
         private readonly TypeDefinition definition;
         private readonly string location;
 
-        internal TypeDeclaration(TypeDefinition definition, string location) : base(definition)
+        internal TypeDeclaration(TypeDefinition definition, string location)
         {
             this.definition = definition;
             this.location = location;
             Methods = definition.Methods.Select(m => (IMethodDeclaration)new MethodDeclaration(m, location, this)).ToList();
             Fields = definition.Fields.Select(f => (IFieldDeclaration)new FieldDeclaration(f, this)).ToList();
-            Properties = definition.Properties.Select(p => (IPropertyDeclaration)new PropertyDeclaration(p, this, location)).ToList();
+            Properties = definition.Properties.Select(p => (IPropertyDeclaration)new PropertyDeclaration(p, this)).ToList();
             NestedTypes = definition.NestedTypes.Select(t => (ITypeDeclaration)new TypeDeclaration(t, location)).ToList();
-            Interfaces = definition.Interfaces.Select(i => (ITypeReference)new TypeReference(i.InterfaceType)).ToList();
+            Interfaces = definition.Interfaces.Select(i => (ITypeReference)TypeReference.Of(i.InterfaceType)).ToList();
         }
 
-        public override string Name { get { return definition.Name; } }
+        public string Name { get { return definition.Name; } }
+        public string Namespace { get { return ((ITypeReference)TypeReference.Of(definition)).Namespace; } }
         public bool Interface { get { return definition.IsInterface; } }
         public bool Abstract { get { return definition.IsAbstract; } }
         public bool Sealed { get { return definition.IsSealed; } }
-        public ITypeReference BaseType { get { return definition.BaseType == null ? null : new TypeReference(definition.BaseType); } }
+        public ITypeReference BaseType { get { return definition.BaseType == null ? null : TypeReference.Of(definition.BaseType) as ITypeReference; } }
         public IList<ITypeReference> Interfaces { get; }
         public IList<IMethodDeclaration> Methods { get; }
         public IList<IFieldDeclaration> Fields { get; }
         public IList<IPropertyDeclaration> Properties { get; }
         public IList<ITypeDeclaration> NestedTypes { get; }
+        public ITypeDeclaration Resolve() { return this; }
+        public override string ToString() { return CSharpNames.Of(definition); }
 
         public override bool Equals(object obj)
         {
@@ -339,11 +375,12 @@ namespace Reflector.CodeModel.Memory
         public override int GetHashCode() { return location.GetHashCode() ^ (int)definition.MetadataToken.ToUInt32(); }
     }
 
-    public sealed class ParameterDeclaration : IParameterDeclaration
+    public sealed class ParameterDeclaration : IParameterDeclaration, IParameterReference
     {
         public ParameterDeclaration(string name, IType parameterType) { Name = name; ParameterType = parameterType; }
         public string Name { get; set; }
         public IType ParameterType { get; set; }
+        public IParameterDeclaration Resolve() { return this; }
         public override string ToString() { return ParameterType + " " + Name; }
     }
 
@@ -358,55 +395,76 @@ namespace Reflector.CodeModel.Memory
     /// <summary>A method as an instruction or expression refers to it; prints as Type.Method(ArgType, ArgType).</summary>
     public class MethodReference : IMethodReference
     {
-        internal readonly Mono.Cecil.MethodReference Reference;
+        private readonly string display;
+        private readonly Func<IMethodDeclaration> resolve;
 
-        internal MethodReference(Mono.Cecil.MethodReference reference)
+        public MethodReference(string name, IType declaringType, IType returnType, IParameterDeclarationCollection parameters, string display, Func<IMethodDeclaration> resolve = null)
         {
-            Reference = reference;
-            Parameters = new ParameterDeclarationCollection();
+            Name = name;
+            DeclaringType = declaringType;
+            ReturnType = new MethodReturnType(returnType);
+            Parameters = parameters;
+            this.display = display;
+            this.resolve = resolve;
+        }
+
+        internal static MethodReference Of(Mono.Cecil.MethodReference reference)
+        {
+            var parameters = new ParameterDeclarationCollection();
             foreach (var p in reference.Parameters)
-                Parameters.Add(new ParameterDeclaration(p.Name, TypeReference.Of(p.ParameterType)));
+                parameters.Add(new ParameterDeclaration(p.Name, TypeReference.Of(p.ParameterType)));
+            return new MethodReference(reference.Name, TypeReference.Of(reference.DeclaringType), TypeReference.Of(reference.ReturnType), parameters, CSharpNames.Of(reference), () =>
+            {
+                MethodDefinition definition = reference.Resolve();
+                if (definition == null)
+                    return null;
+                string location = Path.GetFullPath(definition.Module.FileName ?? definition.Module.Name);
+                return new MethodDeclaration(definition, location, new TypeDeclaration(definition.DeclaringType, location));
+            });
         }
 
-        public virtual string Name { get { return Reference.Name; } }
-        public IType DeclaringType { get { return TypeReference.Of(Reference.DeclaringType); } }
-        public IMethodReturnType ReturnType { get { return new MethodReturnType(TypeReference.Of(Reference.ReturnType)); } }
+        public string Name { get; }
+        public IType DeclaringType { get; }
+        public IMethodReturnType ReturnType { get; }
         public IParameterDeclarationCollection Parameters { get; }
-
-        public IMethodDeclaration Resolve()
-        {
-            MethodDefinition definition = Reference.Resolve();
-            if (definition == null)
-                return null;
-            string location = Path.GetFullPath(definition.Module.FileName ?? definition.Module.Name);
-            return new MethodDeclaration(definition, location, new TypeDeclaration(definition.DeclaringType, location));
-        }
-
-        public override string ToString() { return CSharpNames.Of(Reference); }
+        public IMethodDeclaration Resolve() { return resolve == null ? null : resolve(); }
+        public override string ToString() { return display; }
     }
 
-    public sealed class MethodDeclaration : MethodReference, IMethodDeclaration
+    public sealed class MethodDeclaration : IMethodDeclaration
     {
         private readonly MethodDefinition definition;
         private readonly string location;
-        private readonly ITypeDeclaration declaringType;
+        private readonly MethodReference reference;
 
-        internal MethodDeclaration(MethodDefinition definition, string location, ITypeDeclaration declaringType) : base(definition)
+        internal MethodDeclaration(MethodDefinition definition, string location, ITypeDeclaration declaringType)
         {
             this.definition = definition;
             this.location = location;
-            this.declaringType = declaringType;
+            DeclaringType = declaringType;
+            reference = MethodReference.Of(definition);
             if (definition.HasBody)
                 Body = new MethodBody(definition.Body);
         }
 
+        /// <summary>The same method with another body, as a translator gives it.</summary>
+        internal MethodDeclaration WithBody(object body)
+        {
+            return new MethodDeclaration(definition, location, DeclaringType) { Body = body };
+        }
+
         internal MethodDefinition Definition { get { return definition; } }
         internal string FileLocation { get { return location; } }
-        public new ITypeDeclaration DeclaringType { get { return declaringType; } }
+        public string Name { get { return definition.Name; } }
+        public ITypeDeclaration DeclaringType { get; }
+        IType IMemberReference.DeclaringType { get { return DeclaringType; } }
+        public IMethodReturnType ReturnType { get { return reference.ReturnType; } }
+        public IParameterDeclarationCollection Parameters { get { return reference.Parameters; } }
         public object Body { get; set; }
         public bool Static { get { return definition.IsStatic; } }
         public bool Abstract { get { return definition.IsAbstract; } }
         public bool Virtual { get { return definition.IsVirtual; } }
+        public IMethodDeclaration Resolve() { return this; }
 
         public override bool Equals(object obj)
         {
@@ -420,17 +478,33 @@ namespace Reflector.CodeModel.Memory
 
     public sealed class FieldReference : IFieldReference
     {
-        internal readonly Mono.Cecil.FieldReference Reference;
-        internal FieldReference(Mono.Cecil.FieldReference reference) { Reference = reference; }
-        public string Name { get { return Reference.Name; } }
-        public IType DeclaringType { get { return TypeReference.Of(Reference.DeclaringType); } }
-        public IType FieldType { get { return TypeReference.Of(Reference.FieldType); } }
-        public IFieldDeclaration Resolve()
+        private readonly string display;
+        private readonly Func<IFieldDeclaration> resolve;
+
+        public FieldReference(string name, IType declaringType, IType fieldType, string display, Func<IFieldDeclaration> resolve = null)
         {
-            FieldDefinition definition = Reference.Resolve();
-            return definition == null ? null : new FieldDeclaration(definition, TypeReference.Of(definition.DeclaringType));
+            Name = name;
+            DeclaringType = declaringType;
+            FieldType = fieldType;
+            this.display = display;
+            this.resolve = resolve;
         }
-        public override string ToString() { return CSharpNames.Of(Reference.DeclaringType) + "." + Reference.Name; }
+
+        internal static FieldReference Of(Mono.Cecil.FieldReference reference)
+        {
+            return new FieldReference(reference.Name, TypeReference.Of(reference.DeclaringType), TypeReference.Of(reference.FieldType),
+                CSharpNames.Of(reference.DeclaringType) + "." + reference.Name, () =>
+                {
+                    FieldDefinition definition = reference.Resolve();
+                    return definition == null ? null : new FieldDeclaration(definition, TypeReference.Of(definition.DeclaringType));
+                });
+        }
+
+        public string Name { get; }
+        public IType DeclaringType { get; }
+        public IType FieldType { get; }
+        public IFieldDeclaration Resolve() { return resolve == null ? null : resolve(); }
+        public override string ToString() { return display; }
     }
 
     sealed class FieldDeclaration : IFieldDeclaration
@@ -445,21 +519,30 @@ namespace Reflector.CodeModel.Memory
         public override string ToString() { return Name; }
     }
 
-    sealed class PropertyDeclaration : IPropertyDeclaration
+    /// <summary>A property by name, type and accessors.</summary>
+    public sealed class PropertyDeclaration : IPropertyDeclaration
     {
-        private readonly PropertyDefinition definition;
-        private readonly string location;
-        public PropertyDeclaration(PropertyDefinition definition, ITypeDeclaration declaringType, string location)
+        public PropertyDeclaration(string name, IType declaringType, IType propertyType, IMethodReference getMethod, IMethodReference setMethod)
         {
-            this.definition = definition;
-            this.location = location;
+            Name = name;
             DeclaringType = declaringType;
+            PropertyType = propertyType;
+            GetMethod = getMethod;
+            SetMethod = setMethod;
         }
-        public string Name { get { return definition.Name; } }
+
+        internal PropertyDeclaration(PropertyDefinition definition, IType declaringType)
+            : this(definition.Name, declaringType, TypeReference.Of(definition.PropertyType),
+                definition.GetMethod == null ? null : MethodReference.Of(definition.GetMethod),
+                definition.SetMethod == null ? null : MethodReference.Of(definition.SetMethod))
+        {
+        }
+
+        public string Name { get; }
         public IType DeclaringType { get; }
-        public IType PropertyType { get { return TypeReference.Of(definition.PropertyType); } }
-        public IMethodReference GetMethod { get { return definition.GetMethod == null ? null : new MethodReference(definition.GetMethod); } }
-        public IMethodReference SetMethod { get { return definition.SetMethod == null ? null : new MethodReference(definition.SetMethod); } }
+        public IType PropertyType { get; }
+        public IMethodReference GetMethod { get; }
+        public IMethodReference SetMethod { get; }
         public IPropertyDeclaration Resolve() { return this; }
         public override string ToString() { return Name; }
     }
@@ -494,9 +577,9 @@ namespace Reflector.CodeModel.Memory
             else if (operand is Mono.Cecil.Cil.Instruction[])
                 Value = ((Mono.Cecil.Cil.Instruction[])operand).Select(i => i.Offset).ToArray();
             else if (operand is Mono.Cecil.MethodReference)
-                Value = new MethodReference((Mono.Cecil.MethodReference)operand);
+                Value = MethodReference.Of((Mono.Cecil.MethodReference)operand);
             else if (operand is Mono.Cecil.FieldReference)
-                Value = new FieldReference((Mono.Cecil.FieldReference)operand);
+                Value = FieldReference.Of((Mono.Cecil.FieldReference)operand);
             else if (operand is Mono.Cecil.TypeReference)
                 Value = TypeReference.Of((Mono.Cecil.TypeReference)operand);
             else if (operand is VariableDefinition)

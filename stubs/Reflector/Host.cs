@@ -73,6 +73,7 @@ namespace Reflector
             services[typeof(IWindowManager)] = windowManager;
             services[typeof(IAssemblyBrowser)] = new AssemblyBrowser();
             services[typeof(IConfigurationManager)] = new ConfigurationManager();
+            services[typeof(ITranslatorManager)] = new TranslatorManager();
             services[typeof(ILanguageManager)] = new LanguageManager();
         }
 
