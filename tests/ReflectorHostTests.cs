@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -11,14 +12,22 @@ namespace Tests
     [Collection("Serial")]
     public class ReflectorHostTests
     {
-        /// <summary>Closes every open form but the host's own window, from a timer, while a modal window waits.</summary>
-        public static Timer CloseDialogs(Form keep = null)
+        /// <summary>
+        /// Closes every open form but the host's own window, from a timer, while a modal window
+        /// waits; the text of each message box closed is added to the messages.
+        /// </summary>
+        public static Timer CloseDialogs(Form keep = null, List<string> messages = null)
         {
             var timer = new Timer { Interval = 300 };
             timer.Tick += (s, e) =>
             {
                 foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != keep && f.Visible).ToArray())
+                {
+                    var text = form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    if (text != null && messages != null)
+                        messages.Add((string)text.GetValue(form));
                     form.Close();
+                }
             };
             timer.Start();
             return timer;

@@ -1,6 +1,7 @@
 // Stand-in for the graph layout and viewer library (Microsoft.Msagl.Drawing,
 // Microsoft.Msagl.GraphViewerGdi): a real graph of named nodes and edges, and a Windows Forms
 // control that draws them plainly, in layers from the nodes that no edge enters.
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -141,7 +142,7 @@ namespace Microsoft.Msagl.GraphViewerGdi
                 return;
             var layers = Layers(graph);
             var boxes = new Dictionary<Node, Rectangle>();
-            int rowHeight = 50;
+            int rowHeight = Math.Max(22, Math.Min(50, (Height - 20) / (layers.Values.Max() + 1)));
             foreach (var row in layers.GroupBy(l => l.Value).OrderBy(g => g.Key))
             {
                 int column = 0, count = row.Count();

@@ -22,11 +22,16 @@ namespace QuickGraph.Concepts
 
 namespace QuickGraph.Concepts.Collections
 {
+    public interface IEdgeEnumerator : IEnumerator { new IEdge Current { get; } }
+    public interface IVertexEnumerator : IEnumerator { new IVertex Current { get; } }
+    public interface IVertexEnumerable : IEnumerable { new IVertexEnumerator GetEnumerator(); }
+
     public interface IEdgeCollection : IEnumerable
     {
         int Count { get; }
         IEdge this[int index] { get; }
         bool Contains(IEdge edge);
+        new IEdgeEnumerator GetEnumerator();
     }
 }
 
@@ -44,7 +49,22 @@ namespace QuickGraph.Collections
         public bool Contains(IEdge edge) { return edges.Contains(edge); }
         public void Add(IEdge edge) { edges.Add(edge); }
         public void Remove(IEdge edge) { edges.Remove(edge); }
-        public IEnumerator GetEnumerator() { return edges.ToList().GetEnumerator(); }
+
+        /// <summary>Walks a copy, so the collection may change meanwhile.</summary>
+        public Enumerator GetEnumerator() { return new Enumerator(edges.ToList()); }
+        IEdgeEnumerator IEdgeCollection.GetEnumerator() { return GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
+        public sealed class Enumerator : IEdgeEnumerator
+        {
+            private readonly List<IEdge> edges;
+            private int index = -1;
+            internal Enumerator(List<IEdge> edges) { this.edges = edges; }
+            public IEdge Current { get { return edges[index]; } }
+            object IEnumerator.Current { get { return Current; } }
+            public bool MoveNext() { return ++index < edges.Count; }
+            public void Reset() { index = -1; }
+        }
     }
 
     /// <summary>A list of edge collections, such as the edge paths of a graph.</summary>
@@ -53,6 +73,92 @@ namespace QuickGraph.Collections
         public EdgeCollection this[int index] { get { return (EdgeCollection)List[index]; } }
         public int Add(EdgeCollection edges) { return List.Add(edges); }
         public bool Contains(EdgeCollection edges) { return List.Contains(edges); }
+        public new Enumerator GetEnumerator() { return new Enumerator(List.Cast<EdgeCollection>().ToList()); }
+
+        public sealed class Enumerator : IEnumerator
+        {
+            private readonly List<EdgeCollection> paths;
+            private int index = -1;
+            internal Enumerator(List<EdgeCollection> paths) { this.paths = paths; }
+            public EdgeCollection Current { get { return paths[index]; } }
+            object IEnumerator.Current { get { return Current; } }
+            public bool MoveNext() { return ++index < paths.Count; }
+            public void Reset() { index = -1; }
+        }
+    }
+
+    /// <summary>Vertices, walked from a copy.</summary>
+    public class VertexCollection : IVertexEnumerable
+    {
+        private readonly List<IVertex> vertices;
+        public VertexCollection(IEnumerable<IVertex> vertices) { this.vertices = vertices.ToList(); }
+        public IVertexEnumerator GetEnumerator() { return new Enumerator(vertices); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
+        sealed class Enumerator : IVertexEnumerator
+        {
+            private readonly List<IVertex> vertices;
+            private int index = -1;
+            internal Enumerator(List<IVertex> vertices) { this.vertices = vertices; }
+            public IVertex Current { get { return vertices[index]; } }
+            object IEnumerator.Current { get { return Current; } }
+            public bool MoveNext() { return ++index < vertices.Count; }
+            public void Reset() { index = -1; }
+        }
+    }
+
+    public class EdgeDoubleDictionary : Dictionary<IEdge, double> { }
+
+    /// <summary>A distance per vertex; a vertex without one is infinitely far.</summary>
+    public class VertexDoubleDictionary : Dictionary<IVertex, double>
+    {
+        public new double this[IVertex vertex]
+        {
+            get { double value; return TryGetValue(vertex, out value) ? value : double.PositiveInfinity; }
+            set { base[vertex] = value; }
+        }
+    }
+}
+
+namespace QuickGraph.Algorithms.ShortestPath
+{
+    /// <summary>Shortest distances from one vertex, over edges of non-negative weight.</summary>
+    public class DijkstraShortestPathAlgorithm
+    {
+        private readonly BidirectionalGraph graph;
+        private readonly EdgeDoubleDictionary weights;
+
+        public DijkstraShortestPathAlgorithm(BidirectionalGraph graph, EdgeDoubleDictionary weights)
+        {
+            this.graph = graph;
+            this.weights = weights;
+        }
+
+        public VertexDoubleDictionary Distances { get; private set; } = new VertexDoubleDictionary();
+
+        public void Compute(IVertex source)
+        {
+            var distances = new VertexDoubleDictionary();
+            var done = new HashSet<IVertex>();
+            distances[source] = 0;
+            while (true)
+            {
+                IVertex nearest = null;
+                foreach (var entry in distances)
+                    if (!done.Contains(entry.Key) && (nearest == null || entry.Value < distances[nearest]))
+                        nearest = entry.Key;
+                if (nearest == null)
+                    break;
+                done.Add(nearest);
+                foreach (IEdge edge in graph.OutEdges(nearest))
+                {
+                    double candidate = distances[nearest] + weights[edge];
+                    if (candidate < distances[edge.Target])
+                        distances[edge.Target] = candidate;
+                }
+            }
+            Distances = distances;
+        }
     }
 }
 
@@ -85,7 +191,7 @@ namespace QuickGraph
 
         protected int NextId() { return nextId++; }
 
-        public IEnumerable Vertices { get { return vertices.ToList(); } }
+        public IVertexEnumerable Vertices { get { return new VertexCollection(vertices); } }
         public IEdgeCollection Edges { get { return new EdgeCollection(edges); } }
         public int VerticesCount { get { return vertices.Count; } }
         public int EdgesCount { get { return edges.Count; } }
@@ -111,7 +217,7 @@ namespace QuickGraph
             return edge;
         }
 
-        public virtual IEdge AddEdge(IVertex source, IVertex target) { return AddEdge(new Edge(NextId(), source, target)); }
+        public Edge AddEdge(IVertex source, IVertex target) { return (Edge)AddEdge(new Edge(NextId(), source, target)); }
 
         public void RemoveEdge(IEdge edge)
         {
@@ -120,6 +226,14 @@ namespace QuickGraph
                 outEdges[edge.Source].Remove(edge);
                 inEdges[edge.Target].Remove(edge);
             }
+        }
+
+        /// <summary>Removes the first edge from source to target.</summary>
+        public void RemoveEdge(IVertex source, IVertex target)
+        {
+            IEdge edge = outEdges[source].Cast<IEdge>().FirstOrDefault(e => e.Target == target);
+            if (edge != null)
+                RemoveEdge(edge);
         }
 
         public void RemoveVertex(IVertex vertex)
@@ -140,6 +254,6 @@ namespace QuickGraph
         public IEdgeCollection InEdges(IVertex vertex) { return inEdges[vertex]; }
         public int OutDegree(IVertex vertex) { return outEdges[vertex].Count; }
         public int InDegree(IVertex vertex) { return inEdges[vertex].Count; }
-        public IEnumerable AdjacentVertices(IVertex vertex) { return outEdges[vertex].Cast<IEdge>().Select(e => e.Target).Distinct().ToList(); }
+        public IVertexEnumerable AdjacentVertices(IVertex vertex) { return new VertexCollection(outEdges[vertex].Cast<IEdge>().Select(e => e.Target).Distinct()); }
     }
 }

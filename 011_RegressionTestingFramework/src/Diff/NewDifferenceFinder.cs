@@ -289,7 +289,7 @@ namespace RegressionTestingFramework.Diff
 
         /// <summary>
         /// Returns the offset of the instruction at zero-based index lineNumber: index 0 gives the
-        /// first instruction, index 2 the third, since the counter is incremented before comparing.
+        /// first instruction, index 2 the third, since the counter is compared before it is incremented.
         /// </summary>
         private int getOffsetFromLine(int lineNumber, IMethodDeclaration method)
         {
@@ -299,7 +299,7 @@ namespace RegressionTestingFramework.Diff
             {
                 if (lineNumber == 0)
                     return ins.Offset;
-                else if (++l == lineNumber)
+                else if (l++ == lineNumber)
                     return ins.Offset;
             }
             // Reached when the index is past the last instruction, e.g. a deletion at the very end

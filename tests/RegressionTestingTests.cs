@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Reflector;
+using RegressionTestingFramework;
+using RegressionTestingFramework.Diff;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Serial")]
+    public class RegressionTestingTests
+    {
+        // Changed and Helper differ between the versions; Main's first branch reaches a change on
+        // both sides, Other's only on one, and Main's last on neither.
+        const string Program = @"public class Calc {
+            public static void Main(string[] args) {
+                int x = args.Length;
+                Calc c = new Calc();
+                if (x > 2) { c.Changed(x); } else { c.Same(x); }
+                c.Other(x);
+                if (x == 7) { c.Same(1); } else { c.Same(2); }
+            }
+            public int Changed(int a) { return a + 1; }
+            public int Same(int a) { return a; }
+            public int Other(int a) { if (a > 0) return Helper(a); return 0; }
+            public int Helper(int a) { return a * 2; }
+            public int Grow(int a) { return a; }
+            public int Shrink(int a) { a = a + 1; return a; }
+            public int Over(int a) { return a; }
+            public int Over(string a) { return 0; }
+        }";
+
+        static string Modified
+        {
+            get
+            {
+                return Program.Replace("return a + 1;", "return a + 2;").Replace("return a * 2;", "return a * 3;")
+                    .Replace("public int Grow(int a) { return a; }", "public int Grow(int a) { a = a * 5; return a; }")
+                    .Replace("a = a + 1; return a;", "return a;");
+            }
+        }
+
+        [Fact]
+        public void RunFromTheWindowReportsChangesAndWritesTheBranchLists()
+        {
+            string dir = WorkFolder.Enter();
+            string original = Compiler.Compile(Program, "Calc.exe"), modified = Compiler.Compile(Modified, "Calc.exe");
+            var addin = new RegTestingAddin();
+            var window = new Form();
+            addin.Load(new ApplicationManager(window));
+            var ui = new NewProject.expressUI(new ApplicationManager(window), addin);
+            var boxes = ui.Controls[0].Controls.OfType<TextBox>().ToList();
+            new[] { original, modified, "Calc", "TestMain", Path.Combine(dir, "out.txt") }.Select((text, i) => boxes[i].Text = text).ToList();
+            var messages = new List<string>();
+            using (ReflectorHostTests.CloseDialogs(window, messages))
+                ui.Controls[0].Controls.OfType<Button>().Single().PerformClick();
+
+            Assert.Contains("Changed :: Calc Modified", messages);
+            Assert.Contains("Helper :: Calc Modified", messages);
+            Assert.DoesNotContain("Same :: Calc Modified", messages);
+            string stats = messages.Single(m => m.StartsWith("Stats"));
+            Assert.Contains("#Changed Vertices = 2", stats);
+            string[] irrelevant = File.ReadAllLines(Path.Combine(dir, "c:", "IrrelavanrBranches.diff"));
+            // Other's branch at 2: the side at 15 (return 0) cannot reach a change, the side at 7 can.
+            Assert.Contains("Calc-Other(int)2-15;7", irrelevant);
+            Assert.DoesNotContain(irrelevant, l => l.StartsWith("Calc-Other(int)2-7;"));
+            // Main's last branch reaches no change on either side: both sides are listed.
+            Assert.Equal(2, irrelevant.Count(l => l.StartsWith("Calc-Main(string[])")));
+            // Main's last branch runs after the changes, so their effects can reach it; Other's
+            // branch too, since Changed runs before Other.
+            Assert.Empty(File.ReadAllLines(Path.Combine(dir, "c:", "irrelavantBranchesForPropagation.diff")));
+            window.Dispose();
+        }
+
+        [Fact]
+        public void DifferenceFinderPairsMethodsByNameAndParametersAndMapsSpansToOffsets()
+        {
+            string original = Compiler.Compile(Program, "Calc.exe"), modified = Compiler.Compile(Modified, "Calc.exe");
+            var messages = new List<string>();
+            NewDifferenceFinder finder;
+            using (ReflectorHostTests.CloseDialogs(null, messages))
+                finder = new NewDifferenceFinder(original, modified, "Calc", null);
+            Assert.Equal(new[] { "Changed", "Grow", "Helper", "Shrink" }, messages.Select(m => m.Split(' ')[0]).OrderBy(m => m));
+
+            var pairs = finder.getMod2Orig;
+            var overloads = pairs.Where(p => p.Key.Name == "Over").ToList();
+            Assert.Equal(2, overloads.Count);
+            Assert.All(overloads, p => Assert.Equal(p.Key.Parameters.Single().ParameterType.ToString(), p.Value.Parameters.Single().ParameterType.ToString()));
+
+            var getModifiedOffsets = typeof(NewDifferenceFinder).GetMethod("getModifiedOffsets", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Func<string, List<int>> offsets = name => (List<int>)getModifiedOffsets.Invoke(finder, new object[] { finder.Differences[pairs.Single(p => p.Key.Name == name).Value] });
+            // ldarg.1 at 0, ldc.i4.1 at 1 replaced by ldc.i4.2.
+            Assert.Equal(new[] { 1 }, offsets("Changed"));
+            // Instructions added after ldarg.1: the offset of the first one added.
+            Assert.Equal(new[] { 1 }, offsets("Grow"));
+            // Instructions deleted: the offset is where the modified method goes on.
+            Assert.Equal(new[] { 1 }, offsets("Shrink"));
+            Assert.Empty(offsets("Same"));
+        }
+    }
+}
