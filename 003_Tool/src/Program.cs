@@ -4,7 +4,6 @@ using System.IO;
 using System.Diagnostics.Contracts;
 using Microsoft.Cci.ILToCodeModel;
 using Microsoft.Cci.MutableCodeModel;
-using Microsoft.Cci.MutableMetadataModel;
 
 namespace Tool
 {

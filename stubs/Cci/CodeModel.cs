@@ -1,0 +1,258 @@
+// Working replacement for the compiler infrastructure's code model (Microsoft.Cci,
+// Microsoft.Cci.MutableCodeModel): statements and expressions of method bodies that the mutators
+// read and rewrite, and the module, types and methods that hold them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Cci.MutableCodeModel;
+
+namespace Microsoft.Cci
+{
+    public interface IExpression { ITypeReference Type { get; } }
+    public interface IStatement { }
+    public interface IBlockStatement : IStatement { IEnumerable<IStatement> Statements { get; } }
+    public interface IExpressionStatement : IStatement { IExpression Expression { get; } }
+    public interface ITargetExpression : IExpression { object Definition { get; } IExpression Instance { get; } }
+    public interface IAssignment : IExpression { ITargetExpression Target { get; } IExpression Source { get; } }
+    public interface IConditionalStatement : IStatement { IExpression Condition { get; } IStatement TrueBranch { get; } IStatement FalseBranch { get; } }
+    public interface IReturnStatement : IStatement { IExpression Expression { get; } }
+    public interface IMethodBody { }
+}
+
+namespace Microsoft.Cci.MutableCodeModel
+{
+    public abstract class Expression : IExpression
+    {
+        private ITypeReference type;
+        public virtual ITypeReference Type { get { return type ?? InferredType; } set { type = value; } }
+        internal virtual ITypeReference InferredType { get { return null; } }
+    }
+
+    public abstract class Statement : IStatement { }
+
+    public class BlockStatement : Statement, IBlockStatement
+    {
+        public List<IStatement> Statements { get; set; } = new List<IStatement>();
+        IEnumerable<IStatement> IBlockStatement.Statements { get { return Statements; } }
+    }
+
+    public class ExpressionStatement : Statement, IExpressionStatement { public IExpression Expression { get; set; } }
+    public class EmptyStatement : Statement { }
+
+    /// <summary>A statement that states a condition; it runs no code.</summary>
+    public class AssumeStatement : Statement { public IExpression Condition { get; set; } }
+
+    public class ConditionalStatement : Statement, IConditionalStatement
+    {
+        public IExpression Condition { get; set; }
+        public IStatement TrueBranch { get; set; } = new EmptyStatement();
+        public IStatement FalseBranch { get; set; } = new EmptyStatement();
+    }
+
+    public class ReturnStatement : Statement, IReturnStatement { public IExpression Expression { get; set; } }
+    public class ThrowStatement : Statement { public IExpression Exception { get; set; } }
+    public class BreakStatement : Statement { }
+    public class ContinueStatement : Statement { }
+    public class WhileDoStatement : Statement { public IExpression Condition { get; set; } public IStatement Body { get; set; } }
+    public class DoUntilStatement : Statement { public IExpression Condition { get; set; } public IStatement Body { get; set; } }
+
+    public class ForStatement : Statement
+    {
+        public List<IStatement> InitStatements { get; set; } = new List<IStatement>();
+        public IExpression Condition { get; set; }
+        public List<IStatement> IncrementStatements { get; set; } = new List<IStatement>();
+        public IStatement Body { get; set; }
+    }
+
+    public class LocalDefinition : ILocalDefinition
+    {
+        public IName Name { get; set; }
+        public ITypeReference Type { get; set; }
+        public override string ToString() { return Name == null ? "local" : Name.Value; }
+    }
+
+    public class LocalDeclarationStatement : Statement
+    {
+        public ILocalDefinition LocalVariable { get; set; }
+        public IExpression InitialValue { get; set; }
+    }
+
+    public class CompileTimeConstant : Expression
+    {
+        public CompileTimeConstant() { }
+        public CompileTimeConstant(CompileTimeConstant other) { Value = other.Value; Type = other.Type; }
+        public object Value { get; set; }
+        internal override ITypeReference InferredType { get { return Value == null ? null : TypeReference.Of(Value.GetType()); } }
+        public override string ToString() { return Value == null ? "null" : Value is bool ? Value.ToString().ToLowerInvariant() : Value.ToString(); }
+    }
+
+    /// <summary>A local, a parameter or a field, as read.</summary>
+    public class BoundExpression : Expression
+    {
+        public BoundExpression() { }
+        public BoundExpression(BoundExpression other) { Definition = other.Definition; Instance = other.Instance; Type = other.Type; }
+        public object Definition { get; set; }
+        public IExpression Instance { get; set; }
+        public override string ToString() { return (Instance == null ? "" : Instance + ".") + Definition; }
+    }
+
+    /// <summary>A local, a parameter or a field, as assigned.</summary>
+    public class TargetExpression : Expression, ITargetExpression
+    {
+        public TargetExpression() { }
+        public TargetExpression(TargetExpression other) { Definition = other.Definition; Instance = other.Instance; Type = other.Type; }
+        public object Definition { get; set; }
+        public IExpression Instance { get; set; }
+        public override string ToString() { return (Instance == null ? "" : Instance + ".") + Definition; }
+    }
+
+    public class ThisReference : Expression { public override string ToString() { return "this"; } }
+
+    public class Assignment : Expression, IAssignment
+    {
+        public TargetExpression Target { get; set; }
+        ITargetExpression IAssignment.Target { get { return Target; } }
+        public IExpression Source { get; set; }
+        internal override ITypeReference InferredType { get { return Target == null ? null : Target.Type; } }
+        public override string ToString() { return Target + " = " + Source; }
+    }
+
+    public abstract class BinaryOperation : Expression
+    {
+        public IExpression LeftOperand { get; set; }
+        public IExpression RightOperand { get; set; }
+        internal virtual string Symbol { get { return "?"; } }
+        internal virtual bool IsComparison { get { return false; } }
+        internal override ITypeReference InferredType { get { return IsComparison ? TypeReference.Of(typeof(bool)) : LeftOperand == null ? null : LeftOperand.Type; } }
+        public override string ToString() { return "(" + LeftOperand + " " + Symbol + " " + RightOperand + ")"; }
+    }
+
+    public class Addition : BinaryOperation { internal override string Symbol { get { return "+"; } } }
+    public class Subtraction : BinaryOperation { internal override string Symbol { get { return "-"; } } }
+    public class Multiplication : BinaryOperation { internal override string Symbol { get { return "*"; } } }
+    public class Division : BinaryOperation { internal override string Symbol { get { return "/"; } } }
+    public class Modulus : BinaryOperation { internal override string Symbol { get { return "%"; } } }
+    public class BitwiseAnd : BinaryOperation { internal override string Symbol { get { return "&"; } } }
+    public class BitwiseOr : BinaryOperation { internal override string Symbol { get { return "|"; } } }
+    public class ExclusiveOr : BinaryOperation { internal override string Symbol { get { return "^"; } } }
+    public class LeftShift : BinaryOperation { internal override string Symbol { get { return "<<"; } } }
+    public class RightShift : BinaryOperation { internal override string Symbol { get { return ">>"; } } }
+    public class Equality : BinaryOperation { internal override string Symbol { get { return "=="; } } internal override bool IsComparison { get { return true; } } }
+    public class NotEquality : BinaryOperation { internal override string Symbol { get { return "!="; } } internal override bool IsComparison { get { return true; } } }
+    public class LessThan : BinaryOperation { internal override string Symbol { get { return "<"; } } internal override bool IsComparison { get { return true; } } }
+    public class LessThanOrEqual : BinaryOperation { internal override string Symbol { get { return "<="; } } internal override bool IsComparison { get { return true; } } }
+    public class GreaterThan : BinaryOperation { internal override string Symbol { get { return ">"; } } internal override bool IsComparison { get { return true; } } }
+    public class GreaterThanOrEqual : BinaryOperation { internal override string Symbol { get { return ">="; } } internal override bool IsComparison { get { return true; } } }
+
+    public abstract class UnaryOperation : Expression
+    {
+        public IExpression Operand { get; set; }
+        internal virtual string Symbol { get { return "?"; } }
+        internal override ITypeReference InferredType { get { return Operand == null ? null : Operand.Type; } }
+        public override string ToString() { return Symbol + Operand; }
+    }
+
+    public class LogicalNot : UnaryOperation
+    {
+        internal override string Symbol { get { return "!"; } }
+        internal override ITypeReference InferredType { get { return TypeReference.Of(typeof(bool)); } }
+    }
+
+    public class UnaryNegation : UnaryOperation { internal override string Symbol { get { return "-"; } } }
+    public class UnaryPlus : UnaryOperation { internal override string Symbol { get { return "+"; } } }
+    public class OnesComplement : UnaryOperation { internal override string Symbol { get { return "~"; } } }
+
+    /// <summary>condition ? ResultIfTrue : ResultIfFalse; a &amp;&amp; b is a ? b : false, a || b is a ? true : b.</summary>
+    public class Conditional : Expression
+    {
+        public Conditional() { }
+        public Conditional(Conditional other) { Condition = other.Condition; ResultIfTrue = other.ResultIfTrue; ResultIfFalse = other.ResultIfFalse; Type = other.Type; }
+        public IExpression Condition { get; set; }
+        public IExpression ResultIfTrue { get; set; }
+        public IExpression ResultIfFalse { get; set; }
+        internal override ITypeReference InferredType { get { return ResultIfTrue == null ? null : ResultIfTrue.Type; } }
+        public override string ToString() { return "(" + Condition + " ? " + ResultIfTrue + " : " + ResultIfFalse + ")"; }
+    }
+
+    public class Conversion : Expression
+    {
+        public IExpression ValueToConvert { get; set; }
+        public ITypeReference TypeAfterConversion { get; set; }
+        internal override ITypeReference InferredType { get { return TypeAfterConversion; } }
+    }
+
+    public class MethodCall : Expression
+    {
+        public IMethodReference MethodToCall { get; set; }
+        public IExpression ThisArgument { get; set; }
+        public List<IExpression> Arguments { get; set; } = new List<IExpression>();
+        public bool IsStaticCall { get; set; }
+        public bool IsVirtualCall { get; set; }
+        internal override ITypeReference InferredType { get { return MethodToCall == null ? null : MethodToCall.Type; } }
+        public override string ToString() { return (ThisArgument == null ? "" : ThisArgument + ".") + MethodToCall + "(" + string.Join(", ", Arguments) + ")"; }
+    }
+
+    public class CreateObjectInstance : Expression
+    {
+        public IMethodReference MethodToCall { get; set; }
+        public List<IExpression> Arguments { get; set; } = new List<IExpression>();
+        public override string ToString() { return "new " + Type + "(" + string.Join(", ", Arguments) + ")"; }
+    }
+
+    public static class CodeDummy
+    {
+        public static readonly BlockStatement Block = new BlockStatement();
+    }
+
+    /// <summary>A method body as code: its block, or none when the IL could not be translated.</summary>
+    public class SourceMethodBody : IMethodBody
+    {
+        public IBlockStatement Block { get; set; }
+        public MethodDefinition MethodDefinition { get; set; }
+    }
+
+    public class MethodDefinition
+    {
+        internal readonly Mono.Cecil.MethodDefinition Definition;
+        internal MethodDefinition(Mono.Cecil.MethodDefinition definition, NamespaceTypeDefinition containingType)
+        {
+            Definition = definition;
+            ContainingTypeDefinition = containingType;
+        }
+        public NamespaceTypeDefinition ContainingTypeDefinition { get; }
+        public IName Name { get; internal set; }
+        public IMethodBody Body { get; set; }
+        public override string ToString() { return Definition.Name; }
+    }
+
+    public class NamespaceTypeDefinition
+    {
+        internal readonly Mono.Cecil.TypeDefinition Definition;
+        internal NamespaceTypeDefinition(Mono.Cecil.TypeDefinition definition) { Definition = definition; }
+        public IName Name { get; internal set; }
+        public List<MethodDefinition> Methods { get; } = new List<MethodDefinition>();
+        public override string ToString() { return Definition.FullName; }
+    }
+
+    /// <summary>A module read from a PE, with its types and methods.</summary>
+    public class Module : IModule
+    {
+        internal readonly Mono.Cecil.ModuleDefinition Definition;
+
+        internal Module(Mono.Cecil.ModuleDefinition definition, string location, IMetadataHost host)
+        {
+            Definition = definition;
+            Location = location;
+            foreach (var type in definition.GetTypes())
+            {
+                var typeDefinition = new NamespaceTypeDefinition(type) { Name = host.NameTable.GetNameFor(type.Name) };
+                foreach (var method in type.Methods)
+                    typeDefinition.Methods.Add(new MethodDefinition(method, typeDefinition) { Name = host.NameTable.GetNameFor(method.Name) });
+                AllTypes.Add(typeDefinition);
+            }
+        }
+
+        public string Location { get; }
+        public List<NamespaceTypeDefinition> AllTypes { get; } = new List<NamespaceTypeDefinition>();
+    }
+}

@@ -1,0 +1,252 @@
+// Working replacement for the compiler infrastructure's metadata model (Microsoft.Cci): a host
+// that reads a PE with Mono.Cecil into a module, names, the platform's types, references to types,
+// methods and fields, locals and parameters, and the readers and writers of symbols.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+
+namespace Microsoft.Cci
+{
+    public interface IName { string Value { get; } }
+
+    public interface INameTable { IName GetNameFor(string name); }
+
+    public sealed class NameTable : INameTable
+    {
+        sealed class Name : IName
+        {
+            public Name(string value) { Value = value; }
+            public string Value { get; }
+            public override string ToString() { return Value; }
+        }
+
+        private readonly Dictionary<string, IName> names = new Dictionary<string, IName>();
+
+        public IName GetNameFor(string name)
+        {
+            IName result;
+            if (!names.TryGetValue(name, out result))
+                names[name] = result = new Name(name);
+            return result;
+        }
+    }
+
+    public interface IInternFactory { }
+
+    public interface ITypeReference { }
+
+    public interface INamespaceTypeReference : ITypeReference { }
+
+    /// <summary>A type by its full name; the writer imports it into the module it writes.</summary>
+    public class TypeReference : INamespaceTypeReference
+    {
+        internal readonly Func<ModuleDefinition, Mono.Cecil.TypeReference> Import;
+
+        public TypeReference(string fullName, Func<ModuleDefinition, Mono.Cecil.TypeReference> import)
+        {
+            FullName = fullName;
+            Import = import;
+        }
+
+        internal static TypeReference Of(Mono.Cecil.TypeReference type)
+        {
+            return new TypeReference(type.FullName, module => type.Module == module ? type : module.ImportReference(type));
+        }
+
+        internal static TypeReference Of(Type type)
+        {
+            return new TypeReference(type.FullName, module => module.ImportReference(type));
+        }
+
+        public string FullName { get; }
+        public override string ToString() { return FullName; }
+        public override bool Equals(object obj) { var other = obj as TypeReference; return other != null && other.FullName == FullName; }
+        public override int GetHashCode() { return FullName.GetHashCode(); }
+    }
+
+    public interface IPlatformType
+    {
+        INamespaceTypeReference SystemBoolean { get; }
+        INamespaceTypeReference SystemInt32 { get; }
+        INamespaceTypeReference SystemInt64 { get; }
+        INamespaceTypeReference SystemString { get; }
+        INamespaceTypeReference SystemObject { get; }
+        INamespaceTypeReference SystemVoid { get; }
+    }
+
+    /// <summary>The core library's types, by namespace and name.</summary>
+    public class PlatformType : IPlatformType
+    {
+        public PlatformType(IMetadataHost host) { }
+
+        /// <summary>The core library, where the references below are looked up.</summary>
+        public IAssemblyReference CoreAssemblyRef { get { return CoreAssembly.Reference; } }
+
+        public INamespaceTypeReference CreateReference(IAssemblyReference assembly, params string[] names)
+        {
+            return CreateReference(assembly, 0, names);
+        }
+
+        public INamespaceTypeReference CreateReference(IAssemblyReference assembly, int genericParameterCount, params string[] names)
+        {
+            string fullName = string.Join(".", names) + (genericParameterCount > 0 ? "`" + genericParameterCount : "");
+            Type type = ((CoreAssembly)assembly).Assembly.GetType(fullName, true);
+            return TypeReference.Of(type);
+        }
+
+        public INamespaceTypeReference SystemBoolean { get { return TypeReference.Of(typeof(bool)); } }
+        public INamespaceTypeReference SystemInt32 { get { return TypeReference.Of(typeof(int)); } }
+        public INamespaceTypeReference SystemInt64 { get { return TypeReference.Of(typeof(long)); } }
+        public INamespaceTypeReference SystemString { get { return TypeReference.Of(typeof(string)); } }
+        public INamespaceTypeReference SystemObject { get { return TypeReference.Of(typeof(object)); } }
+        public INamespaceTypeReference SystemVoid { get { return TypeReference.Of(typeof(void)); } }
+    }
+
+    public interface IAssemblyReference { }
+
+    sealed class CoreAssembly : IAssemblyReference
+    {
+        public static readonly CoreAssembly Reference = new CoreAssembly();
+        public System.Reflection.Assembly Assembly { get { return typeof(object).Assembly; } }
+    }
+
+    public interface IMethodReference
+    {
+        string Name { get; }
+        ITypeReference Type { get; }
+    }
+
+    /// <summary>A method; the writer imports it into the module it writes.</summary>
+    public class MethodReference : IMethodReference
+    {
+        internal readonly Func<ModuleDefinition, Mono.Cecil.MethodReference> Import;
+
+        internal MethodReference(Mono.Cecil.MethodReference method)
+        {
+            Name = method.Name;
+            Type = TypeReference.Of(method.ReturnType);
+            HasThis = method.HasThis;
+            Import = module => method.Module == module ? method : module.ImportReference(method);
+        }
+
+        public string Name { get; }
+        public ITypeReference Type { get; }
+        public bool HasThis { get; }
+        public override string ToString() { return Name; }
+    }
+
+    public interface IFieldReference { string Name { get; } ITypeReference Type { get; } }
+
+    public class FieldReference : IFieldReference
+    {
+        internal readonly Func<ModuleDefinition, Mono.Cecil.FieldReference> Import;
+        internal readonly bool IsStatic;
+
+        internal FieldReference(Mono.Cecil.FieldReference field, bool isStatic)
+        {
+            Name = field.Name;
+            Type = TypeReference.Of(field.FieldType);
+            IsStatic = isStatic;
+            Import = module => field.Module == module ? field : module.ImportReference(field);
+        }
+
+        public string Name { get; }
+        public ITypeReference Type { get; }
+        public override string ToString() { return Name; }
+    }
+
+    public interface ILocalDefinition { IName Name { get; } ITypeReference Type { get; } }
+
+    public interface IParameterDefinition { IName Name { get; } ITypeReference Type { get; } }
+
+    /// <summary>A method's parameter, by its position in the signature.</summary>
+    public sealed class ParameterDefinition : IParameterDefinition
+    {
+        internal ParameterDefinition(IName name, ITypeReference type, int index) { Name = name; Type = type; Index = index; }
+        public IName Name { get; }
+        public ITypeReference Type { get; }
+        internal int Index { get; }
+        public override string ToString() { return Name.Value; }
+    }
+
+    public interface IUnit
+    {
+        string Location { get; }
+    }
+
+    public interface IModule : IUnit { }
+
+    public interface IAssembly : IModule { }
+
+    public static class Dummy
+    {
+        sealed class DummyUnit : IAssembly { public string Location { get { return ""; } } }
+        public static readonly IModule Module = new DummyUnit();
+        public static readonly IAssembly Assembly = new DummyUnit();
+    }
+
+    public interface IMetadataHost
+    {
+        INameTable NameTable { get; }
+        IPlatformType PlatformType { get; }
+        IInternFactory InternFactory { get; }
+        IUnit LoadUnitFrom(string location);
+    }
+
+    public interface ISourceLocationProvider { }
+    public interface ILocalScopeProvider { }
+
+    /// <summary>Debug symbols of a module, read by Mono.Cecil's symbol reader.</summary>
+    public class PdbReader : ISourceLocationProvider, ILocalScopeProvider, IDisposable
+    {
+        public PdbReader(Stream pdbStream, IMetadataHost host) { Stream = pdbStream; }
+        internal Stream Stream { get; }
+        public void Dispose() { Stream.Dispose(); }
+    }
+
+    /// <summary>Where the writer puts the symbols of the module it writes.</summary>
+    public class PdbWriter : IDisposable
+    {
+        public PdbWriter(string fileName, ISourceLocationProvider sourceLocationProvider) { FileName = fileName; }
+        internal string FileName { get; }
+        public void Dispose() { }
+    }
+
+    public static class PeReader
+    {
+        /// <summary>Reads PE files into modules with Mono.Cecil.</summary>
+        public class DefaultHost : IMetadataHost
+        {
+            public DefaultHost() : this(new NameTable()) { }
+            public DefaultHost(INameTable nameTable) { NameTable = nameTable; }
+
+            public INameTable NameTable { get; }
+            public IInternFactory InternFactory { get; } = new Factory();
+            public IPlatformType PlatformType { get { return platformType ?? (platformType = GetPlatformType()); } }
+            private IPlatformType platformType;
+
+            protected virtual IPlatformType GetPlatformType() { return new PlatformType(this); }
+
+            /// <summary>The module or assembly in the file; Dummy.Module when it holds none.</summary>
+            public IUnit LoadUnitFrom(string location)
+            {
+                try
+                {
+                    var resolver = new DefaultAssemblyResolver();
+                    resolver.AddSearchDirectory(Path.GetDirectoryName(Path.GetFullPath(location)));
+                    var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(location)),
+                        new ReaderParameters(ReadingMode.Immediate) { AssemblyResolver = resolver });
+                    return new MutableCodeModel.Module(module, location, this);
+                }
+                catch (BadImageFormatException)
+                {
+                    return Dummy.Module;
+                }
+            }
+
+            sealed class Factory : IInternFactory { }
+        }
+    }
+}
