@@ -16,7 +16,8 @@ namespace Microsoft.Cci
     public interface IAssignment : IExpression { ITargetExpression Target { get; } IExpression Source { get; } }
     public interface IConditionalStatement : IStatement { IExpression Condition { get; } IStatement TrueBranch { get; } IStatement FalseBranch { get; } }
     public interface IReturnStatement : IStatement { IExpression Expression { get; } }
-    public interface IMethodBody { }
+    public interface IWhileDoStatement : IStatement { IExpression Condition { get; } IStatement Body { get; } }
+    public interface IForStatement : IStatement { IExpression Condition { get; } IStatement Body { get; } }
 }
 
 namespace Microsoft.Cci.MutableCodeModel
@@ -53,10 +54,10 @@ namespace Microsoft.Cci.MutableCodeModel
     public class ThrowStatement : Statement { public IExpression Exception { get; set; } }
     public class BreakStatement : Statement { }
     public class ContinueStatement : Statement { }
-    public class WhileDoStatement : Statement { public IExpression Condition { get; set; } public IStatement Body { get; set; } }
+    public class WhileDoStatement : Statement, IWhileDoStatement { public IExpression Condition { get; set; } public IStatement Body { get; set; } }
     public class DoUntilStatement : Statement { public IExpression Condition { get; set; } public IStatement Body { get; set; } }
 
-    public class ForStatement : Statement
+    public class ForStatement : Statement, IForStatement
     {
         public List<IStatement> InitStatements { get; set; } = new List<IStatement>();
         public IExpression Condition { get; set; }
@@ -204,34 +205,129 @@ namespace Microsoft.Cci.MutableCodeModel
         public static readonly BlockStatement Block = new BlockStatement();
     }
 
-    /// <summary>A method body as code: its block, or none when the IL could not be translated.</summary>
-    public class SourceMethodBody : IMethodBody
+    /// <summary>A method body as code.</summary>
+    public class SourceMethodBody : ISourceMethodBody
     {
+        public SourceMethodBody() { }
+        public SourceMethodBody(IMetadataHost host, ISourceLocationProvider sourceLocationProvider) { }
+        public SourceMethodBody(IMetadataHost host, ISourceLocationProvider sourceLocationProvider, object contractProvider) { }
         public IBlockStatement Block { get; set; }
-        public MethodDefinition MethodDefinition { get; set; }
+        public IMethodDefinition MethodDefinition { get; set; }
+        public bool LocalsAreZeroed { get; set; } = true;
     }
 
-    public class MethodDefinition
+    /// <summary>A method body kept as the IL it was read with.</summary>
+    sealed class ILMethodBody : IMethodBody
     {
-        internal readonly Mono.Cecil.MethodDefinition Definition;
-        internal MethodDefinition(Mono.Cecil.MethodDefinition definition, NamespaceTypeDefinition containingType)
+        public ILMethodBody(IMethodDefinition method) { MethodDefinition = method; }
+        public bool LocalsAreZeroed { get { return true; } }
+        public IMethodDefinition MethodDefinition { get; }
+    }
+
+    public class MethodDefinition : IMethodDefinition
+    {
+        /// <summary>The method as read; null for a method a mutator added.</summary>
+        internal Mono.Cecil.MethodDefinition Definition;
+
+        public MethodDefinition() { }
+
+        internal MethodDefinition(Mono.Cecil.MethodDefinition definition, ITypeDefinition containingType, IMetadataHost host)
         {
             Definition = definition;
             ContainingTypeDefinition = containingType;
+            Name = host.NameTable.GetNameFor(definition.Name);
+            Type = TypeReference.Of(definition.ReturnType);
+            IsStatic = definition.IsStatic;
+            Visibility = definition.IsPublic ? TypeMemberVisibility.Public : definition.IsPrivate ? TypeMemberVisibility.Private : definition.IsFamily ? TypeMemberVisibility.Family : TypeMemberVisibility.Assembly;
+            Parameters = definition.Parameters.Select(p => (IParameterDefinition)new ParameterDefinition(host.NameTable.GetNameFor(p.Name), TypeReference.Of(p.ParameterType), p.Index)).ToList();
+            GenericParameters = definition.GenericParameters.Select(g => (IGenericMethodParameter)new GenericParameter(host.NameTable.GetNameFor(g.Name))).ToList();
+            IsVirtual = definition.IsVirtual;
+            IsAbstract = definition.IsAbstract;
+            Body = new ILMethodBody(this);
         }
-        public NamespaceTypeDefinition ContainingTypeDefinition { get; }
-        public IName Name { get; internal set; }
+
+        sealed class GenericParameter : IGenericMethodParameter
+        {
+            public GenericParameter(IName name) { Name = name; }
+            public IName Name { get; }
+        }
+
+        public IName Name { get; set; }
+        public ITypeReference Type { get; set; }
+        public bool IsStatic { get; set; }
+        public bool IsVirtual { get; set; }
+        public bool IsAbstract { get; set; }
+        public bool IsGeneric { get { return GenericParameters.Any(); } }
+        public bool IsRuntimeSpecial { get; set; }
+        public bool IsSpecialName { get; set; }
+        public bool IsCil { get; set; }
+        public TypeMemberVisibility Visibility { get; set; }
+        public IEnumerable<IGenericMethodParameter> GenericParameters { get; set; } = new List<IGenericMethodParameter>();
+        public IEnumerable<IParameterDefinition> Parameters { get; set; } = new List<IParameterDefinition>();
+        public ITypeDefinition ContainingTypeDefinition { get; set; }
         public IMethodBody Body { get; set; }
-        public override string ToString() { return Definition.Name; }
+        public override string ToString() { return Name == null ? "method" : Name.Value; }
     }
 
-    public class NamespaceTypeDefinition
+    public class FieldDefinition : IFieldDefinition
     {
-        internal readonly Mono.Cecil.TypeDefinition Definition;
-        internal NamespaceTypeDefinition(Mono.Cecil.TypeDefinition definition) { Definition = definition; }
-        public IName Name { get; internal set; }
-        public List<MethodDefinition> Methods { get; } = new List<MethodDefinition>();
-        public override string ToString() { return Definition.FullName; }
+        /// <summary>The field as read; null for a field a mutator added.</summary>
+        internal Mono.Cecil.FieldDefinition Definition;
+
+        public FieldDefinition() { }
+
+        internal FieldDefinition(Mono.Cecil.FieldDefinition definition, IMetadataHost host)
+        {
+            Definition = definition;
+            Name = host.NameTable.GetNameFor(definition.Name);
+            Type = TypeReference.Of(definition.FieldType);
+            IsStatic = definition.IsStatic;
+            Visibility = definition.IsPublic ? TypeMemberVisibility.Public : TypeMemberVisibility.Private;
+        }
+
+        public IName Name { get; set; }
+        public ITypeReference Type { get; set; }
+        public bool IsStatic { get; set; }
+        public TypeMemberVisibility Visibility { get; set; }
+        public override string ToString() { return Name == null ? "field" : Name.Value; }
+    }
+
+    public abstract class TypeDefinition : ITypeDefinition
+    {
+        /// <summary>The type as read; null for a type a mutator added.</summary>
+        internal Mono.Cecil.TypeDefinition Definition;
+
+        public IName Name { get; set; }
+        public List<IFieldDefinition> Fields { get; set; } = new List<IFieldDefinition>();
+        public List<IMethodDefinition> Methods { get; set; } = new List<IMethodDefinition>();
+        public List<ITypeReference> BaseClasses { get; set; } = new List<ITypeReference>();
+        public IInternFactory InternFactory { get; set; }
+        public bool IsClass { get; set; }
+        public bool IsPublic { get; set; }
+        public bool IsStatic { get; set; }
+        IEnumerable<IFieldDefinition> ITypeDefinition.Fields { get { return Fields; } }
+        IEnumerable<IMethodDefinition> ITypeDefinition.Methods { get { return Methods; } }
+        public override string ToString() { return Definition != null ? Definition.FullName : Name == null ? "type" : Name.Value; }
+    }
+
+    public class NamespaceTypeDefinition : TypeDefinition, INamespaceMember
+    {
+        public NamespaceTypeDefinition() { }
+
+        internal NamespaceTypeDefinition(Mono.Cecil.TypeDefinition definition, IMetadataHost host)
+        {
+            Definition = definition;
+            Name = host.NameTable.GetNameFor(definition.Name);
+            Fields.AddRange(definition.Fields.Select(f => (IFieldDefinition)new FieldDefinition(f, host)));
+            Methods.AddRange(definition.Methods.Select(m => (IMethodDefinition)new MethodDefinition(m, this, host)));
+        }
+
+        public IUnitNamespace ContainingUnitNamespace { get; set; }
+    }
+
+    public class RootUnitNamespace : IUnitNamespace
+    {
+        public List<INamespaceMember> Members { get; set; } = new List<INamespaceMember>();
     }
 
     /// <summary>A module read from a PE, with its types and methods.</summary>
@@ -243,16 +339,13 @@ namespace Microsoft.Cci.MutableCodeModel
         {
             Definition = definition;
             Location = location;
-            foreach (var type in definition.GetTypes())
-            {
-                var typeDefinition = new NamespaceTypeDefinition(type) { Name = host.NameTable.GetNameFor(type.Name) };
-                foreach (var method in type.Methods)
-                    typeDefinition.Methods.Add(new MethodDefinition(method, typeDefinition) { Name = host.NameTable.GetNameFor(method.Name) });
-                AllTypes.Add(typeDefinition);
-            }
+            UnitNamespaceRoot.Members.AddRange(definition.Types.Select(t => (INamespaceMember)new NamespaceTypeDefinition(t, host) { ContainingUnitNamespace = UnitNamespaceRoot }));
         }
 
         public string Location { get; }
-        public List<NamespaceTypeDefinition> AllTypes { get; } = new List<NamespaceTypeDefinition>();
+        public RootUnitNamespace UnitNamespaceRoot { get; } = new RootUnitNamespace();
+
+        /// <summary>The types of the module, those mutators added included.</summary>
+        internal IEnumerable<TypeDefinition> AllTypes { get { return UnitNamespaceRoot.Members.OfType<TypeDefinition>(); } }
     }
 }

@@ -33,11 +33,11 @@ namespace Microsoft.Cci.ILToCodeModel
                 SparseIntegerSwitch = false, MakeAssignmentExpressions = false, AlwaysQualifyMemberReferences = true,
             };
             var decompiler = new CSharpDecompiler(System.IO.Path.GetFullPath(mutable.Location), settings);
-            foreach (NamespaceTypeDefinition type in mutable.AllTypes)
+            foreach (TypeDefinition type in mutable.AllTypes.ToList())
             {
-                foreach (M.MethodDefinition method in type.Methods)
+                foreach (M.MethodDefinition method in type.Methods.OfType<M.MethodDefinition>())
                 {
-                    if (!method.Definition.HasBody)
+                    if (method.Definition == null || !method.Definition.HasBody)
                         continue;
                     try
                     {

@@ -11,7 +11,12 @@ namespace Microsoft.Cci
 {
     public interface IName { string Value { get; } }
 
-    public interface INameTable { IName GetNameFor(string name); }
+    public interface INameTable
+    {
+        IName GetNameFor(string name);
+        IName Ctor { get; }
+        IName Cctor { get; }
+    }
 
     public sealed class NameTable : INameTable
     {
@@ -23,6 +28,9 @@ namespace Microsoft.Cci
         }
 
         private readonly Dictionary<string, IName> names = new Dictionary<string, IName>();
+
+        public IName Ctor { get { return GetNameFor(".ctor"); } }
+        public IName Cctor { get { return GetNameFor(".cctor"); } }
 
         public IName GetNameFor(string name)
         {
@@ -43,6 +51,8 @@ namespace Microsoft.Cci
     public class TypeReference : INamespaceTypeReference
     {
         internal readonly Func<ModuleDefinition, Mono.Cecil.TypeReference> Import;
+        /// <summary>The runtime's type, where the reference was made from one.</summary>
+        internal Type RuntimeType;
 
         public TypeReference(string fullName, Func<ModuleDefinition, Mono.Cecil.TypeReference> import)
         {
@@ -57,7 +67,7 @@ namespace Microsoft.Cci
 
         internal static TypeReference Of(Type type)
         {
-            return new TypeReference(type.FullName, module => module.ImportReference(type));
+            return new TypeReference(type.FullName, module => module.ImportReference(type)) { RuntimeType = type };
         }
 
         public string FullName { get; }
@@ -71,6 +81,10 @@ namespace Microsoft.Cci
         INamespaceTypeReference SystemBoolean { get; }
         INamespaceTypeReference SystemInt32 { get; }
         INamespaceTypeReference SystemInt64 { get; }
+        INamespaceTypeReference SystemInt16 { get; }
+        INamespaceTypeReference SystemInt8 { get; }
+        INamespaceTypeReference SystemFloat32 { get; }
+        INamespaceTypeReference SystemFloat64 { get; }
         INamespaceTypeReference SystemString { get; }
         INamespaceTypeReference SystemObject { get; }
         INamespaceTypeReference SystemVoid { get; }
@@ -99,6 +113,10 @@ namespace Microsoft.Cci
         public INamespaceTypeReference SystemBoolean { get { return TypeReference.Of(typeof(bool)); } }
         public INamespaceTypeReference SystemInt32 { get { return TypeReference.Of(typeof(int)); } }
         public INamespaceTypeReference SystemInt64 { get { return TypeReference.Of(typeof(long)); } }
+        public INamespaceTypeReference SystemInt16 { get { return TypeReference.Of(typeof(short)); } }
+        public INamespaceTypeReference SystemInt8 { get { return TypeReference.Of(typeof(sbyte)); } }
+        public INamespaceTypeReference SystemFloat32 { get { return TypeReference.Of(typeof(float)); } }
+        public INamespaceTypeReference SystemFloat64 { get { return TypeReference.Of(typeof(double)); } }
         public INamespaceTypeReference SystemString { get { return TypeReference.Of(typeof(string)); } }
         public INamespaceTypeReference SystemObject { get { return TypeReference.Of(typeof(object)); } }
         public INamespaceTypeReference SystemVoid { get { return TypeReference.Of(typeof(void)); } }
@@ -114,14 +132,40 @@ namespace Microsoft.Cci
 
     public interface IMethodReference
     {
-        string Name { get; }
         ITypeReference Type { get; }
     }
+
+    public enum CallingConvention { Default = 0, Generic = 0x10, HasThis = 0x20, ExplicitThis = 0x40 }
+
+    public enum TypeMemberVisibility { Default, Private, FamilyAndAssembly, Assembly, Family, FamilyOrAssembly, Public }
 
     /// <summary>A method; the writer imports it into the module it writes.</summary>
     public class MethodReference : IMethodReference
     {
         internal readonly Func<ModuleDefinition, Mono.Cecil.MethodReference> Import;
+
+        /// <summary>The method of the containing type with that name and those parameter types.</summary>
+        public MethodReference(IMetadataHost host, ITypeReference containingType, CallingConvention callingConvention, ITypeReference returnType,
+            IName name, ushort genericParameterCount, params ITypeReference[] parameterTypes)
+        {
+            Name = name.Value;
+            Type = returnType;
+            HasThis = (callingConvention & CallingConvention.HasThis) != 0;
+            var owner = (TypeReference)containingType;
+            var parameters = parameterTypes.Cast<TypeReference>().ToArray();
+            Import = module =>
+            {
+                if (owner.RuntimeType != null && parameters.All(p => p.RuntimeType != null))
+                {
+                    Type[] types = parameters.Select(p => p.RuntimeType).ToArray();
+                    System.Reflection.MethodBase method = Name == ".ctor" ? (System.Reflection.MethodBase)owner.RuntimeType.GetConstructor(types) : owner.RuntimeType.GetMethod(Name, types);
+                    return module.ImportReference(method);
+                }
+                Mono.Cecil.TypeDefinition definition = owner.Import(module).Resolve();
+                Mono.Cecil.MethodDefinition found = definition.Methods.First(m => m.Name == Name && m.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(parameters.Select(p => p.FullName)));
+                return module.ImportReference(found);
+            };
+        }
 
         internal MethodReference(Mono.Cecil.MethodReference method)
         {
@@ -137,7 +181,7 @@ namespace Microsoft.Cci
         public override string ToString() { return Name; }
     }
 
-    public interface IFieldReference { string Name { get; } ITypeReference Type { get; } }
+    public interface IFieldReference { ITypeReference Type { get; } }
 
     public class FieldReference : IFieldReference
     {
@@ -174,6 +218,51 @@ namespace Microsoft.Cci
     public interface IUnit
     {
         string Location { get; }
+    }
+
+    public interface IUnitNamespace { }
+    public interface INamespaceMember { }
+
+    public interface IGenericMethodParameter { IName Name { get; } }
+
+    public interface IMethodBody
+    {
+        bool LocalsAreZeroed { get; }
+        IMethodDefinition MethodDefinition { get; }
+    }
+
+    public interface ISourceMethodBody : IMethodBody
+    {
+        IBlockStatement Block { get; }
+    }
+
+    public interface IFieldDefinition
+    {
+        IName Name { get; }
+        ITypeReference Type { get; }
+        bool IsStatic { get; }
+    }
+
+    public interface IMethodDefinition
+    {
+        IName Name { get; }
+        ITypeReference Type { get; }
+        bool IsStatic { get; }
+        bool IsVirtual { get; }
+        bool IsAbstract { get; }
+        bool IsGeneric { get; }
+        TypeMemberVisibility Visibility { get; }
+        IEnumerable<IGenericMethodParameter> GenericParameters { get; }
+        IEnumerable<IParameterDefinition> Parameters { get; }
+        ITypeDefinition ContainingTypeDefinition { get; }
+        IMethodBody Body { get; }
+    }
+
+    public interface ITypeDefinition : ITypeReference
+    {
+        IName Name { get; }
+        IEnumerable<IFieldDefinition> Fields { get; }
+        IEnumerable<IMethodDefinition> Methods { get; }
     }
 
     public interface IModule : IUnit { }

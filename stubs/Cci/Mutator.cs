@@ -12,8 +12,9 @@ namespace Microsoft.Cci.MutableCodeModel
         protected readonly ISourceLocationProvider sourceLocationProvider;
         /// <summary>While set, the children of the node being visited are not visited.</summary>
         protected bool stopTraversal;
-        private NamespaceTypeDefinition currentType;
-        private MethodDefinition currentMethod;
+        private ITypeDefinition currentType;
+        private IMethodDefinition currentMethod;
+        private IUnitNamespace currentNamespace;
 
         public CodeMutator(IMetadataHost host) : this(host, null) { }
 
@@ -23,29 +24,73 @@ namespace Microsoft.Cci.MutableCodeModel
             this.sourceLocationProvider = sourceLocationProvider;
         }
 
-        public NamespaceTypeDefinition GetCurrentType() { return currentType; }
-        public MethodDefinition GetCurrentMethod() { return currentMethod; }
-        public string GetCurrentNamespace() { return currentType == null ? null : currentType.Definition.Namespace; }
+        public ITypeDefinition GetCurrentType() { return currentType; }
+        public IMethodDefinition GetCurrentMethod() { return currentMethod; }
+        public IUnitNamespace GetCurrentNamespace() { return currentNamespace; }
 
-        /// <summary>Visits the block of every method body that was translated into code.</summary>
+        /// <summary>Visits the types of the module: of each, its fields, then its methods and their bodies.</summary>
         public virtual IModule Visit(IModule module)
         {
             var mutable = module as Module;
             if (mutable == null)
                 return module;
-            foreach (NamespaceTypeDefinition type in mutable.AllTypes.ToList())
-            {
-                currentType = type;
-                foreach (MethodDefinition method in type.Methods.ToList())
-                {
-                    currentMethod = method;
-                    var body = method.Body as SourceMethodBody;
-                    var block = body == null ? null : body.Block as BlockStatement;
-                    if (block != null)
-                        body.Block = Visit(block);
-                }
-            }
+            currentNamespace = mutable.UnitNamespaceRoot;
+            mutable.UnitNamespaceRoot.Members = Visit(mutable.UnitNamespaceRoot.Members);
             return module;
+        }
+
+        public virtual List<INamespaceMember> Visit(List<INamespaceMember> namespaceMembers)
+        {
+            for (int i = 0; i < namespaceMembers.Count; i++)
+                namespaceMembers[i] = Visit(namespaceMembers[i]);
+            return namespaceMembers;
+        }
+
+        public virtual INamespaceMember Visit(INamespaceMember namespaceMember)
+        {
+            var type = namespaceMember as TypeDefinition;
+            if (type == null || stopTraversal)
+                return namespaceMember;
+            currentType = type;
+            type.Fields = Visit(type.Fields);
+            type.Methods = Visit(type.Methods);
+            return namespaceMember;
+        }
+
+        public virtual List<IFieldDefinition> Visit(List<IFieldDefinition> fieldDefinitions)
+        {
+            for (int i = 0; i < fieldDefinitions.Count; i++)
+                fieldDefinitions[i] = Visit(fieldDefinitions[i]);
+            return fieldDefinitions;
+        }
+
+        public virtual IFieldDefinition Visit(IFieldDefinition fieldDefinition) { return fieldDefinition; }
+
+        public virtual List<IMethodDefinition> Visit(List<IMethodDefinition> methodDefinitions)
+        {
+            for (int i = 0; i < methodDefinitions.Count; i++)
+                methodDefinitions[i] = Visit(methodDefinitions[i]);
+            return methodDefinitions;
+        }
+
+        public virtual IMethodDefinition Visit(IMethodDefinition methodDefinition)
+        {
+            var method = methodDefinition as MethodDefinition;
+            if (method == null || stopTraversal)
+                return methodDefinition;
+            currentMethod = method;
+            method.Body = Visit(method.Body);
+            return method;
+        }
+
+        /// <summary>Visits the block of a body translated into code; a body kept as IL is left alone.</summary>
+        public virtual IMethodBody Visit(IMethodBody methodBody)
+        {
+            var body = methodBody as SourceMethodBody;
+            var block = body == null ? null : body.Block as BlockStatement;
+            if (block != null)
+                body.Block = Visit(block);
+            return methodBody;
         }
 
         public virtual IBlockStatement Visit(BlockStatement blockStatement)

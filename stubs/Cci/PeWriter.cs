@@ -26,22 +26,56 @@ namespace Microsoft.Cci
             Write((Module)module, stream, pdbWriter);
         }
 
+        /// <summary>Adds the types, fields and methods that mutators added, then compiles the translated bodies.</summary>
         static void Write(Module module, Stream stream, PdbWriter pdbWriter)
         {
-            foreach (NamespaceTypeDefinition type in module.AllTypes)
-                foreach (M.MethodDefinition method in type.Methods)
+            ModuleDefinition cecil = module.Definition;
+            var fields = new Dictionary<IFieldDefinition, Cecil.FieldDefinition>();
+            var bodies = new List<Tuple<Cecil.MethodDefinition, IBlockStatement>>();
+            foreach (M.TypeDefinition type in module.AllTypes)
+            {
+                if (type.Definition == null)
                 {
-                    var body = method.Body as SourceMethodBody;
-                    if (body != null && body.Block != null)
-                        new BodyWriter(module.Definition, method.Definition).Write(body.Block);
+                    var attributes = Cecil.TypeAttributes.Class | (type.IsPublic ? Cecil.TypeAttributes.Public : Cecil.TypeAttributes.NotPublic)
+                        | (type.IsStatic ? Cecil.TypeAttributes.Abstract | Cecil.TypeAttributes.Sealed : 0);
+                    Cecil.TypeReference baseType = type.BaseClasses.Count == 0 ? cecil.TypeSystem.Object : ((TypeReference)type.BaseClasses[0]).Import(cecil);
+                    type.Definition = new Cecil.TypeDefinition("", type.Name.Value, attributes, baseType);
+                    cecil.Types.Add(type.Definition);
                 }
+                foreach (M.FieldDefinition field in type.Fields.OfType<M.FieldDefinition>())
+                {
+                    if (field.Definition == null)
+                    {
+                        field.Definition = new Cecil.FieldDefinition(field.Name.Value, (field.IsStatic ? Cecil.FieldAttributes.Static : 0)
+                            | (field.Visibility == TypeMemberVisibility.Public ? Cecil.FieldAttributes.Public : Cecil.FieldAttributes.Private), ((TypeReference)field.Type).Import(cecil));
+                        type.Definition.Fields.Add(field.Definition);
+                    }
+                    fields[field] = field.Definition;
+                }
+                foreach (M.MethodDefinition method in type.Methods.OfType<M.MethodDefinition>())
+                {
+                    if (method.Definition == null)
+                    {
+                        var attributes = Cecil.MethodAttributes.HideBySig | (method.IsStatic ? Cecil.MethodAttributes.Static : 0)
+                            | (method.Visibility == TypeMemberVisibility.Public ? Cecil.MethodAttributes.Public : Cecil.MethodAttributes.Private)
+                            | (method.IsSpecialName ? Cecil.MethodAttributes.SpecialName : 0) | (method.IsRuntimeSpecial ? Cecil.MethodAttributes.RTSpecialName : 0);
+                        method.Definition = new Cecil.MethodDefinition(method.Name.Value, attributes, ((TypeReference)method.Type).Import(cecil));
+                        type.Definition.Methods.Add(method.Definition);
+                    }
+                    var body = method.Body as ISourceMethodBody;
+                    if (body != null && body.Block != null)
+                        bodies.Add(Tuple.Create(method.Definition, body.Block));
+                }
+            }
+            foreach (var body in bodies)
+                new BodyWriter(cecil, body.Item1, fields).Write(body.Item2);
             var parameters = new WriterParameters();
             if (pdbWriter != null)
             {
                 parameters.SymbolStream = File.Create(pdbWriter.FileName);
                 parameters.SymbolWriterProvider = new Mono.Cecil.Cil.PortablePdbWriterProvider();
             }
-            module.Definition.Write(stream, parameters);
+            cecil.Write(stream, parameters);
             stream.Flush();
             if (parameters.SymbolStream != null)
                 parameters.SymbolStream.Dispose();
@@ -56,11 +90,15 @@ namespace Microsoft.Cci
         private readonly ILProcessor il;
         private readonly Dictionary<object, VariableDefinition> locals = new Dictionary<object, VariableDefinition>();
         private readonly Stack<Tuple<Instruction, Instruction>> loops = new Stack<Tuple<Instruction, Instruction>>();
+        private readonly Dictionary<IFieldDefinition, Cecil.FieldDefinition> fields;
 
-        public BodyWriter(ModuleDefinition module, Cecil.MethodDefinition method)
+        public BodyWriter(ModuleDefinition module, Cecil.MethodDefinition method, Dictionary<IFieldDefinition, Cecil.FieldDefinition> fields)
         {
             this.module = module;
             this.method = method;
+            this.fields = fields;
+            if (!method.HasBody)
+                method.Body = new Mono.Cecil.Cil.MethodBody(method);
             method.Body.Instructions.Clear();
             method.Body.Variables.Clear();
             method.Body.ExceptionHandlers.Clear();
@@ -251,6 +289,14 @@ namespace Microsoft.Cci
                 var parameter = method.Parameters[((ParameterDefinition)definition).Index];
                 Value(source, parameter.ParameterType);
                 il.Emit(OpCodes.Starg, parameter);
+            }
+            else if (definition is IFieldDefinition)
+            {
+                var field = (IFieldDefinition)definition;
+                if (!field.IsStatic)
+                    Value(target.Instance, null);
+                Value(source, fields[field].FieldType);
+                il.Emit(field.IsStatic ? OpCodes.Stsfld : OpCodes.Stfld, fields[field]);
             }
             else if (definition is FieldReference)
             {
@@ -449,6 +495,14 @@ namespace Microsoft.Cci
                 var parameter = method.Parameters[((ParameterDefinition)definition).Index];
                 il.Emit(OpCodes.Ldarg, parameter);
                 return parameter.ParameterType;
+            }
+            var added = definition as IFieldDefinition;
+            if (added != null)
+            {
+                if (!added.IsStatic)
+                    Value(instance, null);
+                il.Emit(added.IsStatic ? OpCodes.Ldsfld : OpCodes.Ldfld, fields[added]);
+                return fields[added].FieldType;
             }
             var field = definition as FieldReference;
             if (field != null)
