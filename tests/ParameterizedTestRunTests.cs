@@ -10,11 +10,9 @@ namespace Tests
     {
         static string Run(Type fixture, string method, params string[] values)
         {
-            var output = new StringWriter();
-            var old = Console.Out;
-            Console.SetOut(output);
-            try { return PexHost.Program.Run(fixture.Assembly, fixture.Name, method, values) + "\n" + output; }
-            finally { Console.SetOut(old); }
+            string result = null;
+            string printed = Output.Of(() => result = PexHost.Program.Run(fixture.Assembly, fixture.Name, method, values));
+            return result + "\n" + printed;
         }
 
         [Fact]

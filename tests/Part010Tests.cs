@@ -11,12 +11,7 @@ namespace Tests
         {
             var main = System.Reflection.Assembly.Load("PexTestsFormatter").GetType("PexTestsFormatter.Program")
                 .GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var output = new StringWriter();
-            var old = Console.Out;
-            Console.SetOut(output);
-            try { main.Invoke(null, new object[] { args }); }
-            finally { Console.SetOut(old); }
-            return output.ToString();
+            return Output.Of(() => main.Invoke(null, new object[] { args }));
         }
 
         [Fact]

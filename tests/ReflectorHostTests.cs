@@ -33,16 +33,6 @@ namespace Tests
             return timer;
         }
 
-        public static string Console(Action action)
-        {
-            var output = new StringWriter();
-            var old = System.Console.Out;
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(old); }
-            return output.ToString();
-        }
-
         [Fact]
         public void Part014ItemShowsItsMessageAndUnloads()
         {
@@ -51,7 +41,7 @@ namespace Tests
             ToolStripMenuItem tools = window.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Tools");
             ToolStripItem item = tools.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Generate Sequence");
             using (CloseDialogs(window))
-                Assert.Contains("message: Unloading HelloWorld!", Console(() => item.PerformClick()));
+                Assert.Contains("message: Unloading HelloWorld!", Output.Of(() => item.PerformClick()));
             packages.ForEach(p => p.Unload());
             Assert.Empty(tools.DropDownItems);
             window.Dispose();

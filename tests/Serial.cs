@@ -8,6 +8,20 @@ namespace Tests
     [CollectionDefinition("Serial", DisableParallelization = true)]
     public class SerialCollection { }
 
+    public static class Output
+    {
+        /// <summary>What the action prints on the console.</summary>
+        public static string Of(Action action)
+        {
+            var output = new StringWriter();
+            var old = Console.Out;
+            Console.SetOut(output);
+            try { action(); }
+            finally { Console.SetOut(old); }
+            return output.ToString();
+        }
+    }
+
     public static class WorkFolder
     {
         // A fresh temporary folder holding a `c:` folder, made the working folder.
