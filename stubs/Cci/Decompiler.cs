@@ -24,6 +24,8 @@ namespace Microsoft.Cci.ILToCodeModel
         public static IModule GetCodeModelFromMetadataModel(IMetadataHost host, IModule module, PdbReader pdbReader)
         {
             var mutable = (Module)module;
+            if (pdbReader != null)
+                pdbReader.ReadSymbols(mutable.Definition);
             var settings = new DecompilerSettings
             {
                 ObjectOrCollectionInitializers = false, ExtensionMethods = false, QueryExpressions = false, UsingDeclarations = false,

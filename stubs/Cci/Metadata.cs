@@ -292,6 +292,12 @@ namespace Microsoft.Cci
     {
         public PdbReader(Stream pdbStream, IMetadataHost host) { Stream = pdbStream; }
         internal Stream Stream { get; }
+
+        internal void ReadSymbols(ModuleDefinition module)
+        {
+            module.ReadSymbols(new Mono.Cecil.Cil.PortablePdbReaderProvider().GetSymbolReader(module, Stream));
+        }
+
         public void Dispose() { Stream.Dispose(); }
     }
 
@@ -326,7 +332,7 @@ namespace Microsoft.Cci
                     var resolver = new DefaultAssemblyResolver();
                     resolver.AddSearchDirectory(Path.GetDirectoryName(Path.GetFullPath(location)));
                     var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(location)),
-                        new ReaderParameters(ReadingMode.Immediate) { AssemblyResolver = resolver });
+                        new ReaderParameters(ReadingMode.Deferred) { AssemblyResolver = resolver });
                     return new MutableCodeModel.Module(module, location, this);
                 }
                 catch (BadImageFormatException)

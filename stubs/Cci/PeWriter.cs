@@ -72,6 +72,7 @@ namespace Microsoft.Cci
             var parameters = new WriterParameters();
             if (pdbWriter != null)
             {
+                parameters.WriteSymbols = true;
                 parameters.SymbolStream = File.Create(pdbWriter.FileName);
                 parameters.SymbolWriterProvider = new Mono.Cecil.Cil.PortablePdbWriterProvider();
             }
@@ -103,6 +104,9 @@ namespace Microsoft.Cci
             method.Body.Variables.Clear();
             method.Body.ExceptionHandlers.Clear();
             method.Body.InitLocals = true;
+            // The symbols of the old body name instructions and locals that are gone.
+            method.DebugInformation.SequencePoints.Clear();
+            method.DebugInformation.Scope = null;
             il = method.Body.GetILProcessor();
         }
 
