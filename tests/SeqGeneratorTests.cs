@@ -13,11 +13,13 @@ namespace Tests
     {
         const string Shop = @"namespace Shop {
             public class Order { public void Ship() { } }
+            public class Coupon { public int Percent; }
             public class Cart {
                 private int count;
                 public void Add(string item, int n) { count += n; }
                 public int Count { get { return count; } }
                 public Order Checkout() { return new Order(); }
+                public void Apply(Coupon coupon) { }
             }
             public class Billing { public void Charge(Cart cart) { System.Console.WriteLine(cart.Count); } }
             public class Client {
@@ -27,6 +29,7 @@ namespace Tests
                     for (int i = 0; i < 3; i++) { c.Add(""b"", i); }
                     Cart other = new Cart();
                     other.Add(""z"", 9);
+                    c.Apply(new Coupon());
                     Order o = c.Checkout();
                     new Billing().Charge(c);
                     c = new Cart();
@@ -74,7 +77,8 @@ namespace Tests
         public void GenerateSequenceWritesTheMinimalSequenceOfTheTargetType()
         {
             string factory = Click("Generate Sequence", "Shop.Cart");
-            string first = factory.Substring(0, factory.IndexOf("return"));
+            string cart = factory.Substring(factory.IndexOf("class Cart_factory"));
+            string first = cart.Substring(0, cart.IndexOf("return"));
             // The forward walk goes through the loop (its call one level deep) and on after it.
             Assert.Contains("Shop.Cart Cart_obj_0 = new Shop.Cart ();", first);
             Assert.Contains(".Add(string_obj_1,Int32_obj_2);// string(\"a\")", first);
@@ -85,9 +89,12 @@ namespace Tests
             Assert.DoesNotContain("Charge", first);
             Assert.DoesNotContain("\"after\"", first);
             // The other object's sequence and the one after the new assignment are the same one.
-            Assert.Contains("//Sequence ID : 2, Frequency: 2", factory);
+            Assert.Contains("//Sequence ID : 2, Frequency: 2", cart);
+            // Coupon, met as an argument on the way, is searched in the next pass.
+            Assert.Contains("public partial class Coupon_factory", factory);
+            Assert.Contains("Shop.Coupon Coupon_obj_", factory);
             Assert.True(File.Exists("Sequences.txt"));
-            Assert.Contains("Iteration Number: 1", File.ReadAllText("Logging.txt"));
+            Assert.Contains("Iteration Number: 2", File.ReadAllText("Logging.txt"));
         }
 
         [Fact]
