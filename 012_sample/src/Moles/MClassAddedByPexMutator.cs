@@ -3,7 +3,7 @@ namespace Moles
     using global::System;
     using global::Microsoft.Moles.Framework.Moles;
     /// <summary>
-    /// Mole type of Moles.ClassAddedByPexMutator
+    /// Mole type of ClassAddedByPexMutator
     /// </summary>
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.Diagnostics.DebuggerDisplay("Mole : ClassAddedByPexMutator")]
