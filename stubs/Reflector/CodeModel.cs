@@ -31,12 +31,6 @@ namespace Reflector.CodeModel
     {
         string Name { get; }
         string Namespace { get; }
-        ITypeDeclaration Resolve();
-    }
-
-    public interface IArrayType : IType
-    {
-        IType ElementType { get; }
     }
 
     public interface IMethodReturnType
@@ -67,27 +61,19 @@ namespace Reflector.CodeModel
     {
         IMethodReturnType ReturnType { get; }
         IParameterDeclarationCollection Parameters { get; }
-        IMethodDeclaration Resolve();
     }
 
     public interface IMethodDeclaration : IMethodReference
     {
         object Body { get; set; }
-        bool Static { get; }
-        bool Abstract { get; }
-        bool Virtual { get; }
     }
 
     public interface IFieldReference : IMemberReference
     {
         IType FieldType { get; }
-        IFieldDeclaration Resolve();
     }
 
-    public interface IFieldDeclaration : IFieldReference
-    {
-        bool Static { get; }
-    }
+    public interface IFieldDeclaration : IFieldReference { }
 
     public interface IPropertyReference : IMemberReference
     {
@@ -95,23 +81,13 @@ namespace Reflector.CodeModel
         IPropertyDeclaration Resolve();
     }
 
-    public interface IPropertyDeclaration : IPropertyReference
-    {
-        IMethodReference GetMethod { get; }
-        IMethodReference SetMethod { get; }
-    }
+    public interface IPropertyDeclaration : IPropertyReference { }
 
     public interface ITypeDeclaration : ITypeReference
     {
         bool Interface { get; }
-        bool Abstract { get; }
-        bool Sealed { get; }
         ITypeReference BaseType { get; }
-        IList<ITypeReference> Interfaces { get; }
         IList<IMethodDeclaration> Methods { get; }
-        IList<IFieldDeclaration> Fields { get; }
-        IList<IPropertyDeclaration> Properties { get; }
-        IList<ITypeDeclaration> NestedTypes { get; }
     }
 
     public interface IInstruction
@@ -150,12 +126,11 @@ namespace Reflector.CodeModel
     {
         IAssembly LoadFile(string fileName);
         void Unload(IAssembly value);
-        IList<IAssembly> Assemblies { get; }
     }
 
     sealed class AssemblyManager : IAssemblyManager
     {
-        public IList<IAssembly> Assemblies { get; } = new List<IAssembly>();
+        private readonly List<IAssembly> assemblies = new List<IAssembly>();
 
         /// <summary>The assembly in the file; null when the file holds none.</summary>
         public IAssembly LoadFile(string fileName)
@@ -179,11 +154,11 @@ namespace Reflector.CodeModel
             resolver.AddSearchDirectory(Path.GetDirectoryName(location));
             var assembly = new Memory.AssemblyDeclaration(AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(location)),
                 new ReaderParameters(ReadingMode.Immediate) { AssemblyResolver = resolver }), location, this);
-            Assemblies.Add(assembly);
+            assemblies.Add(assembly);
             return assembly;
         }
 
-        public void Unload(IAssembly value) { Assemblies.Remove(value); }
+        public void Unload(IAssembly value) { assemblies.Remove(value); }
     }
 }
 
@@ -292,14 +267,12 @@ namespace Reflector.CodeModel.Memory
     public class TypeReference : ITypeReference
     {
         private readonly string display;
-        private readonly Func<ITypeDeclaration> resolve;
 
-        public TypeReference(string @namespace, string name, string display, Func<ITypeDeclaration> resolve = null)
+        public TypeReference(string @namespace, string name, string display)
         {
             Namespace = @namespace;
             Name = name;
             this.display = display;
-            this.resolve = resolve;
         }
 
         internal static IType Of(Mono.Cecil.TypeReference reference)
@@ -308,31 +281,26 @@ namespace Reflector.CodeModel.Memory
                 return null;
             var array = reference as Mono.Cecil.ArrayType;
             if (array != null)
-                return new ArrayType(Of(array.ElementType), CSharpNames.Of(reference));
+                return new ArrayType(CSharpNames.Of(reference));
             var outer = reference;
             while (outer.DeclaringType != null)
                 outer = outer.DeclaringType;
             int tick = reference.Name.IndexOf('`');
-            return new TypeReference(outer.Namespace, tick < 0 ? reference.Name : reference.Name.Substring(0, tick), CSharpNames.Of(reference), () =>
-            {
-                TypeDefinition definition = reference.Resolve();
-                return definition == null ? null : new TypeDeclaration(definition, Path.GetFullPath(definition.Module.FileName ?? definition.Module.Name));
-            });
+            return new TypeReference(outer.Namespace, tick < 0 ? reference.Name : reference.Name.Substring(0, tick), CSharpNames.Of(reference));
         }
 
         public string Name { get; }
         public string Namespace { get; }
-        public ITypeDeclaration Resolve() { return resolve == null ? null : resolve(); }
         public override string ToString() { return display; }
         public override bool Equals(object obj) { var other = obj as TypeReference; return other != null && other.Namespace == Namespace && other.display == display; }
         public override int GetHashCode() { return display.GetHashCode(); }
     }
 
-    public sealed class ArrayType : IArrayType
+    /// <summary>An array type; it is not a type reference.</summary>
+    public sealed class ArrayType : IType
     {
         private readonly string display;
-        public ArrayType(IType elementType, string display) { ElementType = elementType; this.display = display; }
-        public IType ElementType { get; }
+        public ArrayType(string display) { this.display = display; }
         public override string ToString() { return display; }
     }
 
@@ -346,24 +314,13 @@ namespace Reflector.CodeModel.Memory
             this.definition = definition;
             this.location = location;
             Methods = definition.Methods.Select(m => (IMethodDeclaration)new MethodDeclaration(m, location, this)).ToList();
-            Fields = definition.Fields.Select(f => (IFieldDeclaration)new FieldDeclaration(f, this)).ToList();
-            Properties = definition.Properties.Select(p => (IPropertyDeclaration)new PropertyDeclaration(p, this)).ToList();
-            NestedTypes = definition.NestedTypes.Select(t => (ITypeDeclaration)new TypeDeclaration(t, location)).ToList();
-            Interfaces = definition.Interfaces.Select(i => (ITypeReference)TypeReference.Of(i.InterfaceType)).ToList();
         }
 
         public string Name { get { return definition.Name; } }
         public string Namespace { get { return ((ITypeReference)TypeReference.Of(definition)).Namespace; } }
         public bool Interface { get { return definition.IsInterface; } }
-        public bool Abstract { get { return definition.IsAbstract; } }
-        public bool Sealed { get { return definition.IsSealed; } }
         public ITypeReference BaseType { get { return definition.BaseType == null ? null : TypeReference.Of(definition.BaseType) as ITypeReference; } }
-        public IList<ITypeReference> Interfaces { get; }
         public IList<IMethodDeclaration> Methods { get; }
-        public IList<IFieldDeclaration> Fields { get; }
-        public IList<IPropertyDeclaration> Properties { get; }
-        public IList<ITypeDeclaration> NestedTypes { get; }
-        public ITypeDeclaration Resolve() { return this; }
         public override string ToString() { return CSharpNames.Of(definition); }
 
         public override bool Equals(object obj)
@@ -396,16 +353,14 @@ namespace Reflector.CodeModel.Memory
     public class MethodReference : IMethodReference
     {
         private readonly string display;
-        private readonly Func<IMethodDeclaration> resolve;
 
-        public MethodReference(string name, IType declaringType, IType returnType, IParameterDeclarationCollection parameters, string display, Func<IMethodDeclaration> resolve = null)
+        public MethodReference(string name, IType declaringType, IType returnType, IParameterDeclarationCollection parameters, string display)
         {
             Name = name;
             DeclaringType = declaringType;
             ReturnType = new MethodReturnType(returnType);
             Parameters = parameters;
             this.display = display;
-            this.resolve = resolve;
         }
 
         internal static MethodReference Of(Mono.Cecil.MethodReference reference)
@@ -413,21 +368,13 @@ namespace Reflector.CodeModel.Memory
             var parameters = new ParameterDeclarationCollection();
             foreach (var p in reference.Parameters)
                 parameters.Add(new ParameterDeclaration(p.Name, TypeReference.Of(p.ParameterType)));
-            return new MethodReference(reference.Name, TypeReference.Of(reference.DeclaringType), TypeReference.Of(reference.ReturnType), parameters, CSharpNames.Of(reference), () =>
-            {
-                MethodDefinition definition = reference.Resolve();
-                if (definition == null)
-                    return null;
-                string location = Path.GetFullPath(definition.Module.FileName ?? definition.Module.Name);
-                return new MethodDeclaration(definition, location, new TypeDeclaration(definition.DeclaringType, location));
-            });
+            return new MethodReference(reference.Name, TypeReference.Of(reference.DeclaringType), TypeReference.Of(reference.ReturnType), parameters, CSharpNames.Of(reference));
         }
 
         public string Name { get; }
         public IType DeclaringType { get; }
         public IMethodReturnType ReturnType { get; }
         public IParameterDeclarationCollection Parameters { get; }
-        public IMethodDeclaration Resolve() { return resolve == null ? null : resolve(); }
         public override string ToString() { return display; }
     }
 
@@ -461,10 +408,6 @@ namespace Reflector.CodeModel.Memory
         public IMethodReturnType ReturnType { get { return reference.ReturnType; } }
         public IParameterDeclarationCollection Parameters { get { return reference.Parameters; } }
         public object Body { get; set; }
-        public bool Static { get { return definition.IsStatic; } }
-        public bool Abstract { get { return definition.IsAbstract; } }
-        public bool Virtual { get { return definition.IsVirtual; } }
-        public IMethodDeclaration Resolve() { return this; }
 
         public override bool Equals(object obj)
         {
@@ -479,70 +422,40 @@ namespace Reflector.CodeModel.Memory
     public sealed class FieldReference : IFieldReference
     {
         private readonly string display;
-        private readonly Func<IFieldDeclaration> resolve;
 
-        public FieldReference(string name, IType declaringType, IType fieldType, string display, Func<IFieldDeclaration> resolve = null)
+        public FieldReference(string name, IType declaringType, IType fieldType, string display)
         {
             Name = name;
             DeclaringType = declaringType;
             FieldType = fieldType;
             this.display = display;
-            this.resolve = resolve;
         }
 
         internal static FieldReference Of(Mono.Cecil.FieldReference reference)
         {
             return new FieldReference(reference.Name, TypeReference.Of(reference.DeclaringType), TypeReference.Of(reference.FieldType),
-                CSharpNames.Of(reference.DeclaringType) + "." + reference.Name, () =>
-                {
-                    FieldDefinition definition = reference.Resolve();
-                    return definition == null ? null : new FieldDeclaration(definition, TypeReference.Of(definition.DeclaringType));
-                });
+                CSharpNames.Of(reference.DeclaringType) + "." + reference.Name);
         }
 
         public string Name { get; }
         public IType DeclaringType { get; }
         public IType FieldType { get; }
-        public IFieldDeclaration Resolve() { return resolve == null ? null : resolve(); }
         public override string ToString() { return display; }
     }
 
-    sealed class FieldDeclaration : IFieldDeclaration
-    {
-        private readonly FieldDefinition definition;
-        public FieldDeclaration(FieldDefinition definition, IType declaringType) { this.definition = definition; DeclaringType = declaringType; }
-        public string Name { get { return definition.Name; } }
-        public IType DeclaringType { get; }
-        public IType FieldType { get { return TypeReference.Of(definition.FieldType); } }
-        public bool Static { get { return definition.IsStatic; } }
-        public IFieldDeclaration Resolve() { return this; }
-        public override string ToString() { return Name; }
-    }
-
-    /// <summary>A property by name, type and accessors.</summary>
+    /// <summary>A property by name and type.</summary>
     public sealed class PropertyDeclaration : IPropertyDeclaration
     {
-        public PropertyDeclaration(string name, IType declaringType, IType propertyType, IMethodReference getMethod, IMethodReference setMethod)
+        public PropertyDeclaration(string name, IType declaringType, IType propertyType)
         {
             Name = name;
             DeclaringType = declaringType;
             PropertyType = propertyType;
-            GetMethod = getMethod;
-            SetMethod = setMethod;
-        }
-
-        internal PropertyDeclaration(PropertyDefinition definition, IType declaringType)
-            : this(definition.Name, declaringType, TypeReference.Of(definition.PropertyType),
-                definition.GetMethod == null ? null : MethodReference.Of(definition.GetMethod),
-                definition.SetMethod == null ? null : MethodReference.Of(definition.SetMethod))
-        {
         }
 
         public string Name { get; }
         public IType DeclaringType { get; }
         public IType PropertyType { get; }
-        public IMethodReference GetMethod { get; }
-        public IMethodReference SetMethod { get; }
         public IPropertyDeclaration Resolve() { return this; }
         public override string ToString() { return Name; }
     }

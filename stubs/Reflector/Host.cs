@@ -16,7 +16,7 @@ namespace Reflector
         void Unload();
     }
 
-    public interface IAssemblyBrowser { object ActiveItem { get; set; } }
+    public interface IAssemblyBrowser { }
     public interface IConfigurationManager { }
     public interface ILanguageManager { }
 
@@ -38,8 +38,6 @@ namespace Reflector
 
     public interface IWindow
     {
-        string Caption { get; }
-        Control Content { get; }
         bool Visible { get; set; }
     }
 
@@ -91,7 +89,7 @@ namespace Reflector
             return service;
         }
 
-        sealed class AssemblyBrowser : IAssemblyBrowser { public object ActiveItem { get; set; } }
+        sealed class AssemblyBrowser : IAssemblyBrowser { }
         sealed class ConfigurationManager : IConfigurationManager { }
         sealed class LanguageManager : ILanguageManager { }
 
@@ -124,16 +122,12 @@ namespace Reflector
 
             public Window(Control content, string caption)
             {
-                Content = content;
-                Caption = caption;
                 form = new Form { Text = caption, ClientSize = new Size(Math.Max(content.Width, 400), Math.Max(content.Height, 300)) };
                 content.Dock = DockStyle.Fill;
                 form.Controls.Add(content);
                 form.FormClosing += (s, e) => { e.Cancel = true; form.Hide(); };
             }
 
-            public string Caption { get; }
-            public Control Content { get; }
             public bool Visible
             {
                 get { return form.Visible; }

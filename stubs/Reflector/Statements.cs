@@ -82,13 +82,6 @@ namespace Reflector.CodeModel
                 VisitStatement(body);
         }
 
-        public virtual void VisitTypeDeclaration(ITypeDeclaration value)
-        {
-            foreach (var field in value.Fields) VisitFieldDeclaration(field);
-            foreach (var property in value.Properties) VisitPropertyDeclaration(property);
-            foreach (var method in value.Methods) VisitMethodDeclaration(method);
-        }
-
         public virtual void VisitFieldDeclaration(IFieldDeclaration value) { }
         public virtual void VisitPropertyDeclaration(IPropertyDeclaration value) { }
         public virtual void VisitParameterDeclaration(IParameterDeclaration value) { }

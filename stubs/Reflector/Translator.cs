@@ -85,7 +85,7 @@ namespace Reflector
                 return Type(((ByReferenceType)type).ElementType);
             var array = type as ICSharpCode.Decompiler.TypeSystem.ArrayType;
             if (array != null)
-                return new CM.ArrayType(Type(array.ElementType), Display(type));
+                return new CM.ArrayType(Display(type));
             return new CM.TypeReference(type.Namespace, type.Name, Display(type));
         }
 
@@ -100,8 +100,7 @@ namespace Reflector
 
         static CM.PropertyDeclaration Property(IProperty property)
         {
-            return new CM.PropertyDeclaration(property.Name, Type(property.DeclaringType), Type(property.ReturnType),
-                property.Getter == null ? null : Method(property.Getter), property.Setter == null ? null : Method(property.Setter));
+            return new CM.PropertyDeclaration(property.Name, Type(property.DeclaringType), Type(property.ReturnType));
         }
 
         static CM.FieldReference Field(IField field)
