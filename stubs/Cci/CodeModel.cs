@@ -55,7 +55,6 @@ namespace Microsoft.Cci.MutableCodeModel
     public class BreakStatement : Statement { }
     public class ContinueStatement : Statement { }
     public class WhileDoStatement : Statement, IWhileDoStatement { public IExpression Condition { get; set; } public IStatement Body { get; set; } }
-    public class DoUntilStatement : Statement { public IExpression Condition { get; set; } public IStatement Body { get; set; } }
 
     public class ForStatement : Statement, IForStatement
     {

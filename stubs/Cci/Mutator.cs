@@ -115,7 +115,6 @@ namespace Microsoft.Cci.MutableCodeModel
             if (statement is ReturnStatement) return Visit((ReturnStatement)statement);
             if (statement is LocalDeclarationStatement) return Visit((LocalDeclarationStatement)statement);
             if (statement is WhileDoStatement) return Visit((WhileDoStatement)statement);
-            if (statement is DoUntilStatement) return Visit((DoUntilStatement)statement);
             if (statement is ForStatement) return Visit((ForStatement)statement);
             if (statement is ThrowStatement) return Visit((ThrowStatement)statement);
             return statement;
@@ -154,13 +153,6 @@ namespace Microsoft.Cci.MutableCodeModel
             whileDoStatement.Condition = Visit(whileDoStatement.Condition);
             whileDoStatement.Body = Visit(whileDoStatement.Body);
             return whileDoStatement;
-        }
-
-        public virtual IStatement Visit(DoUntilStatement doUntilStatement)
-        {
-            doUntilStatement.Body = Visit(doUntilStatement.Body);
-            doUntilStatement.Condition = Visit(doUntilStatement.Condition);
-            return doUntilStatement;
         }
 
         public virtual IStatement Visit(ForStatement forStatement)

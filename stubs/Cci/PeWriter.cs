@@ -215,20 +215,6 @@ namespace Microsoft.Cci
                 Loop(forStatement.InitStatements, forStatement.Condition, forStatement.Body, forStatement.IncrementStatements);
                 return;
             }
-            var doUntil = statement as DoUntilStatement;
-            if (doUntil != null)
-            {
-                Instruction start = il.Create(OpCodes.Nop), next = il.Create(OpCodes.Nop), end = il.Create(OpCodes.Nop);
-                il.Append(start);
-                loops.Push(Tuple.Create(next, end));
-                Statement(doUntil.Body);
-                loops.Pop();
-                il.Append(next);
-                Value(doUntil.Condition, null);
-                il.Emit(OpCodes.Brfalse, start);
-                il.Append(end);
-                return;
-            }
             if (statement is M.BreakStatement)
             {
                 il.Emit(OpCodes.Br, loops.Peek().Item2);
