@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -31,17 +30,7 @@ namespace Tests
         {
             string dir = WorkFolder.Enter();
             File.Copy(Compiler.Compile(Library, "Calc.dll"), Path.Combine(dir, "Calc.dll"));
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mutator.exe") + "\" Calc.dll")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            string output;
-            using (var run = Process.Start(start))
-            {
-                output = run.StandardOutput.ReadToEnd();
-                run.WaitForExit();
-            }
+            string output = Programs.Run("Mutator.exe", "Calc.dll", dir);
             int mutants = int.Parse(output.Split('\n').Single(l => l.StartsWith("****** Generated Mutant Number: ")).Split(':')[1]);
             Assert.True(mutants > 20, output);
 

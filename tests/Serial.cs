@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -19,6 +20,27 @@ namespace Tests
             try { action(); }
             finally { Console.SetOut(old); }
             return output.ToString();
+        }
+    }
+
+    public static class Programs
+    {
+        /// <summary>Runs a program of the test's folder under Mono, a line on its input, and returns what it prints.</summary>
+        public static string Run(string program, string arguments, string workingDirectory)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) + "\" " + arguments)
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                WorkingDirectory = workingDirectory,
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var run = Process.Start(start))
+            {
+                run.StandardInput.WriteLine();
+                string output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
+                run.WaitForExit();
+                return output;
+            }
         }
     }
 

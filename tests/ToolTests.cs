@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -35,18 +34,8 @@ namespace Tests
         public void ToolWritesAModuleThatBehavesTheSameWithMoreBranches()
         {
             string path = Compiler.Compile(Library, "Logic.dll");
-            string tool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tool.exe");
-            var start = new ProcessStartInfo("mono", "\"" + tool + "\" \"" + path + "\"")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            };
-            using (var run = Process.Start(start))
-            {
-                run.StandardInput.WriteLine();
-                string output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
-                Assert.True(output.Contains("Logic.dll.pe created"), output);
-                run.WaitForExit();
-            }
+            string output = Programs.Run("Tool.exe", "\"" + path + "\"", Path.GetDirectoryName(path));
+            Assert.True(output.Contains("Logic.dll.pe created"), output);
             string rewritten = Path.Combine(Path.GetDirectoryName(path), "Rewritten.dll");
             File.Copy(path + ".pe", rewritten);
             Type before = Assembly.LoadFile(path).GetType("Logic"), after = Assembly.LoadFile(rewritten).GetType("Logic");

@@ -42,13 +42,8 @@ namespace Microsoft.Pex.Framework
 
     public static class PexAssert
     {
-        /// <summary>How often a run reached a ReachEventually call.</summary>
-        public static int ReachedCount { get; private set; }
-
-        public static void ReachEventually()
-        {
-            ReachedCount++;
-        }
+        /// <summary>Marks a place the exploration should reach; a run passes through it.</summary>
+        public static void ReachEventually() { }
     }
 }
 

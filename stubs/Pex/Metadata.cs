@@ -83,7 +83,6 @@ namespace Microsoft.ExtendedReflection.Metadata
     public static class SystemTypes
     {
         public static readonly TypeEx Bool = MetadataFromReflection.GetType(typeof(bool));
-        public static readonly TypeEx Int32 = MetadataFromReflection.GetType(typeof(int));
     }
 
     public static class MetadataFromReflection

@@ -167,7 +167,8 @@ namespace Reflector.CodeModel.Memory
     /// <summary>Prints Cecil's types as C# names.</summary>
     static class CSharpNames
     {
-        static readonly Dictionary<string, string> keywords = new Dictionary<string, string>
+        /// <summary>The C# keyword of each type that has one, by its full name.</summary>
+        internal static readonly Dictionary<string, string> Keywords = new Dictionary<string, string>
         {
             { "System.Int32", "int" }, { "System.UInt32", "uint" }, { "System.Int16", "short" }, { "System.UInt16", "ushort" },
             { "System.Int64", "long" }, { "System.UInt64", "ulong" }, { "System.Byte", "byte" }, { "System.SByte", "sbyte" },
@@ -178,7 +179,7 @@ namespace Reflector.CodeModel.Memory
         public static string Of(Mono.Cecil.TypeReference type)
         {
             string keyword;
-            if (keywords.TryGetValue(type.FullName, out keyword))
+            if (Keywords.TryGetValue(type.FullName, out keyword))
                 return keyword;
             var array = type as Mono.Cecil.ArrayType;
             if (array != null)

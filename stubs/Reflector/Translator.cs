@@ -56,18 +56,10 @@ namespace Reflector
     {
         private readonly Dictionary<ILVariable, VariableDeclaration> variables = new Dictionary<ILVariable, VariableDeclaration>();
 
-        static readonly Dictionary<string, string> keywords = new Dictionary<string, string>
-        {
-            { "System.Int32", "int" }, { "System.UInt32", "uint" }, { "System.Int16", "short" }, { "System.UInt16", "ushort" },
-            { "System.Int64", "long" }, { "System.UInt64", "ulong" }, { "System.Byte", "byte" }, { "System.SByte", "sbyte" },
-            { "System.Boolean", "bool" }, { "System.Char", "char" }, { "System.String", "string" }, { "System.Object", "object" },
-            { "System.Single", "float" }, { "System.Double", "double" }, { "System.Decimal", "decimal" }, { "System.Void", "void" },
-        };
-
         static string Display(ICSharpCode.Decompiler.TypeSystem.IType type)
         {
             string keyword;
-            if (keywords.TryGetValue(type.FullName, out keyword) && type.TypeArguments.Count == 0)
+            if (CSharpNames.Keywords.TryGetValue(type.FullName, out keyword) && type.TypeArguments.Count == 0)
                 return keyword;
             var array = type as ICSharpCode.Decompiler.TypeSystem.ArrayType;
             if (array != null)
