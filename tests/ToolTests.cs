@@ -21,7 +21,9 @@ namespace Tests
                 return result;
             }
             public int Sum(int n) { int total = 0; for (int i = 0; i < n; i++) { total += i * field; } return total; }
-        }";
+        }
+        public class Base { public int baseSet; public Base() { baseSet = 42; } }
+        public class Derived : Base { public int x; public Derived() { x = 1; } }";
 
         static int ConditionalBranches(string path, string method)
         {
@@ -47,6 +49,9 @@ namespace Tests
                 foreach (string name in new[] { "Classify", "Sum" })
                     Assert.Equal(before.GetMethod(name).Invoke(first, new object[] { x }), after.GetMethod(name).Invoke(second, new object[] { x }));
             }
+            // Constructors keep their base constructor call.
+            object derived = Activator.CreateInstance(after.Assembly.GetType("Derived"));
+            Assert.Equal(42, derived.GetType().GetField("baseSet").GetValue(derived));
             foreach (string name in new[] { "Between", "Outside", "Classify" })
                 Assert.True(ConditionalBranches(rewritten, name) > ConditionalBranches(path, name), name);
             // A loop's condition and an assignment of arithmetic get no checks.

@@ -1,7 +1,8 @@
 // Working replacement for the compiler infrastructure's IL-to-code translation
 // (Microsoft.Cci.ILToCodeModel): each method body becomes a block of statements and expressions.
 // The decompiling is handed on to ICSharpCode.Decompiler; a body that uses what this model does not
-// hold keeps its IL, and the mutators leave it alone.
+// hold keeps its IL, and the mutators leave it alone. Constructors keep their IL too, so that their base or sibling
+// constructor call and field initializers stay however the decompiler shows them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +46,7 @@ namespace Microsoft.Cci.ILToCodeModel
                     {
                         SyntaxTree tree = decompiler.Decompile(MetadataTokens.EntityHandle((int)method.Definition.MetadataToken.ToUInt32()));
                         var body = tree.Descendants.OfType<Ast.BlockStatement>().FirstOrDefault(b => b.Parent is EntityDeclaration || b.Parent is Accessor);
-                        if (body == null || tree.Descendants.OfType<ConstructorInitializer>().Any())
+                        if (body == null || method.Definition.IsConstructor)
                             continue;
                         var block = new Translation(host, mutable.Definition, method.Definition).Block(body);
                         method.Body = new SourceMethodBody { Block = block, MethodDefinition = method };

@@ -324,7 +324,7 @@ namespace Microsoft.Cci
 
             protected virtual IPlatformType GetPlatformType() { return new PlatformType(this); }
 
-            /// <summary>The module or assembly in the file; Dummy.Module when it holds none.</summary>
+            /// <summary>The module or assembly in the file; Dummy.Module when it holds none or is missing.</summary>
             public IUnit LoadUnitFrom(string location)
             {
                 try
@@ -335,7 +335,7 @@ namespace Microsoft.Cci
                         new ReaderParameters(ReadingMode.Deferred) { AssemblyResolver = resolver });
                     return new MutableCodeModel.Module(module, location, this);
                 }
-                catch (BadImageFormatException)
+                catch (Exception e) when (e is BadImageFormatException || e is FileNotFoundException || e is DirectoryNotFoundException)
                 {
                     return Dummy.Module;
                 }
