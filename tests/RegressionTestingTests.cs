@@ -13,11 +13,12 @@ namespace Tests
     [Collection("Serial")]
     public class RegressionTestingTests
     {
-        // Changed and Helper differ between the versions; Main's first branch reaches a change on
-        // both sides, Other's only on one, and Main's last on neither.
+        // Changed and Helper differ between the versions; Main's early return comes before every
+        // change, its next branch reaches a change on both sides, Other's only on one, and Main's last on neither.
         const string Program = @"public class Calc {
             public static void Main(string[] args) {
                 int x = args.Length;
+                if (x == 3) return;
                 Calc c = new Calc();
                 if (x > 2) { c.Changed(x); } else { c.Same(x); }
                 c.Other(x);
@@ -67,11 +68,12 @@ namespace Tests
             // Other's branch at 2: the side at 15 (return 0) cannot reach a change, the side at 7 can.
             Assert.Contains("Calc-Other(int)2-15;7", irrelevant);
             Assert.DoesNotContain(irrelevant, l => l.StartsWith("Calc-Other(int)2-7;"));
-            // Main's last branch reaches no change on either side: both sides are listed.
-            Assert.Equal(2, irrelevant.Count(l => l.StartsWith("Calc-Main(string[])")));
-            // Main's last branch runs after the changes, so their effects can reach it; Other's
-            // branch too, since Changed runs before Other.
-            Assert.Empty(File.ReadAllLines(Path.Combine(dir, "c:", "irrelavantBranchesForPropagation.diff")));
+            // Main's last branch reaches no change on either side: both sides are listed; so is
+            // the side of its early return.
+            Assert.Equal(3, irrelevant.Count(l => l.StartsWith("Calc-Main(string[])")));
+            // Only the early return comes before every change. Main's last branch runs after the
+            // changes, so their effects can reach it; Other's branch too, since Changed runs before Other.
+            Assert.Equal(new[] { "Calc-Main(string[])6-11;12" }, File.ReadAllLines(Path.Combine(dir, "c:", "irrelavantBranchesForPropagation.diff")));
             window.Dispose();
         }
 

@@ -791,8 +791,9 @@ namespace RegressionTestingFramework.CFG
             return isReachable;
         }
         /// <summary>
-        /// Mirror of isReachableToChangedRegion that searches from each changed vertex toward v,
-        /// filling Unreachable instead.
+        /// Searches from each changed vertex toward v. When no change reaches v, v goes into
+        /// Unreachable; the vertices a failed search visits are reachable from a change, so they
+        /// are not added.
         /// </summary>
         private bool isChangedRegionReachable(InstructionGraph g, InstructionVertex v, DepthFirstSearchFromChange dfs)
         {
@@ -810,8 +811,7 @@ namespace RegressionTestingFramework.CFG
                 }
                 else
                 {
-                    dfs.Visited.Remove(v);
-                    dfs.UnreachableTemp.UnionWith(dfs.Visited);
+                    dfs.UnreachableTemp.Add(v);
                 }
             }
             if (!isReachable)
