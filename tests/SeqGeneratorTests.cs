@@ -18,6 +18,7 @@ namespace Tests
                 private int count;
                 public void Add(string item, int n) { count += n; }
                 public int Count { get { return count; } }
+                public string Title { get; set; }
                 public Order Checkout() { return new Order(); }
                 public void Apply(Coupon coupon) { }
             }
@@ -26,6 +27,8 @@ namespace Tests
                 public void Run() {
                     Cart c = new Cart();
                     c.Add(""a"", 1);
+                    c.Title = ""Daily"";
+                    string t = c.Title;
                     for (int i = 0; i < 3; i++) { c.Add(""b"", i); }
                     Cart other = new Cart();
                     other.Add(""z"", 9);
@@ -84,6 +87,9 @@ namespace Tests
             Assert.Contains(".Add(string_obj_1,Int32_obj_2);// string(\"a\")", first);
             Assert.Contains("string(\"b\"),System.Int32(i),(Depth: 1)", first);
             Assert.Matches(@"Shop\.Order \w+ = Cart_obj_0\.Checkout\(\);", first);
+            // A property set is written as its assignment; a read is left out.
+            Assert.Contains("Cart_obj_0.Title = \"Daily\";", first);
+            Assert.DoesNotContain("= ;", cart);
             // Calls on another object, and those after the variable is assigned anew, are left out.
             Assert.DoesNotContain("\"z\"", first);
             Assert.DoesNotContain("Charge", first);

@@ -7,7 +7,7 @@ namespace MethodSeqGenerator
 {
     /// <summary>
     /// Populates the statement graph and records, for each method invocation, object creation and
-    /// property reference, a MethodInvocationHolder on the vertex of its statement, in the order
+    /// property assignment, a MethodInvocationHolder on the vertex of its statement, in the order
     /// they run, with the loop nesting depth. A statement whose call returns a searched type is
     /// filed under that search string.
     /// </summary>
@@ -17,6 +17,7 @@ namespace MethodSeqGenerator
         private readonly List<string> searchStrings;
         private readonly Stack<IStatement> statements = new Stack<IStatement>();
         private int nestingDepth = 0;
+        private IExpression assignTarget;
 
         public SeqGenStatementGraphVertexPopulatorVisitor(StatementGraph graph, List<string> searchStrings)
             : base(graph)
@@ -37,10 +38,33 @@ namespace MethodSeqGenerator
             statements.Pop();
         }
 
-        public override void VisitWhileStatement(IWhileStatement value) { nestingDepth++; base.VisitWhileStatement(value); nestingDepth--; }
-        public override void VisitDoStatement(IDoStatement value) { nestingDepth++; base.VisitDoStatement(value); nestingDepth--; }
-        public override void VisitForStatement(IForStatement value) { nestingDepth++; base.VisitForStatement(value); nestingDepth--; }
-        public override void VisitForEachStatement(IForEachStatement value) { nestingDepth++; base.VisitForEachStatement(value); nestingDepth--; }
+        public override void VisitWhileStatement(IWhileStatement value)
+        {
+            nestingDepth++;
+            base.VisitWhileStatement(value);
+            nestingDepth--;
+        }
+
+        public override void VisitDoStatement(IDoStatement value)
+        {
+            nestingDepth++;
+            base.VisitDoStatement(value);
+            nestingDepth--;
+        }
+
+        public override void VisitForStatement(IForStatement value)
+        {
+            nestingDepth++;
+            base.VisitForStatement(value);
+            nestingDepth--;
+        }
+
+        public override void VisitForEachStatement(IForEachStatement value)
+        {
+            nestingDepth++;
+            base.VisitForEachStatement(value);
+            nestingDepth--;
+        }
 
         /// <summary>
         /// The value is visited before the target, as it runs first. A call's result assigned to a
@@ -49,6 +73,7 @@ namespace MethodSeqGenerator
         public override void VisitAssignExpression(IAssignExpression value)
         {
             VisitExpression(value.Expression);
+            assignTarget = value.Target;
             VisitExpression(value.Target);
 
             MethodInvocationHolder produced = SeqGenerator.methodNodes[value.Expression] as MethodInvocationHolder;
@@ -81,10 +106,12 @@ namespace MethodSeqGenerator
                 Record(value, new MethodInvocationHolder(value));
         }
 
+        /// <summary>Only the property an assignment sets is recorded; reads are left out.</summary>
         public override void VisitPropertyReferenceExpression(IPropertyReferenceExpression value)
         {
             base.VisitPropertyReferenceExpression(value);
-            Record(value, new MethodInvocationHolder(value));
+            if (value == assignTarget)
+                Record(value, new MethodInvocationHolder(value));
         }
 
         private void Record(IExpression expression, MethodInvocationHolder holder)
