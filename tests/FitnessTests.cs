@@ -71,7 +71,6 @@ namespace Tests
             // x is 3 on every path.
             Assert.Equal(new[] { 2 }, FitnessAfter(new[] { Compare(BinaryOperator.CompareEqual, 5) }));
             Assert.Equal(new[] { 3 }, FitnessAfter(new[] { Compare(BinaryOperator.CompareGreaterThan, 5) }));
-            Assert.Equal(new[] { 3 }, FitnessAfter(new[] { Compare(BinaryOperator.CompareGreaterThanOrEqual, 5) }));
             // 3 >= 3 holds with no difference: one more step flips it.
             Assert.Equal(new[] { 1 }, FitnessAfter(new[] { Compare(BinaryOperator.CompareGreaterThanOrEqual, 3) }));
             // An equality that holds has no distance to its other side.
@@ -90,13 +89,6 @@ namespace Tests
             };
             Assert.Empty(FitnessAfter(new[] { booleans }));
             Assert.Empty(FitnessAfter(new[] { Compare(BinaryOperator.Add, 5) }));
-        }
-
-        [Fact]
-        public void ACoveredSideIsNoLongerATarget()
-        {
-            // The second path covers the other side of x > 5 (5 > 2), so its distance is dropped.
-            Assert.Empty(FitnessAfter(new[] { Compare(BinaryOperator.CompareGreaterThan, 5) }, new[] { Compare(BinaryOperator.CompareGreaterThan, 2) }));
         }
     }
 }

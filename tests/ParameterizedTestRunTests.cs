@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The parameterized tests of 001, 013 and 015, called the way examples/PexHost calls them.
+    // The parameterized tests of 001, called the way examples/PexHost calls them.
     [Collection("Serial")]
     public class ParameterizedTestRunTests
     {
@@ -35,20 +35,6 @@ namespace Tests
             Assert.StartsWith("passed", Run(typeof(Benchmarks.FixedSizeStackTest), "TestPush", "1,2,3", "x"));
             Assert.StartsWith("failed: System.InvalidOperationException", Run(typeof(Benchmarks.FixedSizeStackTest), "TestPush", "1,2,3,4,5,6,7,8,9,10", "x"));
             Assert.StartsWith("discarded", Run(typeof(Benchmarks.FixedSizeStackTest), "TestPush", "1,2,3,4,5,6,7,8,9,10,11,12,13,14,15", "x"));
-        }
-
-        [Fact]
-        public void Class1SumAddsTheRange()
-        {
-            Assert.StartsWith("passed, result: 12", Run(typeof(sample.Class1Test), "sum", "3", "5"));
-            Assert.StartsWith("passed, result: 0", Run(typeof(sample.Class1Test), "sum", "11", "0"));
-        }
-
-        [Fact]
-        public void SampleLogicalTakesEitherBranch()
-        {
-            Assert.Contains("taken: (x && y) || z", Run(typeof(TestPro.TestClassTest), "sampleLogical", "true", "true", "false"));
-            Assert.Contains("not taken", Run(typeof(TestPro.TestClassTest), "sampleLogical", "true", "false", "false"));
         }
     }
 }

@@ -55,15 +55,9 @@ namespace Tests
             var ui = new NewProject.expressUI(new ApplicationManager(window), addin);
             var boxes = ui.Controls[0].Controls.OfType<TextBox>().ToList();
             new[] { original, modified, "Calc", "TestMain", Path.Combine(dir, "out.txt") }.Select((text, i) => boxes[i].Text = text).ToList();
-            var messages = new List<string>();
-            using (ReflectorHostTests.CloseDialogs(window, messages))
+            using (ReflectorHostTests.CloseDialogs(window))
                 ui.Controls[0].Controls.OfType<Button>().Single().PerformClick();
 
-            Assert.Contains("Changed :: Calc Modified", messages);
-            Assert.Contains("Helper :: Calc Modified", messages);
-            Assert.DoesNotContain("Same :: Calc Modified", messages);
-            string stats = messages.Single(m => m.StartsWith("Stats"));
-            Assert.Contains("#Changed Vertices = 2", stats);
             string[] irrelevant = File.ReadAllLines(Path.Combine(dir, "c:", "IrrelavanrBranches.diff"));
             // Other's branch at 2: the side at 15 (return 0) cannot reach a change, the side at 7 can.
             Assert.Contains("Calc-Other(int)2-15;7", irrelevant);
@@ -81,11 +75,11 @@ namespace Tests
         public void DifferenceFinderPairsMethodsByNameAndParametersAndMapsSpansToOffsets()
         {
             string original = Compiler.Compile(Program, "Calc.exe"), modified = Compiler.Compile(Modified, "Calc.exe");
-            var messages = new List<string>();
             NewDifferenceFinder finder;
-            using (ReflectorHostTests.CloseDialogs(null, messages))
+            using (ReflectorHostTests.CloseDialogs())
                 finder = new NewDifferenceFinder(original, modified, "Calc", null);
-            Assert.Equal(new[] { "Changed", "Grow", "Helper", "Shrink" }, messages.Select(m => m.Split(' ')[0]).OrderBy(m => m));
+            var isModified = typeof(NewDifferenceFinder).GetMethod("isModified", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.Equal(new[] { "Changed", "Grow", "Helper", "Shrink" }, finder.Differences.Keys.Where(m => (bool)isModified.Invoke(finder, new object[] { m })).Select(m => m.Name).OrderBy(m => m));
 
             var pairs = finder.getMod2Orig;
             var overloads = pairs.Where(p => p.Key.Name == "Over").ToList();

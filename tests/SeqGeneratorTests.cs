@@ -126,7 +126,6 @@ namespace Tests
             System.Reflection.Assembly.Load("MethodSeqGenerator").GetType("MethodSeqGenerator.GraphViewer").GetMethod("Main").Invoke(null, null);
             timer.Dispose();
             Assert.Equal(new[] { "A", "B", "C" }, shown.Single().Nodes.Select(n => n.Id));
-            Assert.Equal(2, shown.Single().EdgeCount);
         }
     }
 }

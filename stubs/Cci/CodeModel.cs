@@ -16,8 +16,8 @@ namespace Microsoft.Cci
     public interface IAssignment : IExpression { ITargetExpression Target { get; } IExpression Source { get; } }
     public interface IConditionalStatement : IStatement { IExpression Condition { get; } IStatement TrueBranch { get; } IStatement FalseBranch { get; } }
     public interface IReturnStatement : IStatement { IExpression Expression { get; } }
-    public interface IWhileDoStatement : IStatement { IExpression Condition { get; } IStatement Body { get; } }
-    public interface IForStatement : IStatement { IExpression Condition { get; } IStatement Body { get; } }
+    public interface IWhileDoStatement : IStatement { IExpression Condition { get; } }
+    public interface IForStatement : IStatement { IExpression Condition { get; } }
 }
 
 namespace Microsoft.Cci.MutableCodeModel
@@ -41,7 +41,7 @@ namespace Microsoft.Cci.MutableCodeModel
     public class EmptyStatement : Statement { }
 
     /// <summary>A statement that states a condition; it runs no code.</summary>
-    public class AssumeStatement : Statement { public IExpression Condition { get; set; } }
+    public class AssumeStatement : Statement { }
 
     public class ConditionalStatement : Statement, IConditionalStatement
     {
@@ -100,7 +100,6 @@ namespace Microsoft.Cci.MutableCodeModel
     public class TargetExpression : Expression, ITargetExpression
     {
         public TargetExpression() { }
-        public TargetExpression(TargetExpression other) { Definition = other.Definition; Instance = other.Instance; Type = other.Type; }
         public object Definition { get; set; }
         public IExpression Instance { get; set; }
         public override string ToString() { return (Instance == null ? "" : Instance + ".") + Definition; }
@@ -218,9 +217,7 @@ namespace Microsoft.Cci.MutableCodeModel
     /// <summary>A method body kept as the IL it was read with.</summary>
     sealed class ILMethodBody : IMethodBody
     {
-        public ILMethodBody(IMethodDefinition method) { MethodDefinition = method; }
         public bool LocalsAreZeroed { get { return true; } }
-        public IMethodDefinition MethodDefinition { get; }
     }
 
     public class MethodDefinition : IMethodDefinition
@@ -242,7 +239,7 @@ namespace Microsoft.Cci.MutableCodeModel
             GenericParameters = definition.GenericParameters.Select(g => (IGenericMethodParameter)new GenericParameter(host.NameTable.GetNameFor(g.Name))).ToList();
             IsVirtual = definition.IsVirtual;
             IsAbstract = definition.IsAbstract;
-            Body = new ILMethodBody(this);
+            Body = new ILMethodBody();
         }
 
         sealed class GenericParameter : IGenericMethodParameter
@@ -299,13 +296,12 @@ namespace Microsoft.Cci.MutableCodeModel
         public IName Name { get; set; }
         public List<IFieldDefinition> Fields { get; set; } = new List<IFieldDefinition>();
         public List<IMethodDefinition> Methods { get; set; } = new List<IMethodDefinition>();
-        public List<ITypeReference> BaseClasses { get; set; } = new List<ITypeReference>();
+        public List<ITypeReference> BaseClasses { get; } = new List<ITypeReference>();
         public IInternFactory InternFactory { get; set; }
         public bool IsClass { get; set; }
         public bool IsPublic { get; set; }
         public bool IsStatic { get; set; }
         IEnumerable<IFieldDefinition> ITypeDefinition.Fields { get { return Fields; } }
-        IEnumerable<IMethodDefinition> ITypeDefinition.Methods { get { return Methods; } }
         public override string ToString() { return Definition != null ? Definition.FullName : Name == null ? "type" : Name.Value; }
     }
 
@@ -338,7 +334,7 @@ namespace Microsoft.Cci.MutableCodeModel
         {
             Definition = definition;
             Location = location;
-            UnitNamespaceRoot.Members.AddRange(definition.Types.Select(t => (INamespaceMember)new NamespaceTypeDefinition(t, host) { ContainingUnitNamespace = UnitNamespaceRoot }));
+            UnitNamespaceRoot.Members.AddRange(definition.Types.Select(t => (INamespaceMember)new NamespaceTypeDefinition(t, host)));
         }
 
         public string Location { get; }

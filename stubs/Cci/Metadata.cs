@@ -150,7 +150,6 @@ namespace Microsoft.Cci
         {
             Name = name.Value;
             Type = returnType;
-            HasThis = (callingConvention & CallingConvention.HasThis) != 0;
             var owner = (TypeReference)containingType;
             var parameters = parameterTypes.Cast<TypeReference>().ToArray();
             Import = module =>
@@ -171,17 +170,15 @@ namespace Microsoft.Cci
         {
             Name = method.Name;
             Type = TypeReference.Of(method.ReturnType);
-            HasThis = method.HasThis;
             Import = module => method.Module == module ? method : module.ImportReference(method);
         }
 
         public string Name { get; }
         public ITypeReference Type { get; }
-        public bool HasThis { get; }
         public override string ToString() { return Name; }
     }
 
-    public interface IFieldReference { ITypeReference Type { get; } }
+    public interface IFieldReference { }
 
     public class FieldReference : IFieldReference
     {
@@ -191,17 +188,15 @@ namespace Microsoft.Cci
         internal FieldReference(Mono.Cecil.FieldReference field, bool isStatic)
         {
             Name = field.Name;
-            Type = TypeReference.Of(field.FieldType);
             IsStatic = isStatic;
             Import = module => field.Module == module ? field : module.ImportReference(field);
         }
 
         public string Name { get; }
-        public ITypeReference Type { get; }
         public override string ToString() { return Name; }
     }
 
-    public interface ILocalDefinition { IName Name { get; } ITypeReference Type { get; } }
+    public interface ILocalDefinition { ITypeReference Type { get; } }
 
     public interface IParameterDefinition { IName Name { get; } ITypeReference Type { get; } }
 
@@ -228,7 +223,6 @@ namespace Microsoft.Cci
     public interface IMethodBody
     {
         bool LocalsAreZeroed { get; }
-        IMethodDefinition MethodDefinition { get; }
     }
 
     public interface ISourceMethodBody : IMethodBody
@@ -238,8 +232,6 @@ namespace Microsoft.Cci
 
     public interface IFieldDefinition
     {
-        IName Name { get; }
-        ITypeReference Type { get; }
         bool IsStatic { get; }
     }
 
@@ -254,15 +246,11 @@ namespace Microsoft.Cci
         TypeMemberVisibility Visibility { get; }
         IEnumerable<IGenericMethodParameter> GenericParameters { get; }
         IEnumerable<IParameterDefinition> Parameters { get; }
-        ITypeDefinition ContainingTypeDefinition { get; }
-        IMethodBody Body { get; }
     }
 
     public interface ITypeDefinition : ITypeReference
     {
-        IName Name { get; }
         IEnumerable<IFieldDefinition> Fields { get; }
-        IEnumerable<IMethodDefinition> Methods { get; }
     }
 
     public interface IModule : IUnit { }
@@ -281,7 +269,6 @@ namespace Microsoft.Cci
         INameTable NameTable { get; }
         IPlatformType PlatformType { get; }
         IInternFactory InternFactory { get; }
-        IUnit LoadUnitFrom(string location);
     }
 
     public interface ISourceLocationProvider { }

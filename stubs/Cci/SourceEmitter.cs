@@ -2,7 +2,6 @@
 // and its contract provider (Microsoft.Cci.Contracts): prints method headers as C# text.
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Microsoft.Cci;
 
 namespace Microsoft.Cci.Contracts
@@ -13,29 +12,16 @@ namespace Microsoft.Cci.Contracts
 
 namespace CSharpSourceEmitter
 {
-    public enum CSharpToken { Indent, Space, LeftParenthesis, RightParenthesis, Comma, LeftAngleBracket, RightAngleBracket, NewLine }
+    public enum CSharpToken { Indent, Space, LeftParenthesis, RightParenthesis, LeftAngleBracket, RightAngleBracket }
 
     public interface ISourceEmitterOutput
     {
         void Write(string text);
-        void WriteLine(string text);
-        void IncreaseIndent();
-        void DecreaseIndent();
         int Indentation { get; }
     }
 
-    /// <summary>Collects what is emitted in a string.</summary>
-    public class SourceEmitterOutputString : ISourceEmitterOutput
-    {
-        private readonly StringBuilder data = new StringBuilder();
-        public string Data { get { return data.ToString(); } }
-        public int Indentation { get; private set; }
-        public void Write(string text) { data.Append(text); }
-        public void WriteLine(string text) { data.Append(text).Append('\n'); }
-        public void IncreaseIndent() { Indentation++; }
-        public void DecreaseIndent() { Indentation--; }
-        public void ClearData() { data.Clear(); }
-    }
+    /// <summary>Where emitted text would be collected; 008 only declares a field of this type.</summary>
+    public class SourceEmitterOutputString { }
 
     public class SourceEmitter
     {
@@ -43,18 +29,8 @@ namespace CSharpSourceEmitter
 
         public SourceEmitter(ISourceEmitterOutput sourceEmitterOutput) { this.sourceEmitterOutput = sourceEmitterOutput; }
 
-        public virtual void Visit(IMethodDefinition methodDefinition)
-        {
-            PrintToken(CSharpToken.Indent);
-            PrintMethodDefinitionVisibility(methodDefinition);
-            PrintMethodDefinitionModifiers(methodDefinition);
-            PrintMethodDefinitionReturnType(methodDefinition);
-            PrintToken(CSharpToken.Space);
-            PrintMethodDefinitionName(methodDefinition);
-            if (methodDefinition.IsGeneric)
-                Visit(methodDefinition.GenericParameters);
-            Visit(methodDefinition.Parameters);
-        }
+        /// <summary>Overridden by the emitters that print a method.</summary>
+        public virtual void Visit(IMethodDefinition methodDefinition) { }
 
         public virtual void PrintToken(CSharpToken token)
         {
@@ -64,10 +40,8 @@ namespace CSharpSourceEmitter
                 case CSharpToken.Space: sourceEmitterOutput.Write(" "); break;
                 case CSharpToken.LeftParenthesis: sourceEmitterOutput.Write("("); break;
                 case CSharpToken.RightParenthesis: sourceEmitterOutput.Write(")"); break;
-                case CSharpToken.Comma: sourceEmitterOutput.Write(", "); break;
                 case CSharpToken.LeftAngleBracket: sourceEmitterOutput.Write("<"); break;
                 case CSharpToken.RightAngleBracket: sourceEmitterOutput.Write(">"); break;
-                case CSharpToken.NewLine: sourceEmitterOutput.WriteLine(""); break;
             }
         }
 

@@ -13,16 +13,13 @@ namespace Microsoft.Moles.Framework.Moles
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class MoleClassAttribute : Attribute
     {
-        public MoleClassAttribute(Type moledType) { MoledType = moledType; }
-        public Type MoledType { get; private set; }
+        public MoleClassAttribute(Type moledType) { }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class MoleMethodAttribute : Attribute
     {
-        public MoleMethodAttribute(string name, MoleBindingFlags flags) { Name = name; Flags = flags; }
-        public string Name { get; private set; }
-        public MoleBindingFlags Flags { get; private set; }
+        public MoleMethodAttribute(string name, MoleBindingFlags flags) { }
     }
 
     public abstract class MoleBase<T> where T : class
@@ -78,8 +75,7 @@ namespace Microsoft.Moles.Framework.Stubs
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class StubClassAttribute : Attribute
     {
-        public StubClassAttribute(Type stubbedType) { StubbedType = stubbedType; }
-        public Type StubbedType { get; private set; }
+        public StubClassAttribute(Type stubbedType) { }
     }
 
     public interface IPartialStub
@@ -118,7 +114,7 @@ namespace Microsoft.Moles.Framework
 
     public static class BehavedBehaviors
     {
-        public static IBehavior Current { get; set; }
+        public static IBehavior Current { get; }
 
         public static IBehavior GetValueOrCurrent(IBehavior value)
         {
@@ -140,7 +136,7 @@ namespace Microsoft.Stubs.Framework
 
     public static class StubFallbackBehavior
     {
-        public static IStubBehavior Current { get; set; }
+        public static IStubBehavior Current { get; }
 
         public static IStubBehavior GetValueOrCurrent(IStubBehavior value)
         {

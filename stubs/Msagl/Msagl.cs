@@ -14,9 +14,6 @@ namespace Microsoft.Msagl.Drawing
         public static readonly Color Black = new Color(System.Drawing.Color.Black);
         public static readonly Color Magenta = new Color(System.Drawing.Color.Magenta);
         public static readonly Color Red = new Color(System.Drawing.Color.Red);
-        public static readonly Color Green = new Color(System.Drawing.Color.Green);
-        public static readonly Color Blue = new Color(System.Drawing.Color.Blue);
-        public static readonly Color Yellow = new Color(System.Drawing.Color.Yellow);
         public static readonly Color White = new Color(System.Drawing.Color.White);
 
         internal Color(System.Drawing.Color value) { Value = value; }
@@ -27,11 +24,6 @@ namespace Microsoft.Msagl.Drawing
     {
         public Color Color { get; set; } = Color.Black;
         public Color FillColor { get; set; } = Color.White;
-    }
-
-    public sealed class EdgeAttr
-    {
-        public Color Color { get; set; } = Color.Black;
     }
 
     public sealed class Node
@@ -45,13 +37,9 @@ namespace Microsoft.Msagl.Drawing
 
     public sealed class Edge
     {
-        internal Edge(Node source, Node target, string label) { SourceNode = source; TargetNode = target; LabelText = label; }
+        internal Edge(Node source, Node target) { SourceNode = source; TargetNode = target; }
         public Node SourceNode { get; }
         public Node TargetNode { get; }
-        public string Source { get { return SourceNode.Id; } }
-        public string Target { get { return TargetNode.Id; } }
-        public string LabelText { get; set; }
-        public EdgeAttr Attr { get; } = new EdgeAttr();
     }
 
     public sealed class Graph
@@ -59,14 +47,13 @@ namespace Microsoft.Msagl.Drawing
         private readonly List<Node> nodes = new List<Node>();
         private readonly List<Edge> edges = new List<Edge>();
 
-        public Graph() : this("") { }
-        public Graph(string id) { Id = id; }
+        public Graph() { }
+        /// <summary>The viewer shows no title, so the id is not kept.</summary>
+        public Graph(string id) { }
 
-        public string Id { get; }
         public IEnumerable<Node> Nodes { get { return nodes; } }
         public IEnumerable<Edge> Edges { get { return edges; } }
         public int NodeCount { get { return nodes.Count; } }
-        public int EdgeCount { get { return edges.Count; } }
 
         public Node FindNode(string id) { return nodes.FirstOrDefault(n => n.Id == id); }
 
@@ -78,11 +65,9 @@ namespace Microsoft.Msagl.Drawing
             return node;
         }
 
-        public Edge AddEdge(string source, string target) { return AddEdge(source, null, target); }
-
-        public Edge AddEdge(string source, string label, string target)
+        public Edge AddEdge(string source, string target)
         {
-            var edge = new Edge(AddNode(source), AddNode(target), label);
+            var edge = new Edge(AddNode(source), AddNode(target));
             edges.Add(edge);
             return edge;
         }
@@ -156,7 +141,7 @@ namespace Microsoft.Msagl.GraphViewerGdi
             foreach (Edge edge in graph.Edges)
             {
                 Rectangle from = boxes[edge.SourceNode], to = boxes[edge.TargetNode];
-                using (var pen = new Pen(edge.Attr.Color.Value) { EndCap = System.Drawing.Drawing2D.LineCap.ArrowAnchor })
+                using (var pen = new Pen(System.Drawing.Color.Black) { EndCap = System.Drawing.Drawing2D.LineCap.ArrowAnchor })
                     e.Graphics.DrawLine(pen, from.X + from.Width / 2, from.Bottom, to.X + to.Width / 2, to.Top);
             }
             foreach (var box in boxes)

@@ -13,8 +13,7 @@ namespace NUnit.TextUI
     /// <summary>A named list of fixture types.</summary>
     public class TestSuite
     {
-        public TestSuite(string name) { Name = name; }
-        public string Name { get; }
+        public TestSuite(string name) { }
         public List<Type> Fixtures { get; } = new List<Type>();
         public void Add(Type fixture) { Fixtures.Add(fixture); }
     }

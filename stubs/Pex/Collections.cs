@@ -18,14 +18,11 @@ namespace Microsoft.ExtendedReflection.Collections
     public interface IFiniteSet<T> : IEnumerable<T>
     {
         int Count { get; }
-        bool Contains(T item);
     }
 
     public interface IFiniteMap<TKey, TValue> : IEnumerable<SafeKeyValuePair<TKey, TValue>>
     {
-        int Count { get; }
         bool TryGetValue(TKey key, out TValue value);
-        bool ContainsKey(TKey key);
         IFiniteSet<TKey> Keys { get; }
         IEnumerable<TValue> Values { get; }
     }

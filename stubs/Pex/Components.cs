@@ -243,8 +243,7 @@ namespace Microsoft.Pex.Framework.Packages
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public class PexPackageAssemblyAttribute : Attribute
     {
-        public PexPackageAssemblyAttribute(Type packageType) { PackageType = packageType; }
-        public Type PackageType { get; }
+        public PexPackageAssemblyAttribute(Type packageType) { }
     }
 
     /// <summary>An engine-level package: loaded into the engine's container, then initialized.</summary>

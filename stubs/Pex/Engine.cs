@@ -31,9 +31,8 @@ namespace Microsoft.Pex.Engine.PostAnalysis
 
     public sealed class PexTrackingFrame
     {
-        public PexTrackingFrame(int frameId, Method method) { FrameId = frameId; Method = method; }
+        public PexTrackingFrame(int frameId) { FrameId = frameId; }
         public int FrameId { get; }
-        public Method Method { get; }
     }
 
     /// <summary>Told of each frame that a tracking run replays.</summary>
@@ -109,7 +108,7 @@ namespace Microsoft.Pex.Engine
                 controller.DerivedArguments(frameId, method, new Term[0]);
                 if (path.ExceptionFrames.Contains(method))
                     controller.FrameHasExceptions(frameId, method);
-                open.Push(new PexTrackingFrame(frameId, method));
+                open.Push(new PexTrackingFrame(frameId));
             }
             while (open.Count > 0)
             {

@@ -167,7 +167,7 @@ namespace Microsoft.Pex.Engine.SearchFrontiers
 
     public interface IPexSearchFrontierManager
     {
-        bool DontUseFittestFrontier { get; set; }
+        bool DontUseFittestFrontier { set; }
         void SetMainSearchFrontier(Factory<IPexSearchFrontier> factory);
         void AddRoundRobinSearchFrontier(Factory<IPexSearchFrontier> factory);
     }

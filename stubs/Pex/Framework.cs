@@ -7,7 +7,6 @@ namespace Microsoft.Pex.Framework
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PexClassAttribute : Attribute
     {
-        public PexClassAttribute() { }
         public PexClassAttribute(Type typeUnderTest) { TypeUnderTest = typeUnderTest; }
         public Type TypeUnderTest { get; private set; }
     }
@@ -63,7 +62,6 @@ namespace Microsoft.Pex.Framework.Generated
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PexGeneratedByAttribute : Attribute
     {
-        public PexGeneratedByAttribute(Type explorationType) { ExplorationType = explorationType; }
-        public Type ExplorationType { get; private set; }
+        public PexGeneratedByAttribute(Type explorationType) { }
     }
 }

@@ -144,10 +144,7 @@ namespace Microsoft.ExtendedReflection.Metadata
         public static bool operator !=(CodeBranch a, CodeBranch b) { return !a.Equals(b); }
     }
 
-    public interface ICallStackTrace
-    {
-        IEnumerable<Method> Frames { get; }
-    }
+    public interface ICallStackTrace { }
 }
 
 namespace Microsoft.ExtendedReflection.Metadata.Names

@@ -65,7 +65,7 @@ namespace Reflector.CodeModel
 
     public interface IMethodDeclaration : IMethodReference
     {
-        object Body { get; set; }
+        object Body { get; }
     }
 
     public interface IFieldReference : IMemberReference
@@ -117,7 +117,6 @@ namespace Reflector.CodeModel
 
     public interface IModule
     {
-        string Name { get; }
         IList<ITypeDeclaration> Types { get; }
         IList<IAssemblyReference> AssemblyReferences { get; }
     }

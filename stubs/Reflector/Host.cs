@@ -20,7 +20,7 @@ namespace Reflector
     public interface IConfigurationManager { }
     public interface ILanguageManager { }
 
-    public interface ICommandBarItem { string Text { get; } }
+    public interface ICommandBarItem { }
     public interface ICommandBarSeparator : ICommandBarItem { }
     public interface ICommandBarButton : ICommandBarItem { }
 
@@ -38,7 +38,7 @@ namespace Reflector
 
     public interface IWindow
     {
-        bool Visible { get; set; }
+        bool Visible { set; }
     }
 
     public interface IWindowCollection
@@ -130,7 +130,6 @@ namespace Reflector
 
             public bool Visible
             {
-                get { return form.Visible; }
                 set { if (value) form.Show(); else form.Hide(); }
             }
         }
@@ -200,7 +199,6 @@ namespace Reflector
         {
             public CommandBarItem(ToolStripItem item) { Item = item; }
             public ToolStripItem Item { get; }
-            public string Text { get { return Item.Text; } }
         }
     }
 }

@@ -21,17 +21,16 @@ namespace Reflector.CodeModel
     public interface IConditionCase : ISwitchCase { IExpression Condition { get; } }
     public interface IDefaultCase : ISwitchCase { }
     public interface ISwitchStatement : IStatement { IExpression Expression { get; } IList<ISwitchCase> Cases { get; } }
-    public interface ICatchClause { IVariableDeclaration Variable { get; } IBlockStatement Body { get; } }
+    public interface ICatchClause { IBlockStatement Body { get; } }
     public interface ITryCatchFinallyStatement : IStatement { IBlockStatement Try { get; } IList<ICatchClause> CatchClauses { get; } IBlockStatement Finally { get; } }
     public interface IMethodReturnStatement : IStatement { IExpression Expression { get; } }
     public interface IThrowExceptionStatement : IStatement { IExpression Expression { get; } }
     public interface IBreakStatement : IStatement { }
     public interface IContinueStatement : IStatement { }
-    public interface IGotoStatement : IStatement { string Name { get; } }
-    public interface ILabeledStatement : IStatement { string Name { get; } IStatement Statement { get; } }
+    public interface IGotoStatement : IStatement { }
     public interface IUsingStatement : IStatement { IExpression Expression { get; } IBlockStatement Body { get; } }
     public interface ILockStatement : IStatement { IExpression Expression { get; } IBlockStatement Body { get; } }
-    public interface ICommentStatement : IStatement { string Text { get; } }
+    public interface ICommentStatement : IStatement { }
 
     public interface IVariableReference { IVariableDeclaration Resolve(); }
     public interface IVariableDeclaration : IVariableReference { string Name { get; } IType VariableType { get; } }
@@ -43,12 +42,10 @@ namespace Reflector.CodeModel
         LessThan, LessThanOrEqual, GreaterThan, GreaterThanOrEqual
     }
 
-    public enum UnaryOperator { Negate, BooleanNot, BitwiseNot, PreIncrement, PreDecrement, PostIncrement, PostDecrement }
-
     public interface IAssignExpression : IExpression { IExpression Target { get; } IExpression Expression { get; } }
     public interface IMethodReferenceExpression : IExpression { IExpression Target { get; } IMethodReference Method { get; } }
     public interface IMethodInvokeExpression : IExpression { IExpression Method { get; } IExpressionCollection Arguments { get; } }
-    public interface IObjectCreateExpression : IExpression { IMethodReference Constructor { get; } IType Type { get; } IExpressionCollection Arguments { get; } }
+    public interface IObjectCreateExpression : IExpression { IMethodReference Constructor { get; } IExpressionCollection Arguments { get; } }
     public interface IVariableDeclarationExpression : IExpression { IVariableDeclaration Variable { get; } }
     public interface IVariableReferenceExpression : IExpression { IVariableReference Variable { get; } }
     public interface IArgumentReferenceExpression : IExpression { IParameterReference Parameter { get; } }
@@ -56,19 +53,19 @@ namespace Reflector.CodeModel
     public interface IPropertyReferenceExpression : IExpression { IExpression Target { get; } IPropertyReference Property { get; } }
     public interface IPropertyIndexerExpression : IExpression { IPropertyReferenceExpression Target { get; } IExpressionCollection Indices { get; } }
     public interface IArrayIndexerExpression : IExpression { IExpression Target { get; } IExpressionCollection Indices { get; } }
-    public interface IArrayCreateExpression : IExpression { IType Type { get; } IExpressionCollection Dimensions { get; } IExpressionCollection Initializer { get; } }
+    public interface IArrayCreateExpression : IExpression { IExpressionCollection Dimensions { get; } IExpressionCollection Initializer { get; } }
     public interface IThisReferenceExpression : IExpression { }
     public interface IBaseReferenceExpression : IExpression { }
     public interface ILiteralExpression : IExpression { object Value { get; } }
     public interface ITypeOfExpression : IExpression { IType Type { get; } }
     public interface ITypeReferenceExpression : IExpression { ITypeReference Type { get; } }
-    public interface ICastExpression : IExpression { IExpression Expression { get; } IType TargetType { get; } }
-    public interface ITryCastExpression : IExpression { IExpression Expression { get; } IType TargetType { get; } }
-    public interface ICanCastExpression : IExpression { IExpression Expression { get; } IType TargetType { get; } }
+    public interface ICastExpression : IExpression { IExpression Expression { get; } }
+    public interface ITryCastExpression : IExpression { IExpression Expression { get; } }
+    public interface ICanCastExpression : IExpression { IExpression Expression { get; } }
     public interface IBinaryExpression : IExpression { IExpression Left { get; } BinaryOperator Operator { get; } IExpression Right { get; } }
-    public interface IUnaryExpression : IExpression { UnaryOperator Operator { get; } IExpression Expression { get; } }
+    public interface IUnaryExpression : IExpression { IExpression Expression { get; } }
     public interface IConditionExpression : IExpression { IExpression Condition { get; } IExpression Then { get; } IExpression Else { get; } }
-    public interface ISnippetExpression : IExpression { string Value { get; } }
+    public interface ISnippetExpression : IExpression { }
 
     /// <summary>Walks a method and every statement and expression in its body.</summary>
     public class Visitor
@@ -102,7 +99,6 @@ namespace Reflector.CodeModel
             else if (value is IThrowExceptionStatement) VisitExpression(((IThrowExceptionStatement)value).Expression);
             else if (value is IUsingStatement) { VisitExpression(((IUsingStatement)value).Expression); VisitStatement(((IUsingStatement)value).Body); }
             else if (value is ILockStatement) { VisitExpression(((ILockStatement)value).Expression); VisitStatement(((ILockStatement)value).Body); }
-            else if (value is ILabeledStatement) VisitStatement(((ILabeledStatement)value).Statement);
         }
 
         public virtual void VisitBlockStatement(IBlockStatement value)
@@ -223,17 +219,16 @@ namespace Reflector.CodeModel.Memory
     public sealed class ConditionCase : IConditionCase { public IExpression Condition { get; set; } public IBlockStatement Body { get; set; } }
     public sealed class DefaultCase : IDefaultCase { public IBlockStatement Body { get; set; } }
     public sealed class SwitchStatement : Statement, ISwitchStatement { public IExpression Expression { get; set; } public IList<ISwitchCase> Cases { get; } = new List<ISwitchCase>(); }
-    public sealed class CatchClause : ICatchClause { public IVariableDeclaration Variable { get; set; } public IBlockStatement Body { get; set; } }
+    public sealed class CatchClause : ICatchClause { public IBlockStatement Body { get; set; } }
     public sealed class TryCatchFinallyStatement : Statement, ITryCatchFinallyStatement { public IBlockStatement Try { get; set; } public IList<ICatchClause> CatchClauses { get; } = new List<ICatchClause>(); public IBlockStatement Finally { get; set; } }
     public sealed class MethodReturnStatement : Statement, IMethodReturnStatement { public IExpression Expression { get; set; } }
     public sealed class ThrowExceptionStatement : Statement, IThrowExceptionStatement { public IExpression Expression { get; set; } }
     public sealed class BreakStatement : Statement, IBreakStatement { }
     public sealed class ContinueStatement : Statement, IContinueStatement { }
-    public sealed class GotoStatement : Statement, IGotoStatement { public string Name { get; set; } }
-    public sealed class LabeledStatement : Statement, ILabeledStatement { public string Name { get; set; } public IStatement Statement { get; set; } }
+    public sealed class GotoStatement : Statement, IGotoStatement { }
     public sealed class UsingStatement : Statement, IUsingStatement { public IExpression Expression { get; set; } public IBlockStatement Body { get; set; } }
     public sealed class LockStatement : Statement, ILockStatement { public IExpression Expression { get; set; } public IBlockStatement Body { get; set; } }
-    public sealed class CommentStatement : Statement, ICommentStatement { string ICommentStatement.Text { get { return ToString(); } } }
+    public sealed class CommentStatement : Statement, ICommentStatement { }
 
     public sealed class VariableDeclaration : IVariableDeclaration
     {
@@ -247,7 +242,7 @@ namespace Reflector.CodeModel.Memory
     public sealed class AssignExpression : Expression, IAssignExpression { public IExpression Target { get; set; } public IExpression Expression { get; set; } }
     public sealed class MethodReferenceExpression : Expression, IMethodReferenceExpression { public IExpression Target { get; set; } public IMethodReference Method { get; set; } }
     public sealed class MethodInvokeExpression : Expression, IMethodInvokeExpression { public IExpression Method { get; set; } public IExpressionCollection Arguments { get; } = new ExpressionCollection(); }
-    public class ObjectCreateExpression : Expression, IObjectCreateExpression { public IMethodReference Constructor { get; set; } public IType Type { get; set; } public IExpressionCollection Arguments { get; } = new ExpressionCollection(); }
+    public class ObjectCreateExpression : Expression, IObjectCreateExpression { public IMethodReference Constructor { get; set; } public IExpressionCollection Arguments { get; } = new ExpressionCollection(); }
     public sealed class VariableDeclarationExpression : Expression, IVariableDeclarationExpression { public IVariableDeclaration Variable { get; set; } }
     public sealed class VariableReferenceExpression : Expression, IVariableReferenceExpression { public IVariableReference Variable { get; set; } }
     public sealed class ArgumentReferenceExpression : Expression, IArgumentReferenceExpression { public IParameterReference Parameter { get; set; } }
@@ -255,17 +250,17 @@ namespace Reflector.CodeModel.Memory
     public sealed class PropertyReferenceExpression : Expression, IPropertyReferenceExpression { public IExpression Target { get; set; } public IPropertyReference Property { get; set; } }
     public sealed class PropertyIndexerExpression : Expression, IPropertyIndexerExpression { public IPropertyReferenceExpression Target { get; set; } public IExpressionCollection Indices { get; } = new ExpressionCollection(); }
     public sealed class ArrayIndexerExpression : Expression, IArrayIndexerExpression { public IExpression Target { get; set; } public IExpressionCollection Indices { get; } = new ExpressionCollection(); }
-    public sealed class ArrayCreateExpression : Expression, IArrayCreateExpression { public IType Type { get; set; } public IExpressionCollection Dimensions { get; } = new ExpressionCollection(); public IExpressionCollection Initializer { get; } = new ExpressionCollection(); }
+    public sealed class ArrayCreateExpression : Expression, IArrayCreateExpression { public IExpressionCollection Dimensions { get; } = new ExpressionCollection(); public IExpressionCollection Initializer { get; } = new ExpressionCollection(); }
     public sealed class ThisReferenceExpression : Expression, IThisReferenceExpression { }
     public sealed class BaseReferenceExpression : Expression, IBaseReferenceExpression { }
     public sealed class LiteralExpression : Expression, ILiteralExpression { public object Value { get; set; } }
     public sealed class TypeOfExpression : Expression, ITypeOfExpression { public IType Type { get; set; } }
     public sealed class TypeReferenceExpression : Expression, ITypeReferenceExpression { public ITypeReference Type { get; set; } }
-    public sealed class CastExpression : Expression, ICastExpression { public IExpression Expression { get; set; } public IType TargetType { get; set; } }
-    public sealed class TryCastExpression : Expression, ITryCastExpression { public IExpression Expression { get; set; } public IType TargetType { get; set; } }
-    public sealed class CanCastExpression : Expression, ICanCastExpression { public IExpression Expression { get; set; } public IType TargetType { get; set; } }
+    public sealed class CastExpression : Expression, ICastExpression { public IExpression Expression { get; set; } }
+    public sealed class TryCastExpression : Expression, ITryCastExpression { public IExpression Expression { get; set; } }
+    public sealed class CanCastExpression : Expression, ICanCastExpression { public IExpression Expression { get; set; } }
     public sealed class BinaryExpression : Expression, IBinaryExpression { public IExpression Left { get; set; } public BinaryOperator Operator { get; set; } public IExpression Right { get; set; } }
-    public sealed class UnaryExpression : Expression, IUnaryExpression { public UnaryOperator Operator { get; set; } public IExpression Expression { get; set; } }
+    public sealed class UnaryExpression : Expression, IUnaryExpression { public IExpression Expression { get; set; } }
     public sealed class ConditionExpression : Expression, IConditionExpression { public IExpression Condition { get; set; } public IExpression Then { get; set; } public IExpression Else { get; set; } }
-    public sealed class SnippetExpression : Expression, ISnippetExpression { public string Value { get; set; } }
+    public sealed class SnippetExpression : Expression, ISnippetExpression { }
 }

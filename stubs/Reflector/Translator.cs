@@ -213,7 +213,7 @@ namespace Reflector
                 var t = (TryCatchStatement)s;
                 var result = new TryCatchFinallyStatement { Try = Block(t.TryBlock), Finally = t.FinallyBlock == null ? null : Block(t.FinallyBlock) };
                 foreach (Ast.CatchClause c in t.CatchClauses)
-                    result.CatchClauses.Add(new CM.CatchClause { Variable = new VariableDeclaration(c.VariableName, null), Body = Block(c.Body) });
+                    result.CatchClauses.Add(new CM.CatchClause { Body = Block(c.Body) });
                 return result;
             }
             if (s is ReturnStatement) return new MethodReturnStatement { Expression = Expr(((ReturnStatement)s).Expression) };
@@ -221,7 +221,7 @@ namespace Reflector
             if (s is ThrowStatement) return new ThrowExceptionStatement { Expression = Expr(((ThrowStatement)s).Expression) };
             if (s is Ast.BreakStatement || s is YieldBreakStatement) return new CM.BreakStatement();
             if (s is Ast.ContinueStatement) return new CM.ContinueStatement();
-            if (s is Ast.GotoStatement) return new CM.GotoStatement { Name = ((Ast.GotoStatement)s).Label };
+            if (s is Ast.GotoStatement) return new CM.GotoStatement();
             if (s is Ast.UsingStatement)
             {
                 var u = (Ast.UsingStatement)s;
@@ -267,7 +267,11 @@ namespace Reflector
                 IExpression value = Expr(a.Right);
                 BinaryOperatorType? op = AssignmentExpression.GetCorrespondingBinaryOperator(a.Operator);
                 if (a.Operator != AssignmentOperatorType.Assign && op.HasValue)
-                    value = new CM.BinaryExpression { Left = Expr(a.Left), Operator = Binary(op.Value), Right = value };
+                {
+                    if (Binary(op.Value) == null)
+                        return new SnippetExpression();
+                    value = new CM.BinaryExpression { Left = Expr(a.Left), Operator = Binary(op.Value).Value, Right = value };
+                }
                 return new CM.AssignExpression { Target = Expr(a.Left), Expression = value };
             }
             if (e is InvocationExpression)
@@ -275,7 +279,7 @@ namespace Reflector
                 var i = (InvocationExpression)e;
                 var method = i.GetSymbol() as IMethod;
                 if (method == null)
-                    return new SnippetExpression { Value = e.ToString() };
+                    return new SnippetExpression();
                 var member = i.Target as MemberReferenceExpression;
                 var result = new CM.MethodInvokeExpression
                 {
@@ -288,8 +292,7 @@ namespace Reflector
             {
                 var o = (Ast.ObjectCreateExpression)e;
                 var constructor = o.GetSymbol() as IMethod;
-                var type = o.GetResolveResult().Type;
-                var result = new CM.ObjectCreateExpression { Constructor = constructor == null ? null : Method(constructor), Type = Type(type) };
+                var result = new CM.ObjectCreateExpression { Constructor = constructor == null ? null : Method(constructor) };
                 Arguments(o.Arguments, result.Arguments);
                 return result;
             }
@@ -335,29 +338,15 @@ namespace Reflector
                 return new CM.TypeOfExpression { Type = rr == null ? null : Type(rr.ReferencedType) };
             }
             if (e is Ast.TypeReferenceExpression) return new CM.TypeReferenceExpression { Type = Type(e.GetResolveResult().Type) as ITypeReference };
-            if (e is Ast.CastExpression) return new CM.CastExpression { Expression = Expr(((Ast.CastExpression)e).Expression), TargetType = Type(e.GetResolveResult().Type) };
-            if (e is AsExpression) return new TryCastExpression { Expression = Expr(((AsExpression)e).Expression), TargetType = Type(e.GetResolveResult().Type) };
+            if (e is Ast.CastExpression) return new CM.CastExpression { Expression = Expr(((Ast.CastExpression)e).Expression) };
+            if (e is AsExpression) return new TryCastExpression { Expression = Expr(((AsExpression)e).Expression) };
             if (e is IsExpression) return new CanCastExpression { Expression = Expr(((IsExpression)e).Expression) };
-            if (e is BinaryOperatorExpression)
+            if (e is BinaryOperatorExpression && Binary(((BinaryOperatorExpression)e).Operator) != null)
             {
                 var b = (BinaryOperatorExpression)e;
-                return new CM.BinaryExpression { Left = Expr(b.Left), Operator = Binary(b.Operator), Right = Expr(b.Right) };
+                return new CM.BinaryExpression { Left = Expr(b.Left), Operator = Binary(b.Operator).Value, Right = Expr(b.Right) };
             }
-            if (e is UnaryOperatorExpression)
-            {
-                var u = (UnaryOperatorExpression)e;
-                var ops = new Dictionary<UnaryOperatorType, Reflector.CodeModel.UnaryOperator>
-                {
-                    { UnaryOperatorType.Not, Reflector.CodeModel.UnaryOperator.BooleanNot }, { UnaryOperatorType.BitNot, Reflector.CodeModel.UnaryOperator.BitwiseNot },
-                    { UnaryOperatorType.Minus, Reflector.CodeModel.UnaryOperator.Negate }, { UnaryOperatorType.Increment, Reflector.CodeModel.UnaryOperator.PreIncrement },
-                    { UnaryOperatorType.Decrement, Reflector.CodeModel.UnaryOperator.PreDecrement }, { UnaryOperatorType.PostIncrement, Reflector.CodeModel.UnaryOperator.PostIncrement },
-                    { UnaryOperatorType.PostDecrement, Reflector.CodeModel.UnaryOperator.PostDecrement },
-                };
-                Reflector.CodeModel.UnaryOperator op;
-                if (!ops.TryGetValue(u.Operator, out op))
-                    return Convert(u.Expression);
-                return new CM.UnaryExpression { Operator = op, Expression = Expr(u.Expression) };
-            }
+            if (e is UnaryOperatorExpression) return new CM.UnaryExpression { Expression = Expr(((UnaryOperatorExpression)e).Expression) };
             if (e is ConditionalExpression)
             {
                 var c = (ConditionalExpression)e;
@@ -366,14 +355,13 @@ namespace Reflector
             if (e is Ast.ArrayCreateExpression)
             {
                 var a = (Ast.ArrayCreateExpression)e;
-                var arrayType = e.GetResolveResult().Type as ICSharpCode.Decompiler.TypeSystem.ArrayType;
-                var result = new CM.ArrayCreateExpression { Type = arrayType == null ? null : Type(arrayType.ElementType) };
+                var result = new CM.ArrayCreateExpression();
                 Arguments(a.Arguments, result.Dimensions);
                 if (a.Initializer != null)
                     Arguments(a.Initializer.Elements, result.Initializer);
                 return result;
             }
-            return new SnippetExpression { Value = e.ToString() };
+            return new SnippetExpression();
         }
 
         IExpression Member(Ast.Expression e, MemberResolveResult rr, IExpression target)
@@ -382,10 +370,11 @@ namespace Reflector
                 return new CM.FieldReferenceExpression { Target = target ?? TargetOf(rr.Member), Field = Field((IField)rr.Member) };
             if (rr != null && rr.Member is IProperty)
                 return new CM.PropertyReferenceExpression { Target = target ?? TargetOf(rr.Member), Property = Property((IProperty)rr.Member) };
-            return new SnippetExpression { Value = e.ToString() };
+            return new SnippetExpression();
         }
 
-        static Reflector.CodeModel.BinaryOperator Binary(BinaryOperatorType op)
+        /// <summary>The code model's operator; null for one it has no name for.</summary>
+        static Reflector.CodeModel.BinaryOperator? Binary(BinaryOperatorType op)
         {
             switch (op)
             {
@@ -406,7 +395,8 @@ namespace Reflector
                 case BinaryOperatorType.LessThan: return Reflector.CodeModel.BinaryOperator.LessThan;
                 case BinaryOperatorType.LessThanOrEqual: return Reflector.CodeModel.BinaryOperator.LessThanOrEqual;
                 case BinaryOperatorType.GreaterThan: return Reflector.CodeModel.BinaryOperator.GreaterThan;
-                default: return Reflector.CodeModel.BinaryOperator.GreaterThanOrEqual;
+                case BinaryOperatorType.GreaterThanOrEqual: return Reflector.CodeModel.BinaryOperator.GreaterThanOrEqual;
+                default: return null;
             }
         }
     }

@@ -18,7 +18,6 @@ namespace Reflector.Graph.Graphs
             .Select(f => (OpCode)f.GetValue(null)).GroupBy(o => (int)(ushort)o.Value).ToDictionary(g => g.Key, g => g.First());
 
         public FlowControl Convert(int code) { return opCodes[code].FlowControl; }
-        internal static string Name(int code) { return opCodes[code].Name; }
     }
 
     public class InstructionVertex : Vertex

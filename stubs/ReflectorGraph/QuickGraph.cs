@@ -10,11 +10,10 @@ using QuickGraph.Concepts.Collections;
 
 namespace QuickGraph.Concepts
 {
-    public interface IVertex { int ID { get; } }
+    public interface IVertex { }
 
     public interface IEdge
     {
-        int ID { get; }
         IVertex Source { get; }
         IVertex Target { get; }
     }
@@ -30,7 +29,6 @@ namespace QuickGraph.Concepts.Collections
     {
         int Count { get; }
         IEdge this[int index] { get; }
-        bool Contains(IEdge edge);
         new IEdgeEnumerator GetEnumerator();
     }
 }
@@ -46,7 +44,6 @@ namespace QuickGraph.Collections
 
         public int Count { get { return edges.Count; } }
         public IEdge this[int index] { get { return edges[index]; } }
-        public bool Contains(IEdge edge) { return edges.Contains(edge); }
         public void Add(IEdge edge) { edges.Add(edge); }
         public void Remove(IEdge edge) { edges.Remove(edge); }
 
@@ -70,9 +67,7 @@ namespace QuickGraph.Collections
     /// <summary>A list of edge collections, such as the edge paths of a graph.</summary>
     public class EdgeCollectionCollection : CollectionBase
     {
-        public EdgeCollection this[int index] { get { return (EdgeCollection)List[index]; } }
         public int Add(EdgeCollection edges) { return List.Add(edges); }
-        public bool Contains(EdgeCollection edges) { return List.Contains(edges); }
         public new Enumerator GetEnumerator() { return new Enumerator(List.Cast<EdgeCollection>().ToList()); }
 
         public sealed class Enumerator : IEnumerator
@@ -173,8 +168,7 @@ namespace QuickGraph
 
     public class Edge : IEdge
     {
-        public Edge(int id, IVertex source, IVertex target) { ID = id; Source = source; Target = target; }
-        public int ID { get; }
+        public Edge(IVertex source, IVertex target) { Source = source; Target = target; }
         public IVertex Source { get; }
         public IVertex Target { get; }
         public override string ToString() { return Source + "->" + Target; }
@@ -217,7 +211,7 @@ namespace QuickGraph
             return edge;
         }
 
-        public Edge AddEdge(IVertex source, IVertex target) { return (Edge)AddEdge(new Edge(NextId(), source, target)); }
+        public Edge AddEdge(IVertex source, IVertex target) { return (Edge)AddEdge(new Edge(source, target)); }
 
         public void RemoveEdge(IEdge edge)
         {
@@ -236,24 +230,11 @@ namespace QuickGraph
                 RemoveEdge(edge);
         }
 
-        public void RemoveVertex(IVertex vertex)
-        {
-            if (!outEdges.ContainsKey(vertex))
-                return;
-            foreach (IEdge edge in outEdges[vertex].Cast<IEdge>().Concat(inEdges[vertex].Cast<IEdge>()).ToList())
-                RemoveEdge(edge);
-            vertices.Remove(vertex);
-            outEdges.Remove(vertex);
-            inEdges.Remove(vertex);
-        }
-
         public bool ContainsVertex(IVertex vertex) { return vertex != null && outEdges.ContainsKey(vertex); }
-        public bool ContainsEdge(IEdge edge) { return edges.Contains(edge); }
         public bool ContainsEdge(IVertex source, IVertex target) { return ContainsVertex(source) && outEdges[source].Cast<IEdge>().Any(e => e.Target == target); }
         public IEdgeCollection OutEdges(IVertex vertex) { return outEdges[vertex]; }
         public IEdgeCollection InEdges(IVertex vertex) { return inEdges[vertex]; }
         public int OutDegree(IVertex vertex) { return outEdges[vertex].Count; }
-        public int InDegree(IVertex vertex) { return inEdges[vertex].Count; }
         public IVertexEnumerable AdjacentVertices(IVertex vertex) { return new VertexCollection(outEdges[vertex].Cast<IEdge>().Select(e => e.Target).Distinct()); }
     }
 }

@@ -35,10 +35,9 @@ namespace Reflector.Graph.Graphs
 
     public class StatementEdge : Edge
     {
-        public StatementEdge(int id, StatementVertex source, StatementVertex target, string name) : base(id, source, target) { Name = name; }
+        public StatementEdge(StatementVertex source, StatementVertex target, string name) : base(source, target) { Name = name; }
 
         public string Name { get; }
-        public new StatementVertex Source { get { return (StatementVertex)base.Source; } }
         public new StatementVertex Target { get { return (StatementVertex)base.Target; } }
         public override string ToString() { return Name; }
     }
@@ -55,13 +54,10 @@ namespace Reflector.Graph.Graphs
 
         public StatementGraph(IMethodDeclaration method)
         {
-            Method = method;
             var body = method.Body as IBlockStatement;
             if (body != null)
                 Root = AddVertex(body);
         }
-
-        public IMethodDeclaration Method { get; }
 
         /// <summary>The vertex of the method's body, where control enters.</summary>
         public StatementVertex Root { get; }
@@ -86,7 +82,7 @@ namespace Reflector.Graph.Graphs
 
         public StatementEdge AddEdge(StatementVertex source, StatementVertex target, string name)
         {
-            return (StatementEdge)AddEdge(new StatementEdge(NextId(), source, target, name));
+            return (StatementEdge)AddEdge(new StatementEdge(source, target, name));
         }
     }
 }
@@ -156,9 +152,6 @@ namespace Reflector.Graph
                     incoming = Flow(inner, incoming);
                 return incoming;
             }
-            var labeled = statement as ILabeledStatement;
-            if (labeled != null)
-                return Flow(labeled.Statement, incoming);
 
             var forStatement = statement as IForStatement;
             if (forStatement != null)
