@@ -29,6 +29,7 @@ namespace Tests
                     c.Add(""a"", 1);
                     c.Title = ""Daily"";
                     string t = c.Title;
+                    c.Title += ""!"";
                     for (int i = 0; i < 3; i++) { c.Add(""b"", i); }
                     Cart other = new Cart();
                     other.Add(""z"", 9);
@@ -89,6 +90,7 @@ namespace Tests
             Assert.Matches(@"Shop\.Order \w+ = Cart_obj_0\.Checkout\(\);", first);
             // A property set is written as its assignment; a read is left out.
             Assert.Contains("Cart_obj_0.Title = \"Daily\";", first);
+            Assert.Contains("Cart_obj_0.Title = cart.Title + \"!\";", first);
             Assert.DoesNotContain("= ;", cart);
             // Calls on another object, and those after the variable is assigned anew, are left out.
             Assert.DoesNotContain("\"z\"", first);

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection.Metadata.Ecma335;
 using ICSharpCode.Decompiler;
 using ICSharpCode.Decompiler.CSharp;
+using ICSharpCode.Decompiler.CSharp.OutputVisitor;
 using ICSharpCode.Decompiler.CSharp.Resolver;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.IL;
@@ -270,7 +271,9 @@ namespace Reflector
                 {
                     if (Binary(op.Value) == null)
                         return new SnippetExpression();
-                    value = new CM.BinaryExpression { Left = Expr(a.Left), Operator = Binary(op.Value).Value, Right = value };
+                    var text = new BinaryOperatorExpression(a.Left.Clone(), op.Value, a.Right.Clone());
+                    text.AcceptVisitor(new InsertParenthesesVisitor());
+                    value = Text(new CM.BinaryExpression { Left = Expr(a.Left), Operator = Binary(op.Value).Value, Right = value }, text);
                 }
                 return new CM.AssignExpression { Target = Expr(a.Left), Expression = value };
             }
