@@ -21,6 +21,8 @@ namespace Tests
                 return result;
             }
             public int Sum(int n) { int total = 0; for (int i = 0; i < n; i++) { total += i * field; } return total; }
+            public bool flag;
+            public void Set(int a, int b) { flag = a > b; }
         }
         public class Base { public int baseSet; public Base() { baseSet = 42; } }
         public class Derived : Base { public int x; public Derived() { x = 1; } }";
@@ -52,7 +54,7 @@ namespace Tests
             // Constructors keep their base constructor call.
             object derived = Activator.CreateInstance(after.Assembly.GetType("Derived"));
             Assert.Equal(42, derived.GetType().GetField("baseSet").GetValue(derived));
-            foreach (string name in new[] { "Between", "Outside", "Classify" })
+            foreach (string name in new[] { "Between", "Outside", "Classify", "Set" })
                 Assert.True(ConditionalBranches(rewritten, name) > ConditionalBranches(path, name), name);
             // A loop's condition and an assignment of arithmetic get no checks.
             Assert.Equal(ConditionalBranches(path, "Sum"), ConditionalBranches(rewritten, "Sum"));

@@ -59,7 +59,7 @@ namespace Tool
                         // not handle, so the comparison with CodeDummy.Block does not filter those
                         // out; in that case the AssumeStatement itself is inserted before the
                         // assignment.
-                        Statement condition = ExtractCondition(asgn);
+                        Statement condition = ExtractCondition(asgn.Source);
                         if (condition != CodeDummy.Block)
                         {
                             // A block result is flattened into the enclosing list instead of being

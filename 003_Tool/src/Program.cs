@@ -67,6 +67,7 @@ namespace Tool
                             using (var pdbWriter = new PdbWriter(module.Location + ".pdb", pdbReader))
                                 PeWriter.WritePeToStream(module, host, output, pdbReader, pdbReader, pdbWriter);
                         }
+                        output.Close();
 
                         Console.WriteLine(module.Location + ".pe created");
                         // Waits for a key press before exiting.
