@@ -294,6 +294,11 @@ namespace Microsoft.Pex.Fitness.Implementation
 
                             outerBranchFitnessGain.AddFitnessGain(targetID, innerFitnessGain);
                             innerBranchFitnessGain.AddFitnessGain(targetID, -innerFitnessGain);
+                            SafeSet<int> branches;
+                            if (!targetBranchMap.TryGetValue(targetID, out branches))
+                                targetBranchMap[targetID] = branches = new SafeSet<int>();
+                            branches.Add(outerBranchId);
+                            branches.Add(innerBranchId);
                         }
                     }
                 }

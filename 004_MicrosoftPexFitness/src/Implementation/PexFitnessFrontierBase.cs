@@ -1106,6 +1106,7 @@ namespace Microsoft.Pex.Fitness.Implementation
                                 this.defaultFrontierWrapper.Add(node);
                             }
                             addNodeForTargetFitnessValue(node, PexFitnessFrontierBase.VirtualTargetID, 0);
+                            addTargetToPriorityList(PexFitnessFrontierBase.VirtualTargetID);
                         }
                     }
                 }

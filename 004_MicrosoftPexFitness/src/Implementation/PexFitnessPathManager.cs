@@ -493,10 +493,10 @@ namespace Microsoft.Pex.Fitness.Implementation
                             fitnessValue = int.MaxValue;
                         }
 
-                        // Negating int.MinValue leaves it negative, so such a difference would
-                        // yield a negative fitness.
+                        // int.MinValue has no positive counterpart, so it counts as the worst
+                        // distance too.
                         if (fitnessValue < 0) {
-                            fitnessValue = -fitnessValue;   // always: 2 > 1 or 1 >= 1
+                            fitnessValue = fitnessValue == int.MinValue ? int.MaxValue : -fitnessValue;   // always: 2 > 1 or 1 >= 1
                         }
 
                         // An equality that holds with difference zero has no distance to the
@@ -507,9 +507,8 @@ namespace Microsoft.Pex.Fitness.Implementation
 
                         // For > and >= a difference of zero still needs one step to flip, since 1
                         // >= 1 needs one unit to fail; the increment keeps the value above zero.
-                        // When the difference is int.MaxValue the increment wraps to a negative
-                        // number.
-                        if (op != BinaryOperator.CompareEqual) {
+                        // The worst distance, int.MaxValue, stays as it is.
+                        if (op != BinaryOperator.CompareEqual && fitnessValue != int.MaxValue) {
                             fitnessValue++;   // we must have fitnessValue > 0 in order to affect the search.
                         }
                         // 调试
