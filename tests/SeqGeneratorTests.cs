@@ -21,6 +21,7 @@ namespace Tests
                 public string Title { get; set; }
                 public Order Checkout() { return new Order(); }
                 public void Apply(Coupon coupon) { }
+                public void Merge(int n, Order o) { }
             }
             public class Billing { public void Charge(Cart cart) { System.Console.WriteLine(cart.Count); } }
             public class Client {
@@ -35,6 +36,7 @@ namespace Tests
                     other.Add(""z"", 9);
                     c.Apply(new Coupon());
                     Order o = c.Checkout();
+                    c.Merge(5, o);
                     new Billing().Charge(c);
                     c = new Cart();
                     c.Add(""after"", 2);
@@ -88,6 +90,9 @@ namespace Tests
             Assert.Contains(".Add(string_obj_1,Int32_obj_2);// string(\"a\")", first);
             Assert.Contains("string(\"b\"),System.Int32(i),(Depth: 1)", first);
             Assert.Matches(@"Shop\.Order \w+ = Cart_obj_0\.Checkout\(\);", first);
+            // An argument that reuses a return value adds no parameter to the factory.
+            Assert.Matches(@"Cart_obj_0\.Merge\(Int32_obj_\d+,o\);", first);
+            Assert.DoesNotContain(",)", cart);
             // A property set is written as its assignment; a read is left out.
             Assert.Contains("Cart_obj_0.Title = \"Daily\";", first);
             Assert.Contains("Cart_obj_0.Title = cart.Title + \"!\";", first);
@@ -103,6 +108,18 @@ namespace Tests
             Assert.Contains("Shop.Coupon Coupon_obj_", factory);
             Assert.True(File.Exists("Sequences.txt"));
             Assert.Contains("Iteration Number: 2", File.ReadAllText("Logging.txt"));
+        }
+
+        [Fact]
+        public void WithoutTheInputFolderLoadSaysSoAndUnloadHasNothingToRemove()
+        {
+            Environment.SetEnvironmentVariable("MSeqGen_DLLInput", null);
+            var window = new Form();
+            List<IPackage> packages = null;
+            using (ReflectorHostTests.CloseDialogs(window))
+                Assert.Contains("MSeqGen_DLLInput is not set", Output.Of(() => packages = ReflectorHost.Program.Load(System.Reflection.Assembly.Load("MethodSeqGenerator"), new ApplicationManager(window))));
+            packages.ForEach(p => p.Unload());
+            window.Dispose();
         }
 
         [Fact]

@@ -97,8 +97,8 @@ class SeqGenerator  : IPackage
 
 
         // Environment variable overrides the compiled-in default; if unset the method returns
-        // early, so no menu items, log writers or ignore list are created and Unload would then
-        // fail on them.
+        // early, so no menu items, log writers or ignore list are created and Unload then has
+        // nothing to remove.
         DLL_LOCATION_DIR = Environment.GetEnvironmentVariable("MSeqGen_DLLInput");
         if (DLL_LOCATION_DIR == null)
         {
@@ -112,6 +112,10 @@ class SeqGenerator  : IPackage
             windowManager.ShowMessage("Environment variable FACTORY_OUTPUT_DIR is not set. Please set this variable to folder where factory methods can be written");
             return;
         }
+
+        // Throws if IgnoreDLLs.txt is missing from the working directory, before any menu item
+        // or log file exists.
+        loadIgnoreDLLs();
 
         // Handlers are built after both folders are known so the buttons never appear without
         // them.
@@ -134,9 +138,6 @@ class SeqGenerator  : IPackage
         // Must run before any search, since SeqGenUtil.IsPrimitiveType is used during
         // preprocessing and searching.
         LoadPrimitiveTypes();
-        // Throws if IgnoreDLLs.txt is missing from the working directory, which aborts Load after
-        // the menu items were added.
-        loadIgnoreDLLs();
 
         // Seeded with "System"; LoadSearchStrings adds the first namespace segment of each input
         // line, and these decide which discovered strings are searched again.
@@ -146,7 +147,9 @@ class SeqGenerator  : IPackage
 
 	public void Unload()
 	{
-		// Unload assumes Load completed; closing the writers throws if Load returned early.
+		// When Load returned early nothing was added or opened.
+		if (this.menuBarButton == null)
+			return;
 		this.commandbarManager.CommandBars["Tools"].Items.Remove(this.menuBarButton);
         this.commandbarManager.CommandBars["Tools"].Items.Remove(this.menuBarPreprocessButton);
         this.commandbarManager.CommandBars["Tools"].Items.Remove(this.menuBarSeparator);
@@ -362,7 +365,7 @@ class SeqGenerator  : IPackage
 		}
 		catch (Exception e)
 		{
-
+			swLogging.WriteLine("Failed on " + imdObj + ": " + e.Message);
 		}
 	}
 

@@ -335,11 +335,12 @@ namespace MethodSeqGenerator
 
                 addToNamespaces(argType.getTypeName());
                 string dummyArgName = GetDummyVarName(argType.getTypeName());
-                argumentDecl = argumentDecl + argType.getTypeName() + " " + dummyArgName;
+                // The declaration takes its comma before each later parameter, since an argument
+                // that reuses a return value adds no parameter.
+                argumentDecl = argumentDecl + (argumentDecl.Length > 0 ? "," : "") + argType.getTypeName() + " " + dummyArgName;
                 argumentsInvocation = argumentsInvocation + dummyArgName;
                 if (argType != lastTypeHolder)
                 {
-                    argumentDecl = argumentDecl + ",";
                     argumentsInvocation = argumentsInvocation + ",";
                 }
             }

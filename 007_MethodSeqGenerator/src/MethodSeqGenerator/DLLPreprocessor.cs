@@ -168,8 +168,7 @@ namespace MethodSeqGenerator
         {
             try
             {
-                // Uses the declaring type of the property, not the property's own type.
-                ITypeReference fieldTypeRef = (((IMemberReference)value).DeclaringType) as ITypeReference;
+                ITypeReference fieldTypeRef = value.PropertyType as ITypeReference;
                 DLLPreprocessor.AddToExternalClassList(fieldTypeRef.Namespace.ToString() + "." + fieldTypeRef.Name.ToString(), fieldTypeRef.Namespace.ToString());                
             }
             catch (Exception e1)

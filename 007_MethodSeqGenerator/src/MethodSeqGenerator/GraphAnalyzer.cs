@@ -115,6 +115,9 @@ namespace MethodSeqGenerator
                     else
                         break;
                 }
+                // Only special in-edges: the walk ends here.
+                if (inEdgeIndex == totalInEdges)
+                    break;
 
                 svObj = inEdges[inEdgeIndex].Source as StatementVertex;
             }
@@ -270,6 +273,8 @@ namespace MethodSeqGenerator
         public List<MethodInvocationHolder> CaptureMinimalSequenceForward(List<MethodInvocationHolder> linearPath, string searchString)
         {
             List<MethodInvocationHolder> minimalPath = new List<MethodInvocationHolder>();
+            if (linearPath.Count == 0)
+                return minimalPath;
 
             MethodInvocationHolder mihLook = linearPath[0];
             minimalPath.Add(mihLook);   //initialize minimalist path

@@ -124,13 +124,15 @@ namespace MethodSeqGenerator
 
         /// <summary>
         /// Two holders are equal when the target, method name and argument count match. Argument
-        /// types are not compared. Equals casts obj directly, so a non-holder argument throws.
+        /// types are not compared. Null or any other kind of object is not equal.
         /// GetHashCode is not overridden.
         /// </summary>
         public override bool Equals(object obj)
         {
             MethodInvocationHolder otherObj = this;
-            MethodInvocationHolder thisObj = (MethodInvocationHolder)obj;
+            MethodInvocationHolder thisObj = obj as MethodInvocationHolder;
+            if (thisObj == null)
+                return false;
 
             if (otherObj.referenceClsName.Equals(thisObj.referenceClsName) == false)
                 return false;

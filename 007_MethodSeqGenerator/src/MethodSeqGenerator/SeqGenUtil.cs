@@ -100,8 +100,8 @@ namespace MethodSeqGenerator
                 }
                 else if (vLit.Value is byte[])
                 {
-                    // For byte[], ToString gives the array's type name, not its contents.
-                    return new TypeHolder("byte[]", vLit.Value.ToString());
+                    // For byte[], the contents are recorded, since ToString gives only the type name.
+                    return new TypeHolder("byte[]", string.Join(",", (byte[])vLit.Value));
                 }
                 else
                 {
@@ -161,7 +161,7 @@ namespace MethodSeqGenerator
                 // Unlike the other branches, this uses the property type's ToString and not
                 // GetFullTypeName, so the namespace may not be included.
                 TypeHolder typeHolderObj = new TypeHolder(propDeclObj.PropertyType.ToString());
-                typeHolderObj.setCompleteExprName(typeHolderObj.getCompleteExprName() + "." + propDeclObj.Name);
+                typeHolderObj.setCompleteExprName(ExtractTypeHolder(target).getCompleteExprName() + "." + propDeclObj.Name);
                 return typeHolderObj;
             }
 
