@@ -17,6 +17,7 @@ namespace Tests
             public static int Bits(int a, int b) { int r = a & b; r = r | 4; return r; }
             public static int Loop(int n) { int total = 0; int i = 0; while (i < n) { total = total + i; i = i + 1; } return total; }
             public static int Branch(int x) { if (x > 10) { return x - 10; } return x; }
+            public static int For(int n) { int total = 0; for (int i = 0; i < n; i++) { total = total + i; } return total; }
         }";
 
         static string Read(string path)
@@ -49,6 +50,17 @@ namespace Tests
             Assert.Equal(3, calc.GetMethod("Loop").Invoke(null, new object[] { 3 }));
             Assert.Equal(4, calc.GetMethod("Bits").Invoke(null, new object[] { 3, 4 }));
             Assert.True(Read(Path.Combine(dir, "c:", "MutantExecuted")).TrimEnd(',').Split(',').Length > executed.Length);
+            // The body of a for loop has mutants of its own, logged on each of the three turns.
+            int logged = Read(Path.Combine(dir, "c:", "MutantExecuted")).Length;
+            Assert.Equal(3, calc.GetMethod("For").Invoke(null, new object[] { 3 }));
+            Assert.Contains(Read(Path.Combine(dir, "c:", "MutantExecuted")).Substring(logged).TrimEnd(',').Split(',').GroupBy(n => n), g => g.Count() == 3);
+
+            // A module named by a path with folders gets its meta-program beside it.
+            string other = Path.Combine(dir, "other");
+            Directory.CreateDirectory(other);
+            File.Copy(Path.Combine(dir, "Calc.dll"), Path.Combine(other, "Calc.dll"));
+            Assert.Contains("Successfully Finished", Programs.Run("Mutator.exe", "\"" + Path.Combine(other, "Calc.dll") + "\"", dir));
+            Assert.True(File.Exists(Path.Combine(other, "Mutated_Calc.dll")));
         }
 
         static readonly IMetadataHost host = new PeReader.DefaultHost();
@@ -69,6 +81,17 @@ namespace Tests
                 LeftOperand = new CompileTimeConstant { Value = 6, Type = host.PlatformType.SystemInt32 },
                 RightOperand = new CompileTimeConstant { Value = 7, Type = host.PlatformType.SystemInt32 },
             };
+        }
+
+        [Fact]
+        public void ConditionMutantsOfAComparisonLeaveItsArithmeticOperandAlone()
+        {
+            var generator = (CodeMutator)Activator.CreateInstance(Assembly.Load("Mutator").GetType("Mutator.ConditionMutantGenerator"), host);
+            generator.Visit(new GreaterThan { LeftOperand = Product(), RightOperand = new CompileTimeConstant { Value = 10, Type = host.PlatformType.SystemInt32 } });
+            var originals = ((System.Collections.IEnumerable)generator.GetType().GetField("list").GetValue(generator)).Cast<object>()
+                .Select(pair => pair.GetType().GetField("original").GetValue(pair)).ToList();
+            Assert.NotEmpty(originals);
+            Assert.All(originals, original => Assert.IsType<GreaterThan>(original));
         }
 
         [Fact]
@@ -93,6 +116,12 @@ namespace Tests
             var product = Product();
             Assert.Same(product, retriever.Visit(product));
             Assert.Equal(11, Field<int>(retriever, "counter"));
+
+            // A product inside a product takes slots of its own after the outer one's.
+            retriever = Retriever(17);
+            var outer = new Multiplication { LeftOperand = Product(), RightOperand = Product().RightOperand };
+            retriever.Visit(outer);
+            Assert.Equal(0, ((CompileTimeConstant)outer.LeftOperand).Value);
         }
     }
 }

@@ -263,10 +263,9 @@ namespace Mutator {
 
 
         /// <summary>
-        /// Records two mutants for any binary operation that reaches this overload: the whole
-        /// expression replaced by the constant true and by the constant false. Nothing here checks
-        /// the operator, so arithmetic or bitwise operations reaching it also get boolean
-        /// replacements.
+        /// Records two mutants for a boolean binary operation that reaches this overload: the whole
+        /// expression replaced by the constant true and by the constant false. Arithmetic or bitwise
+        /// operations on numbers get none.
         /// </summary>
         public override IExpression Visit(BinaryOperation operation) {
 
@@ -278,6 +277,8 @@ namespace Mutator {
 
             // true is always recorded before false for the same node. Code that reads mutants by
             // position in list depends on this order, and on the per-operator orders above.
+            if (!(operation.Type is INamespaceTypeReference && (operation.Type as INamespaceTypeReference).Equals(host.PlatformType.SystemBoolean)))
+                return base.Visit(operation);
             list.Add(new Pair(operation, constantExpr));
             list.Add(new Pair(operation, constantExpr1));
             return base.Visit(operation);

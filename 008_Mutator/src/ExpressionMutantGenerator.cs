@@ -317,12 +317,11 @@ namespace Mutator
 
             } else if ((operation.Type as INamespaceTypeReference).Equals(host.PlatformType.SystemFloat32))
             {
-                // Random values are drawn as Int32 in [1, Int32.MaxValue) and [Int32.MinValue, 0);
-                // the boxed value stays an int although the constant is typed as the narrower or
-                // wider platform type.
-                var newPos = new CompileTimeConstant { Type = host.PlatformType.SystemFloat32, Value = rand.Next(1, Int32.MaxValue) };
-                var newZero = new CompileTimeConstant { Type = host.PlatformType.SystemFloat32, Value = 0 };
-                var newNeg = new CompileTimeConstant { Type = host.PlatformType.SystemFloat32, Value = rand.Next(Int32.MinValue, 0) };
+                // Random values are drawn as Int32 in [1, Int32.MaxValue) and [Int32.MinValue, 0)
+                // and boxed as the constant's own type.
+                var newPos = new CompileTimeConstant { Type = host.PlatformType.SystemFloat32, Value = (float)rand.Next(1, Int32.MaxValue) };
+                var newZero = new CompileTimeConstant { Type = host.PlatformType.SystemFloat32, Value = 0f };
+                var newNeg = new CompileTimeConstant { Type = host.PlatformType.SystemFloat32, Value = (float)rand.Next(Int32.MinValue, 0) };
                 list.Add(new Pair(operation, newPos));
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
@@ -339,9 +338,9 @@ namespace Mutator
 
             } else if ((operation.Type as INamespaceTypeReference).Equals(host.PlatformType.SystemInt16))
             {
-                var newPos = new CompileTimeConstant { Type = host.PlatformType.SystemInt16, Value = rand.Next(1, Int32.MaxValue) };
-                var newZero = new CompileTimeConstant { Type = host.PlatformType.SystemInt16, Value = 0 };
-                var newNeg = new CompileTimeConstant { Type = host.PlatformType.SystemInt16, Value = rand.Next(Int32.MinValue, 0) };
+                var newPos = new CompileTimeConstant { Type = host.PlatformType.SystemInt16, Value = (short)rand.Next(1, Int16.MaxValue) };
+                var newZero = new CompileTimeConstant { Type = host.PlatformType.SystemInt16, Value = (short)0 };
+                var newNeg = new CompileTimeConstant { Type = host.PlatformType.SystemInt16, Value = (short)rand.Next(Int16.MinValue, 0) };
                 list.Add(new Pair(operation, newPos));
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
@@ -381,9 +380,9 @@ namespace Mutator
                 list.Add(new Pair(operation, complement));
             } else if ((operation.Type as INamespaceTypeReference).Equals(host.PlatformType.SystemInt8))
             {
-                var newPos = new CompileTimeConstant { Type = host.PlatformType.SystemInt8, Value = rand.Next(1, Int32.MaxValue) };
-                var newZero = new CompileTimeConstant { Type = host.PlatformType.SystemInt8, Value = 0 };
-                var newNeg = new CompileTimeConstant { Type = host.PlatformType.SystemInt8, Value = rand.Next(Int32.MinValue, 0) };
+                var newPos = new CompileTimeConstant { Type = host.PlatformType.SystemInt8, Value = (sbyte)rand.Next(1, SByte.MaxValue) };
+                var newZero = new CompileTimeConstant { Type = host.PlatformType.SystemInt8, Value = (sbyte)0 };
+                var newNeg = new CompileTimeConstant { Type = host.PlatformType.SystemInt8, Value = (sbyte)rand.Next(SByte.MinValue, 0) };
                 list.Add(new Pair(operation, newPos));
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
@@ -416,10 +415,10 @@ namespace Mutator
             ITypeReference  type = operation.Type as INamespaceTypeReference;
             
 
-            // Unlike the binary path, this returns without visiting the operand, so expressions
-            // nested inside a unary operation of a non-namespace type are not mutated.
+            // Types that are not plain namespace types get no type-based mutants; the operand is
+            // still visited.
             if (!(operation.Type is INamespaceTypeReference))
-                return operation;
+                return base.Visit(operation);
             
             if ((operation.Type as INamespaceTypeReference).Equals(host.PlatformType.SystemInt32))
             {

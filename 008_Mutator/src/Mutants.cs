@@ -261,13 +261,13 @@ namespace Mutator
             if (doMutate)
             {
                 BlockStatement block = generateConditionalMutants(forStatement);
+                // As for while loops, the body is visited with mutation enabled first.
+                forStatement.Body = this.Visit(forStatement.Body);
                 block.Statements.Add(forStatement);
                 doMutate = false;
                 IBlockStatement b = Visit(block);
                 doMutate = true;
-                // The returned value is the unvisited block, not b. Statements inside the for
-                // loop's body are therefore not mutated by this path.
-                return block;
+                return b;
             }
 
             else

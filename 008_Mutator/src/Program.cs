@@ -53,7 +53,7 @@ namespace Mutator {
         mutated = true;
         // newExp is typed BinaryOperation, so overload resolution picks Visit(BinaryOperation),
         // not the Visit(Addition) override. Since mutated is already true, that call only advances
-        // counter by seven and returns the node.
+        // counter by seven and visits the operands.
         return this.Visit(newExp);
       }
       counter++;
@@ -423,8 +423,8 @@ namespace Mutator {
         return this.Visit(newExp);
       }
       
-      // Returned unchanged; this override does not call the base visitor for the operands.
-      return operation;
+      // Otherwise the operands are visited, so nested operations take their slots too.
+      return base.Visit(operation);
     }
 
     /// <summary>
@@ -502,7 +502,7 @@ namespace Mutator {
         mutated = true;
         return this.Visit(newExp);
       }
-      return operation;
+      return base.Visit(operation);
     }
   }
 
@@ -561,7 +561,9 @@ namespace Mutator {
         // The visitor result replaces module, so the writer below emits the mutated tree.
         module = mutants.Visit(module);
 
-        var peStream = System.IO.File.Create("Mutated_" + module.Location);
+        // The meta-program is written beside the module, its name prefixed.
+        string mutatedLocation = Path.Combine(Path.GetDirectoryName(module.Location), "Mutated_" + Path.GetFileName(module.Location));
+        var peStream = System.IO.File.Create(mutatedLocation);
 
         // A pdb is written only when one was read, since the reader also supplies source locations
         // and local scopes to the writer.
@@ -571,15 +573,16 @@ namespace Mutator {
         else {
           // The pdb writer is disposed at the end of this block, after the PE has been written to
           // peStream.
-          using (PdbWriter writer = pdbWriter = new PdbWriter(module.Location + ".pdb", pdbReader)) {
+          using (PdbWriter writer = pdbWriter = new PdbWriter(Path.ChangeExtension(mutatedLocation, "pdb"), pdbReader)) {
             PeWriter.WritePeToStream(module, host, peStream, pdbReader, pdbReader, pdbWriter);
           }
         }
+        peStream.Close();
         Console.WriteLine();
         Console.WriteLine("****** Successfully Finished!");
         // mutantNumber is static on Mutants, so it counts across every instance in the process.
         Console.WriteLine("****** Generated Mutant Number: " + Mutants.mutantNumber);
-        Console.WriteLine("****** Generated Meta-Program: Mutated_" + module.Location);
+        Console.WriteLine("****** Generated Meta-Program: " + mutatedLocation);
         Console.WriteLine("****** Generated Mutant-Killing Constraint Number: " + Mutants.mutantNumber);
       }
     }
