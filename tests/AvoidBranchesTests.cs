@@ -58,6 +58,9 @@ namespace Tests
             Assert.Equal("Run", Property(parsed, "MethodName"));
             Assert.Equal(new[] { 42, 44, 50 }, new[] { "BranchOffset", "NextOffset", "NotNextOffset" }.Select(p => (int)Property(parsed, p)));
             Assert.Equal(new[] { "int", "string" }, (List<string>)Property(parsed, "Parameters"));
+            // A next offset of -1 marks both sides.
+            object both = typeof(SearchFrontierExcludeAttribute).GetMethod("getBranchInfo", Any).Invoke(attribute, new object[] { "Ns.Type-Run()42--1;50" });
+            Assert.Equal(new[] { 42, -1, 50 }, new[] { "BranchOffset", "NextOffset", "NotNextOffset" }.Select(p => (int)Property(both, p)));
 
             object branches = typeof(SearchFrontierExcludeAttribute).GetField("irralevantBranches", Any).GetValue(attribute);
             var all = ((IEnumerable)branches.GetType().GetMethod("getAllBranches").Invoke(branches, null)).Cast<object>().ToList();

@@ -72,16 +72,17 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
         private IrrelevantBranches getIrrelavantBranchesFromFile(String fileName)
         {
             IrrelevantBranches irBranches = new IrrelevantBranches();
-            StreamReader interestingFile = new StreamReader(fileName);
             String line;
-            while ((line = interestingFile.ReadLine()) != null)
+            using (StreamReader interestingFile = new StreamReader(fileName))
             {
-                BranchingNode node = getBranchInfo(line);
-                //Add the branch info keyed by the class name with the method name
-                String key = node.ClassName + "," + node.MethodName;
-                irBranches.AddBranch(key, node);
+                while ((line = interestingFile.ReadLine()) != null)
+                {
+                    BranchingNode node = getBranchInfo(line);
+                    //Add the branch info keyed by the class name with the method name
+                    String key = node.ClassName + "," + node.MethodName;
+                    irBranches.AddBranch(key, node);
+                }
             }
-            interestingFile.Close();
             return irBranches;
         }
 
@@ -91,9 +92,9 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
             int dashIndex = line.IndexOf('-');
             int parenStartIndex = line.IndexOf('(');
             int parenEndIndex = line.IndexOf(')');
-            // The last dash separates the two offsets, so a negative NextOffset such as "-1" would
-            // also be found here and break the parse.
-            int dashLastIndex = line.LastIndexOf('-');
+            // The first dash after the parameters separates the two offsets, so a NextOffset of
+            // "-1" keeps its sign.
+            int dashLastIndex = line.IndexOf('-', parenEndIndex + 1);
             int scollenIndex = line.IndexOf(';');
             BranchingNode newNode = new BranchingNode();
             newNode.ClassName = line.Substring(0, dashIndex);
