@@ -20,7 +20,7 @@ namespace Tests
             string dir = Path.Combine(Path.GetTempPath(), "fmt-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "a", "b"));
             File.WriteAllText(Path.Combine(dir, "a", "b", "StackTest.g.cs"),
-                "using System;\nnamespace Bench\n{\npublic partial class StackTest\n{\npublic void Push01()\n{\n}\n}\n}\n");
+                "using System;\nnamespace Bench\n{\npublic partial class StackTest\n{\npublic void Push01()\n{\nusing (var s = new System.IO.StringWriter())\n{\n}\n}\n}\n}\n");
             File.WriteAllText(Path.Combine(dir, "Other.cs"), "public void NotATest()\n");
             Run(dir);
             string text = File.ReadAllText(Path.Combine(dir, "Consolidated.cs"));
@@ -30,6 +30,8 @@ namespace Tests
             Assert.Contains("try {", text);
             Assert.Contains("new StackTest().Push01();", text);
             Assert.DoesNotContain("NotATest", text);
+            // A using statement of a test's body is no directive.
+            Assert.DoesNotContain("using (", text);
         }
 
         [Fact]

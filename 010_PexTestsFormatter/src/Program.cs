@@ -71,7 +71,9 @@ namespace PexTestsFormatter
                     while ((line = sr.ReadLine()) != null)
                     {
                         line = line.Trim();
-                        if (line.StartsWith("using"))
+                        // A using statement in a method body opens with a parenthesis; a
+                        // directive has none.
+                        if (line.StartsWith("using") && !line.Contains("("))
                         {
                             // Set membership drops exact duplicates only; lines differing in
                             // spacing or aliasing are kept twice.
