@@ -44,20 +44,27 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void RunFromTheWindowReportsChangesAndWritesTheBranchLists()
+        /// <summary>Fills the add-in's window with the two versions of the program and clicks Run, the given number of times.</summary>
+        static void RunFromTheWindow(string program, string modified, int runs = 1)
         {
             string dir = WorkFolder.Enter();
-            string original = Compiler.Compile(Program, "Calc.exe"), modified = Compiler.Compile(Modified, "Calc.exe");
             var addin = new RegTestingAddin();
             var window = new Form();
             addin.Load(new ApplicationManager(window));
             var ui = new NewProject.expressUI(new ApplicationManager(window), addin);
             var boxes = ui.Controls[0].Controls.OfType<TextBox>().ToList();
-            new[] { original, modified, "Calc", "TestMain", Path.Combine(dir, "out.txt") }.Select((text, i) => boxes[i].Text = text).ToList();
+            new[] { Compiler.Compile(program, "Calc.exe"), Compiler.Compile(modified, "Calc.exe"), "Calc", "TestMain", Path.Combine(dir, "out.txt") }.Select((text, i) => boxes[i].Text = text).ToList();
             using (ReflectorHostTests.CloseDialogs(window))
-                ui.Controls[0].Controls.OfType<Button>().Single().PerformClick();
+                for (int run = 0; run < runs; run++)
+                    ui.Controls[0].Controls.OfType<Button>().Single().PerformClick();
+            window.Dispose();
+        }
 
+        [Fact]
+        public void RunFromTheWindowReportsChangesAndWritesTheBranchLists()
+        {
+            RunFromTheWindow(Program, Modified);
+            string dir = Environment.CurrentDirectory;
             string[] irrelevant = File.ReadAllLines(Path.Combine(dir, "c:", "IrrelavanrBranches.diff"));
             // Other's branch at 2: the side at 15 (return 0) cannot reach a change, the side at 7 can.
             Assert.Contains("Calc-Other(int)2-15;7", irrelevant);
@@ -68,7 +75,33 @@ namespace Tests
             // Only the early return comes before every change. Main's last branch runs after the
             // changes, so their effects can reach it; Other's branch too, since Changed runs before Other.
             Assert.Equal(new[] { "Calc-Main(string[])6-11;12" }, File.ReadAllLines(Path.Combine(dir, "c:", "irrelavantBranchesForPropagation.diff")));
-            window.Dispose();
+        }
+
+        [Fact]
+        public void BranchesInALoopAndInAnOverloadCalledByItsNamesakeAreJudgedByTheirRealFlowAgainAndAgain()
+        {
+            const string loop = @"public class Calc {
+                public static void Main(string[] args) {
+                    int i = args.Length;
+                    while (true) {
+                        if (i >= 10) break;
+                        if (i == 5) { i = i + 2; }
+                        i = i + 1;
+                    }
+                    Calc c = new Calc();
+                    if (i > 100) { c.Over(i); }
+                    c.Changed(i);
+                }
+                public int Changed(int a) { return a + 1; }
+                public int Over(int a) { Over(""s""); throw new System.InvalidOperationException(); }
+                public int Over(string s) { if (s.Length > 3) { return 1; } return 0; }
+            }";
+            RunFromTheWindow(loop, loop.Replace("return a + 1;", "return a + 2;"), 2);
+            // The branch inside the loop reaches the change through the loop's exit, so it is not
+            // listed. Over(string) returns only into Over(int), which throws, so neither its
+            // branch nor Main's side that calls Over(int) reaches the change.
+            Assert.Equal(new[] { "Calc-Main(string[])46-51;59", "Calc-Main(string[])7-17;12", "Calc-Over(string)7-12;14", "Calc-Over(string)7-14;12" },
+                File.ReadAllLines(Path.Combine("c:", "IrrelavanrBranches.diff")).OrderBy(l => l, StringComparer.Ordinal));
         }
 
         [Fact]

@@ -182,6 +182,9 @@ namespace RegressionTestingFramework
             // A separate application manager gives this run its own assembly manager, apart from
             // the host's service provider.
             IServiceProvider serviceProvider2 = new ApplicationManager(null);
+            // Each run starts without the types and graphs of an earlier one.
+            modifiedTypes.Clear();
+            instructionGraphs.Clear();
             IAssemblyManager assemblyManager = (IAssemblyManager)serviceProvider2.GetService(typeof(IAssemblyManager));
             IAssembly modifiedAssembly = assemblyManager.LoadFile(modifiedAssemblyPath);
             referredAssemblied = getReferenceAssemblies(modifiedAssembly, 1); // to store all the reffered assemnlies...
@@ -291,8 +294,10 @@ namespace RegressionTestingFramework
             form.Controls.Add(graphViewer);
             form.ResumeLayout();
             // ShowDialog is modal, so every graph window must be closed before the next graph is
-            // built.
+            // built. The shared viewer is taken out before the form is disposed.
             form.ShowDialog();
+            form.Controls.Remove(graphViewer);
+            form.Dispose();
         }
 
         private void ProcessClick()

@@ -399,10 +399,10 @@ namespace RegressionTestingFramework.CFG
             List<InstructionVertex> returnVertices = new List<InstructionVertex>();
             foreach (InstructionVertex v in calledGraph.Vertices)
             {
-                // The method-name check keeps only the callee's own returns. Returns of methods
-                // already spliced into calledGraph are left alone, so control does not jump back
-                // to the wrong caller.
-                if (flowConverter.Convert(v.Instruction.Code) == FlowControl.Return && ((IMemberReference)calledGraph.Method).Name.Equals(((IMemberReference) v.ContainingMethod).Name))
+                // The method check keeps only the callee's own returns. Returns of methods
+                // already spliced into calledGraph, overloads of the same name too, are left
+                // alone, so control does not jump back to the wrong caller.
+                if (flowConverter.Convert(v.Instruction.Code) == FlowControl.Return && calledGraph.Method.Equals(v.ContainingMethod))
                     returnVertices.Add(v);
             }
             // Changed vertices must be merged before the search, which reads ChangedVertices on
@@ -755,8 +755,8 @@ namespace RegressionTestingFramework.CFG
         }
        /// <summary>
        /// Tries each changed vertex as a target, resetting the search each time. Vertices visited
-       /// in failed tries cannot reach that target. They move into bothSidesUnreachable only when
-       /// no change at all was reached.
+       /// in failed tries cannot reach that target unless they lead back to v. They move into
+       /// bothSidesUnreachable only when no change at all was reached.
        /// </summary>
        private bool isReachableToChangedRegion(InstructionGraph g, InstructionVertex v , DepthFirstSearch dfs)
         {
@@ -775,9 +775,11 @@ namespace RegressionTestingFramework.CFG
                     else
                     {
                         // v itself is excluded, because its other out-edge is removed only for now
-                        // and it may still reach a change once the edge is restored.
+                        // and it may still reach a change once the edge is restored. So may every
+                        // visited vertex when one of them leads back to v; then none is cached.
                         dfs.Visited.Remove(v);
-                        dfs.bothSidesUnreachableTemp.UnionWith(dfs.Visited);
+                        if (!g.InEdges(v).Cast<Edge>().Any(e => dfs.Visited.Contains((InstructionVertex)e.Source)))
+                            dfs.bothSidesUnreachableTemp.UnionWith(dfs.Visited);
                     }
                 }
                 if (!isReachable)

@@ -130,6 +130,8 @@ namespace RegressionTestingFramework.CFG
             while (myStack.Count != 0)
             {
                 u = myStack.Pop();
+                // A null marks that every successor of the vertex on top of the path is done.
+                if (u == null) { currentPath.Pop(); continue; }
 
                 currentPath.Push(u);
                 if (!(graph.ContainsVertex(u) && graph.ContainsVertex(v)))
@@ -155,10 +157,11 @@ namespace RegressionTestingFramework.CFG
 
                 if (bothSidesUnreachable.Contains(u))
                 {
-                    pathExists = false;
-                    return new Stack<InstructionVertex>();
+                    currentPath.Pop();
+                    continue;
                 }
 
+                myStack.Push(null);
                 foreach (Edge edge in graph.OutEdges(u))
                 {
                     InstructionVertex w = (InstructionVertex)edge.Target;
@@ -173,8 +176,6 @@ namespace RegressionTestingFramework.CFG
                         myStack.Push(w);
                     }
                 }
-
-                currentPath.Pop();
             }
 
             return currentPath;

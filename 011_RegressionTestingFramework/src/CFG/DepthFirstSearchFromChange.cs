@@ -200,9 +200,11 @@ namespace RegressionTestingFramework.CFG
             {
 
                 u = toVisit.Pop();
+                // A null marks that every successor of the vertex on top of the path is done.
+                if (u == null) { currentPath.Pop(); continue; }
 
-                // The vertex is pushed before the checks, so a returned stack has the current
-                // vertex on top.
+                // The vertex is pushed before the checks, so a returned stack holds the path with
+                // the current vertex on top.
                 currentPath.Push(u);
 
 
@@ -256,13 +258,15 @@ namespace RegressionTestingFramework.CFG
 
                 {
 
-                    pathExists = false;
+                    currentPath.Pop();
 
-                    return new Stack<InstructionVertex>();
+                    continue;
 
                 }
 
 
+
+                toVisit.Push(null);
 
                 foreach (Edge edge in graph.OutEdges(u))
 
@@ -288,8 +292,6 @@ namespace RegressionTestingFramework.CFG
                     }
 
                 }
-
-                currentPath.Pop();
 
             }
 

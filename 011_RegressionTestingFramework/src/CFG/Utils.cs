@@ -25,9 +25,8 @@ namespace RegressionTestingFramework.CFG
             int lineNumber = getLineNumberFromIndex(statementStartIndex, methodBody);
             // The statement text can occur several times in the body, so later occurrences are
             // tried until one lies on or after the previous statement's line. If no match remains,
-            // IndexOf returns -1, the line becomes 0 and the search starts over from the
-            // beginning.
-            while (lineNumber < lastStatementLine)
+            // IndexOf returns -1, the line becomes 0 and the search ends.
+            while (lineNumber < lastStatementLine && statementStartIndex != -1)
             {
                 statementStartIndex = methodBody.IndexOf(firstStatement, statementStartIndex + 1);
                 lineNumber = getLineNumberFromIndex(statementStartIndex, methodBody);
@@ -100,12 +99,12 @@ namespace RegressionTestingFramework.CFG
             // Each pass takes the text between the last delimiter and the next comma, trimmed; the
             // search window runs from methodArgsIndex through the closing parenthesis. For "T.M(a,
             // b)" this yields "a" here and "b" after the loop.
-            while (instruction.IndexOf(',', methodArgsIndex, endArgsIndex - methodArgsIndex + 1) != -1)
+            while (instruction.IndexOf(',', methodArgsIndex + 1, endArgsIndex - methodArgsIndex) != -1)
             {
-                completeArgsIndex = instruction.IndexOf(',', methodArgsIndex, endArgsIndex - methodArgsIndex + 1);
+                completeArgsIndex = instruction.IndexOf(',', methodArgsIndex + 1, endArgsIndex - methodArgsIndex);
                 string arg = instruction.Substring(methodArgsIndex + 1, completeArgsIndex - methodArgsIndex - 1).Trim();
                 methodArgs.Add(arg);
-                methodArgsIndex = completeArgsIndex + 1;
+                methodArgsIndex = completeArgsIndex;
             }
             // Adds the text after the last comma, or the whole argument list when there is no
             // comma; "()" gives an empty list because the indices are adjacent.
@@ -131,6 +130,7 @@ namespace RegressionTestingFramework.CFG
             form.ResumeLayout();
             //show the form 
             form.ShowDialog();
+            form.Dispose();
 
         }
 
@@ -175,6 +175,7 @@ namespace RegressionTestingFramework.CFG
             form.ResumeLayout();
             //show the form 
             form.ShowDialog(); 
+            form.Dispose();
         }
 
         public static string getMethodParams(IMethodDeclaration method)

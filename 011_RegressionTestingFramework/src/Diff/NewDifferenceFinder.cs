@@ -278,7 +278,8 @@ namespace RegressionTestingFramework.Diff
                     }
                     else if (drs.Status == DiffResultSpanStatus.DeleteSource)
                     {
-                        sourceOffset = getOffsetFromLine(destinationOffset, method);
+                        // A deletion at the end of the method maps to its last instruction.
+                        sourceOffset = getOffsetFromLine(Math.Min(destinationOffset, ((IMethodBody)method.Body).Instructions.Count - 1), method);
                     }
                     drs.setDestinationInstructionOffset(sourceOffset);
                 }

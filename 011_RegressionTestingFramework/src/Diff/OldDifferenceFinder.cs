@@ -175,8 +175,7 @@ namespace RegressionTestingFramework.Diff
 
 
 
-            // Overloads share a name, so a second overload makes the Add calls in
-            // getCorrespondingMethods and getMethods throw on the duplicate key.
+            // Overloads share a name, so methods are paired by their parameters too.
             getCorrespondingMethods();
 
             foreach (IMethodDeclaration origMethod in this.correspondingMethods.Keys)
@@ -191,9 +190,10 @@ namespace RegressionTestingFramework.Diff
 
                 differences = new List<DiffResultSpan>();
 
-                // getDiff returns null on failure, and the foreach below then throws.
+                // getDiff returns null on failure, and the method then has no spans.
                 ArrayList arr = getDiff(origMethod, modMethod);
 
+                if (arr != null)
                 foreach (DiffResultSpan drs in arr)
 
                 {
@@ -315,8 +315,8 @@ namespace RegressionTestingFramework.Diff
 
                 {
 
-                    // Name equality is the only test, so an overload pair cannot be told apart.
-                    if (origMethod.Name.Equals(modifiedMethod.Name))
+                    // Name and parameter types must both match, so overloads are told apart.
+                    if (origMethod.Name.Equals(modifiedMethod.Name) && CFG.Utils.getMethodParams(origMethod).Equals(CFG.Utils.getMethodParams(modifiedMethod)))
 
                     {
 
@@ -461,9 +461,8 @@ namespace RegressionTestingFramework.Diff
 
                 {
 
-                    // If the deletion falls at the end of the method, destinationOffset equals the
-                    // instruction count and getOffsetFromLine throws.
-                    insnOffset = getOffsetFromLine(destinationOffset, method);
+                    // A deletion at the end of the method maps to its last instruction.
+                    insnOffset = getOffsetFromLine(Math.Min(destinationOffset, ((IMethodBody)method.Body).Instructions.Count - 1), method);
 
                 }
 
@@ -683,7 +682,7 @@ namespace RegressionTestingFramework.Diff
 
                         {
 
-                            originalMethodNameMapping.Add(name, method);
+                            originalMethodNameMapping[name] = method;
 
                         }
 
@@ -691,7 +690,7 @@ namespace RegressionTestingFramework.Diff
 
                         {
 
-                            modifiedMethodNameMapping.Add(name, method);
+                            modifiedMethodNameMapping[name] = method;
 
                         }
 
