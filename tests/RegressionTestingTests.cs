@@ -32,6 +32,7 @@ namespace Tests
             public int Shrink(int a) { a = a + 1; return a; }
             public int Over(int a) { return a; }
             public int Over(string a) { return 0; }
+            public int Cut(bool a) { if (a) return 1; throw new System.InvalidOperationException(); }
         }";
 
         static string Modified
@@ -40,7 +41,8 @@ namespace Tests
             {
                 return Program.Replace("return a + 1;", "return a + 2;").Replace("return a * 2;", "return a * 3;")
                     .Replace("public int Grow(int a) { return a; }", "public int Grow(int a) { a = a * 5; return a; }")
-                    .Replace("a = a + 1; return a;", "return a;");
+                    .Replace("a = a + 1; return a;", "return a;")
+                    .Replace("{ if (a) return 1; throw new System.InvalidOperationException(); }", "{ return 1; }");
             }
         }
 
@@ -112,7 +114,7 @@ namespace Tests
             using (ReflectorHostTests.CloseDialogs())
                 finder = new NewDifferenceFinder(original, modified, "Calc", null);
             var isModified = typeof(NewDifferenceFinder).GetMethod("isModified", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            Assert.Equal(new[] { "Changed", "Grow", "Helper", "Shrink" }, finder.Differences.Keys.Where(m => (bool)isModified.Invoke(finder, new object[] { m })).Select(m => m.Name).OrderBy(m => m));
+            Assert.Equal(new[] { "Changed", "Cut", "Grow", "Helper", "Shrink" }, finder.Differences.Keys.Where(m => (bool)isModified.Invoke(finder, new object[] { m })).Select(m => m.Name).OrderBy(m => m));
 
             var pairs = finder.getMod2Orig;
             var overloads = pairs.Where(p => p.Key.Name == "Over").ToList();
@@ -127,6 +129,8 @@ namespace Tests
             Assert.Equal(new[] { 1 }, offsets("Grow"));
             // Instructions deleted: the offset is where the modified method goes on.
             Assert.Equal(new[] { 1 }, offsets("Shrink"));
+            // Instructions deleted at the very end: the offset of the last instruction.
+            Assert.Equal(new[] { 0, 1 }, offsets("Cut"));
             Assert.Empty(offsets("Same"));
         }
     }
