@@ -4,7 +4,7 @@ using Xunit;
 namespace Tests
 {
     [Collection("Serial")]
-    public class Part002Tests
+    public class ClassAddedByPexMutatorTests
     {
         [Fact]
         public void FirstUseOpensBothLogsForAppending()
