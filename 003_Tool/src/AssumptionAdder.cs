@@ -129,8 +129,7 @@ namespace Tool
         // to extract conditions from if statements
         private Statement getConstraints(IConditionalStatement conditionalStatement)
         {
-           Statement constraints = ExtractCondition(conditionalStatement.Condition);
-           return constraints;
+           return ExtractCondition(conditionalStatement.Condition);
         }
 
         /*
@@ -595,7 +594,7 @@ namespace Tool
             // The type is matched by its printed name, so only operands whose type prints as
             // System.Int32 get the neighbour checks. Other types fall through with no checks at
             // all.
-            if ((equality.RightOperand.Type).ToString() == "System.Int32")
+            if (equality.RightOperand.Type.ToString() == "System.Int32")
                 integerType=true;
 
             // For x == 5 this produces the chain: if (x == 6) else if (x == 4) else if (x == 5).
@@ -647,8 +646,7 @@ namespace Tool
         /// </summary>
         private IStatement Traverse(LogicalNot logicalNot)
         {           
-            Statement condition = ExtractCondition((logicalNot).Operand as Expression);
-            return condition;
+            return ExtractCondition(logicalNot.Operand as Expression);
 
         }
 

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Cci;
 using System.IO;
-using System.Diagnostics.Contracts;
 using Microsoft.Cci.ILToCodeModel;
 using Microsoft.Cci.MutableCodeModel;
 
@@ -19,7 +18,7 @@ namespace Tool
                 Console.WriteLine("usage: Tool [path]fileName.ext [decompile]");
             else
             {
-                Microsoft.Cci.PeReader.DefaultHost host = new Microsoft.Cci.PeReader.DefaultHost();
+                PeReader.DefaultHost host = new PeReader.DefaultHost();
                 IModule module = host.LoadUnitFrom(args[0]) as IModule;
                 // A load that fails yields a dummy object rather than null, so both dummies are
                 // checked as well as a failed cast.

@@ -1,9 +1,5 @@
-using System;
-
 using Microsoft.Cci;
 using Microsoft.Cci.MutableCodeModel;
-
-using System.Diagnostics;
 
 namespace Tool
 {
@@ -63,11 +59,9 @@ namespace Tool
             } else if (expression as CompileTimeConstant != null) {
                 // Copy constructor gives a new node with the same value and type, so later edits
                 // to either side stay separate.
-                CompileTimeConstant cpts = new CompileTimeConstant((expression as CompileTimeConstant));
-                return cpts;
+                return new CompileTimeConstant(expression as CompileTimeConstant);
             } else if (expression as BoundExpression != null) {
-                BoundExpression be = new BoundExpression((expression as BoundExpression));
-                return be;
+                return new BoundExpression(expression as BoundExpression);
             }
 
             // Unlisted kinds fall through uncopied, so a copy of x > f(y) still shares the f(y)
@@ -100,9 +94,7 @@ namespace Tool
                 } else if (expression1 as LogicalNot != null) {
                     LogicalNot lnot = expression1 as LogicalNot,
                         lnot2 = expression2 as LogicalNot;
-                    var oeq = Equals(lnot.Operand, lnot2.Operand);
-
-                    return oeq;
+                    return Equals(lnot.Operand, lnot2.Operand);
                 } else if (expression1 as Conditional != null) {
                     Conditional cond = expression1 as Conditional,
                         cond2 = expression2 as Conditional;
