@@ -720,14 +720,12 @@ namespace Microsoft.Pex.Fitness.Implementation
             /// </summary>
             private int getFitnessValue(IExecutionNode node, int targetID)
             {
-                SafeIntDictionary<int> tfv = this.nodesTargetFitness[node];
-                return tfv[targetID];
+                return this.nodesTargetFitness[node][targetID];
             }
 
             private void removeNodeForTarget(IExecutionNode node, int targetID)
             {
-                SafeIntDictionary<int> tfv = this.nodesTargetFitness[node];
-                tfv.Remove(targetID);
+                this.nodesTargetFitness[node].Remove(targetID);
             }
 
 
@@ -802,7 +800,7 @@ namespace Microsoft.Pex.Fitness.Implementation
                     // of covered target from the frontiers
                     if (_coveredTargets != null && _coveredTargets.Contains(targetHashcode))
                     {
-                        // no nothing
+                        // nothing to do
                         continue;
                     }
 
@@ -895,8 +893,6 @@ namespace Microsoft.Pex.Fitness.Implementation
                 // from the priority lists; in that case no penalty is applied.
                 if (targetsToPriorities.ContainsKey(targetIDChosen))
                 {
-                    int ptp = targetsToPriorities[targetIDChosen];
-
                     updateTargetPriority(targetIDChosen, PriorityLossAfterOneTimeUseOfTarget);
                 }
 
@@ -909,11 +905,10 @@ namespace Microsoft.Pex.Fitness.Implementation
             /// </summary>
             private void removeNodeExceptSpecifiedInnerFrontier(IExecutionNode node, bool used, IPexSearchFrontier innerFrontierExcluded)
             {
-                SafeIntDictionary<int> tfv = this.nodesTargetFitness[node];
-                foreach (SafeKeyValuePair<int, int> kv in tfv)
+                foreach (SafeKeyValuePair<int, int> kv in this.nodesTargetFitness[node])
                 {
                     int currentTargetID = kv.Key;
-                    int currenFitness = kv.Value;
+                    int currentFitness = kv.Value;
 
                     // Coverage of other target/condition happen after flip
                     // So the targetID is not removed from targetToFrontiers
