@@ -11,9 +11,9 @@ namespace NVelocity.Test
             // runs.
             try
             {
-                NUnit.TextUI.TestRunner.Run(NVelocity.Test.AllTests.Suite);
+                NUnit.TextUI.TestRunner.Run(AllTests.Suite);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Console.Out.WriteLine(e);
             }
