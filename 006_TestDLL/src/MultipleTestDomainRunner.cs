@@ -7,11 +7,9 @@ namespace TestDLL
     {
         private ArrayList runners;
         private HashSet<MultipleTestDomainRunner> assemblies;
-        private string TestName;
+        private string testName;
         private string targetAssemblyName;
         private ArrayList arrayList = new ArrayList();
-
-        // Constructor
 
         public MultipleTestDomainRunner()
         {
@@ -23,7 +21,7 @@ namespace TestDLL
         }
 
 
-        //reserve addtional spaces before add objects
+        //reserve additional spaces before add objects
 
         private void CreateRunners_First(int count)
         {
