@@ -51,7 +51,7 @@ class SeqGenerator  : IPackage
     /// </summary>
     public static int NUM_ITERATIONS = 5; // Number of times we need to the cycle of loading.
 
-    // Specify the path to input DLLsl
+    // Specify the path to input DLLs
     // Currently, all dlls at the given location are taken as the input
     public static string DLL_LOCATION_DIR = @"C:\Work\MicrosoftPex\NETReflectorAddins\Source\MethodSeqGenerator\DLLInputs";
 
@@ -120,7 +120,7 @@ class SeqGenerator  : IPackage
         // Handlers are built after both folders are known so the buttons never appear without
         // them.
         evtSearch = new EventHandler(SequenceGenButton_Click);
-        evtSearchPreprocess = new EventHandler(ProprocessDLLButton_Click);
+        evtSearchPreprocess = new EventHandler(PreprocessDLLButton_Click);
 
         // Add the addin to the menu
         menuBarSeparator = commandbarManager.CommandBars["Tools"].Items.AddSeparator();
@@ -164,7 +164,7 @@ class SeqGenerator  : IPackage
     /// This list can be useful for quick retrieval of the classes that are part of third-party dlls
     /// or core .NET framework
     /// </summary>
-    private void ProprocessDLLButton_Click(object sender, EventArgs e)
+    private void PreprocessDLLButton_Click(object sender, EventArgs e)
     {
         // The constructor resets the static result sets, so each click produces a fresh report.
         DLLPreprocessor preProcessor = new DLLPreprocessor(serviceProvider, translatorManager);

@@ -33,7 +33,7 @@ namespace MethodSeqGenerator
             loadedAssemblies = new List<IAssembly>();
 
             // Get the IAssemblyManager
-            assemblyManager = ((IAssemblyManager)serviceProvider.GetService(typeof(IAssemblyManager)));
+            assemblyManager = (IAssemblyManager)serviceProvider.GetService(typeof(IAssemblyManager));
 
             // Fill the list of IMethodDeclarations with IMethodDeclarations from .dll file(s):
             foreach (String dllPath in dllArr)

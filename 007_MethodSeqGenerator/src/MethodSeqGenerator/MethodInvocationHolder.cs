@@ -43,11 +43,11 @@ namespace MethodSeqGenerator
             IMethodReference vMethodReference = vMethodRef.Method;
             this.methodName = vMethodReference.Name;
             this.returnType = new TypeHolder(SeqGenUtil.GetFullTypeName(vMethodReference.ReturnType.Type));
-            IExpression vr = vMethodRef.Target;
-            this.referenceClsName = SeqGenUtil.ExtractTypeHolder(vr);
+            IExpression target = vMethodRef.Target;
+            this.referenceClsName = SeqGenUtil.ExtractTypeHolder(target);
 
             // A type reference as the call target means the call is static.
-            if (vr as ITypeReferenceExpression != null)
+            if (target as ITypeReferenceExpression != null)
             {
                 //this variable is being used to invoke a static function
                 this.bStatic = true;
@@ -60,12 +60,12 @@ namespace MethodSeqGenerator
         {
             this.bPropertyReference = true;
             IPropertyReference vPropRef = value.Property;
-            IExpression vr = value.Target;
+            IExpression target = value.Target;
             IPropertyDeclaration vPropertyDeclObj = vPropRef.Resolve();
 
             this.returnType = new TypeHolder(SeqGenUtil.GetFullTypeName(vPropRef.PropertyType));
             this.methodName = vPropertyDeclObj.Name;
-            this.referenceClsName = SeqGenUtil.ExtractTypeHolder(vr);
+            this.referenceClsName = SeqGenUtil.ExtractTypeHolder(target);
 
             // Property references have no arguments. An empty list, not null, keeps
             // argStringAr.Count valid for callers.

@@ -25,19 +25,19 @@ namespace MethodSeqGenerator
         public bool AddToSequenceGroup(List<MethodInvocationHolder> methodSequence, bool includeConstructor)
         {
             List<MethodInvocationHolder> methodSeq = checkForDuplicate(methodSequence);
-            if(methodSeq==null)  //no dupliate was found
+            if(methodSeq==null)  //no duplicate was found
             {
-            SequenceStore sus = new SequenceStore();
-            sus.sequence = methodSequence;
-                    sus.frequency = 1;
-            sus.dllName = SeqGenerator.currentDLL;
-            sus.methodName = SeqGenerator.currentMethodName;
-            sus.typedeclName = SeqGenerator.currentTypeDeclarationName;
-            sus.includeConstructor = includeConstructor;
+            SequenceStore store = new SequenceStore();
+            store.sequence = methodSequence;
+                    store.frequency = 1;
+            store.dllName = SeqGenerator.currentDLL;
+            store.methodName = SeqGenerator.currentMethodName;
+            store.typedeclName = SeqGenerator.currentTypeDeclarationName;
+            store.includeConstructor = includeConstructor;
 
             
             
-                sequenceGrpList.Add(sus);
+                sequenceGrpList.Add(store);
                 return true;
  }
             else

@@ -8,8 +8,6 @@ namespace ReflectorAPP {
         /// instructions, not their targets.
         /// </summary>
         static void MainOld(string[] args) {
-            System.Collections.ArrayList arrayL = new System.Collections.ArrayList();
-
             try {
                 Console.WriteLine("\nStart method reference analysis\n");
                 // All code-model services come from this provider, so it must exist before the
