@@ -292,11 +292,11 @@ namespace Mutator
                 this.list.Add(new Pair(operation, newZero));
                 this.list.Add(new Pair(operation, newNeg));
 
-                var opp = new UnaryNegation();
+                var negation = new UnaryNegation();
                 // The wrapper holds the original node as its operand, so each of these mutants is
                 // the original expression with one operator applied on top, for example x + y
                 // becoming -(x + y).
-                opp.Operand = operation;
+                negation.Operand = operation;
 
                 var plus = new UnaryPlus();
                 plus.Operand = operation;
@@ -304,7 +304,7 @@ namespace Mutator
                 var complement = new OnesComplement();
                 complement.Operand = operation;
 
-                this.list.Add(new Pair(operation, opp));
+                this.list.Add(new Pair(operation, negation));
                 this.list.Add(new Pair(operation, plus));
                 this.list.Add(new Pair(operation, complement));
 
@@ -326,13 +326,13 @@ namespace Mutator
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
 
-                var opp = new UnaryNegation();
-                opp.Operand = operation;
+                var negation = new UnaryNegation();
+                negation.Operand = operation;
 
                 var plus = new UnaryPlus();
                 plus.Operand = operation;
 
-                list.Add(new Pair(operation, opp));
+                list.Add(new Pair(operation, negation));
                 list.Add(new Pair(operation, plus));
                
 
@@ -345,8 +345,8 @@ namespace Mutator
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
 
-                var opp = new UnaryNegation();
-                opp.Operand = operation;
+                var negation = new UnaryNegation();
+                negation.Operand = operation;
 
                 var plus = new UnaryPlus();
                 plus.Operand = operation;
@@ -354,7 +354,7 @@ namespace Mutator
                 var complement = new OnesComplement();
                 complement.Operand = operation;
 
-                list.Add(new Pair(operation, opp));
+                list.Add(new Pair(operation, negation));
                 list.Add(new Pair(operation, plus));
                 list.Add(new Pair(operation, complement));
             } else if ((operation.Type as INamespaceTypeReference).Equals(host.PlatformType.SystemInt64))
@@ -366,8 +366,8 @@ namespace Mutator
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
 
-                var opp = new UnaryNegation();
-                opp.Operand = operation;
+                var negation = new UnaryNegation();
+                negation.Operand = operation;
 
                 var plus = new UnaryPlus();
                 plus.Operand = operation;
@@ -375,7 +375,7 @@ namespace Mutator
                 var complement = new OnesComplement();
                 complement.Operand = operation;
 
-                list.Add(new Pair(operation, opp));
+                list.Add(new Pair(operation, negation));
                 list.Add(new Pair(operation, plus));
                 list.Add(new Pair(operation, complement));
             } else if ((operation.Type as INamespaceTypeReference).Equals(host.PlatformType.SystemInt8))
@@ -387,8 +387,8 @@ namespace Mutator
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
 
-                var opp = new UnaryNegation();
-                opp.Operand = operation;
+                var negation = new UnaryNegation();
+                negation.Operand = operation;
 
                 var plus = new UnaryPlus();
                 plus.Operand = operation;
@@ -396,7 +396,7 @@ namespace Mutator
                 var complement = new OnesComplement();
                 complement.Operand = operation;
 
-                list.Add(new Pair(operation, opp));
+                list.Add(new Pair(operation, negation));
                 list.Add(new Pair(operation, plus));
                 list.Add(new Pair(operation, complement));
                              
@@ -431,10 +431,10 @@ namespace Mutator
                 list.Add(new Pair(operation, newZero));
                 list.Add(new Pair(operation, newNeg));
 
-                var opp = new UnaryNegation();
+                var negation = new UnaryNegation();
                 // Wrapping a unary expression in another unary operator can give, for example,
                 // -(-x), so some mutants here are equivalent to the original.
-                opp.Operand = operation;
+                negation.Operand = operation;
 
                 var plus = new UnaryPlus();
                 plus.Operand = operation;
@@ -442,7 +442,7 @@ namespace Mutator
                 var complement = new OnesComplement();
                 complement.Operand = operation;
                 
-                list.Add(new Pair(operation, opp));
+                list.Add(new Pair(operation, negation));
                 list.Add(new Pair(operation, plus));
                 list.Add(new Pair(operation, complement));
 

@@ -307,7 +307,7 @@ namespace Mutator
 
         public BlockStatement generateExpressionMutants(IStatement statement)
         {
-            BlockStatement mutat = new BlockStatement();
+            BlockStatement mutantBlock = new BlockStatement();
             // The generator's list is shared state. It is cleared before each statement, so the
             // pairs produced belong only to this statement.
             expressionMutantGenerator.list.Clear();
@@ -351,8 +351,8 @@ namespace Mutator
                 NotEquality neofEq = new NotEquality() { LeftOperand = p.original, RightOperand = p.mutated };
                 //condition1=a!=b?
 
-                Division d = (p.mutated as Division);
-                Modulus m = (p.mutated as Modulus);
+                Division d = p.mutated as Division;
+                Modulus m = p.mutated as Modulus;
 
                 // Division by zero would throw before the comparison could run. When the mutated
                 // divisor is zero the condition is short-circuited to true, so a mutant that would
@@ -415,11 +415,11 @@ namespace Mutator
                 // Order per mutant: write its number to the executed file, flush, then test
                 // whether it differs. The flushes keep each record on disk even if later code ends
                 // the process.
-                mutat.Statements.Add(writeMutantStatement);
-                mutat.Statements.Add(flushStatement);
-                mutat.Statements.Add(condition);
+                mutantBlock.Statements.Add(writeMutantStatement);
+                mutantBlock.Statements.Add(flushStatement);
+                mutantBlock.Statements.Add(condition);
             }
-            return mutat;
+            return mutantBlock;
         }
 
         public BlockStatement generateConditionalMutants(IStatement statement)
@@ -427,17 +427,17 @@ namespace Mutator
             // Only the loop or branch condition is handed to the generator. A statement of any
             // other type leaves the list empty and yields an empty block.
             conditionMutantGenerator.list.Clear();
-            IConditionalStatement cs = (statement as ConditionalStatement);
-            IWhileDoStatement wds = (statement as WhileDoStatement);
-            IForStatement fls = (statement as ForStatement);
-            if (cs != null)
-                conditionMutantGenerator.Visit(cs.Condition);
-            else if (wds != null)
-                conditionMutantGenerator.Visit(wds.Condition);
-            else if (fls != null)
-                conditionMutantGenerator.Visit(fls.Condition);
+            IConditionalStatement conditional = statement as ConditionalStatement;
+            IWhileDoStatement whileLoop = statement as WhileDoStatement;
+            IForStatement forLoop = statement as ForStatement;
+            if (conditional != null)
+                conditionMutantGenerator.Visit(conditional.Condition);
+            else if (whileLoop != null)
+                conditionMutantGenerator.Visit(whileLoop.Condition);
+            else if (forLoop != null)
+                conditionMutantGenerator.Visit(forLoop.Condition);
 
-            BlockStatement mutat = new BlockStatement();
+            BlockStatement mutantBlock = new BlockStatement();
             for (int i = 0; i < conditionMutantGenerator.list.Count; i++)
             {
 
@@ -511,11 +511,11 @@ namespace Mutator
                 condition.TrueBranch = trueBranch;
                 condition.FalseBranch = new EmptyStatement();
 
-                mutat.Statements.Add(writeMutantStatement);
-                mutat.Statements.Add(flushStatement);
-                mutat.Statements.Add(condition);
+                mutantBlock.Statements.Add(writeMutantStatement);
+                mutantBlock.Statements.Add(flushStatement);
+                mutantBlock.Statements.Add(condition);
             }
-            return mutat;
+            return mutantBlock;
 
         }
 

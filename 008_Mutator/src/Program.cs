@@ -563,7 +563,7 @@ namespace Mutator {
 
         // The meta-program is written beside the module, its name prefixed.
         string mutatedLocation = Path.Combine(Path.GetDirectoryName(module.Location), "Mutated_" + Path.GetFileName(module.Location));
-        var peStream = System.IO.File.Create(mutatedLocation);
+        var peStream = File.Create(mutatedLocation);
 
         // A pdb is written only when one was read, since the reader also supplies source locations
         // and local scopes to the writer.
