@@ -13,7 +13,7 @@ namespace PexAvoidBranches
         /// This package registers the StateInfection service that the frontier and the tracker read
         /// from.
         /// </summary>
-        StateInfection si =null;
+        StateInfection stateInfection =null;
         /// <summary>
         /// Initializes a new <see cref="AvoidBranchesSearchAttribute"/>.
         /// </summary>
@@ -23,10 +23,10 @@ namespace PexAvoidBranches
         protected override void Load(IContainer container)
         {
             
-            si = new StateInfection();
+            stateInfection = new StateInfection();
             // The component is added before base.Load so that the service is already in the
             // container when the rest of the package loads.
-            container.AddComponent(null, si);
+            container.AddComponent(null, stateInfection);
             base.Load(container);
 
             

@@ -16,7 +16,7 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
     /// </summary>
     internal sealed class InfectionTrackingController : PexTrackingControllerBase
     {
-        static TypeEx satisfiableHelperType;
+        static TypeEx markerType;
         
         const int TopLevelMethodFrameId = 1;
         const int OtherMethodFrameId = 0;
@@ -54,8 +54,8 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
         /// </summary>
         static InfectionTrackingController()
         {
-            satisfiableHelperType = MetadataFromReflection.GetType(typeof(Dummy));
-            dummyMethod = satisfiableHelperType.GetMethod("Check", SystemTypes.Bool);
+            markerType = MetadataFromReflection.GetType(typeof(Dummy));
+            dummyMethod = markerType.GetMethod("Check", SystemTypes.Bool);
         }
 
         /// <summary>

@@ -16,17 +16,17 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
         private void foo(int[] a)
         {
             // negative example
-            int c1 = 0;
+            int matches = 0;
             int count = 0;
             for (int i = 0; i < a.Length; ++i)
             {
                 if (a[i] == i)
-                    c1++;
+                    matches++;
                 count++;
             }
             // Reaching this needs at least three elements equal to their own index, so the solver
             // has to grow the array and pick values.
-            if (c1 == 3)
+            if (matches == 3)
             {
                 PexAssert.ReachEventually();
             }
@@ -36,15 +36,15 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
         private void bar(int[] b)
         {
             // positive examples
-            int c = 0;
+            int matches = 0;
             int count = 0;
             for (int i = 0; i < b.Length; ++i)
             {
                 if (b[i] == i)
-                    c++;
+                    matches++;
                 count++;
             }
-            if (c == 3)
+            if (matches == 3)
             PexAssert.ReachEventually();
         }
         [PexMethod]
