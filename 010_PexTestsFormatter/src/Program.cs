@@ -27,12 +27,12 @@ namespace PexTestsFormatter
 
                 sw.WriteLine("\tpublic static int Main()");
                 sw.WriteLine("\t{");
-                foreach (string li in allMethodsToInvoke)
+                foreach (string call in allMethodsToInvoke)
                 {
                     // Each call gets its own try block, so one failing test does not stop the ones
                     // after it.
                     sw.WriteLine("\t\t try {");
-                    sw.WriteLine("\t\t\t" + li);
+                    sw.WriteLine("\t\t\t" + call);
                     sw.WriteLine("\t\t } catch(System.Exception) {}");
                     sw.WriteLine("");
                 }
@@ -112,10 +112,10 @@ namespace PexTestsFormatter
             // Subfolders are walked here rather than through the file list, which holds only
             // files.
             string[] dirs = Directory.GetDirectories(dirName);
-            foreach (string dirs2 in dirs)
+            foreach (string dir in dirs)
             {
-                processDir(dirs2);
+                processDir(dir);
             }
-        } //end proccessdir();
+        }
     }
 }
