@@ -5,7 +5,7 @@ using Xunit;
 namespace Tests
 {
     [Collection("Serial")]
-    public class Part010Tests
+    public class PexTestsFormatterTests
     {
         static string Run(params string[] args)
         {
