@@ -53,7 +53,7 @@ namespace Tests
             var addin = new RegTestingAddin();
             var window = new Form();
             addin.Load(new ApplicationManager(window));
-            var ui = new NewProject.expressUI(new ApplicationManager(window), addin);
+            var ui = new RegressionTestingFramework.ui.expressUI(new ApplicationManager(window), addin);
             var boxes = ui.Controls[0].Controls.OfType<TextBox>().ToList();
             new[] { Compiler.Compile(program, "Calc.exe"), Compiler.Compile(modified, "Calc.exe"), "Calc", "TestMain", Path.Combine(dir, "out.txt") }.Select((text, i) => boxes[i].Text = text).ToList();
             using (ReflectorHostTests.CloseDialogs(window))

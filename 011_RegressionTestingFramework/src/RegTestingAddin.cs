@@ -39,7 +39,7 @@ namespace RegressionTestingFramework
 		private ICommandBar assemblyCommandBar;
         private List<ICommandBarItem> commandBarItems;
         private Dictionary<IMethodDeclaration, InstructionGraph> instructionGraphs;
-        private HashSet<IAssembly> referredAssemblied;
+        private HashSet<IAssembly> referredAssemblies;
         public GViewer graphViewer;
         
         public void Load(IServiceProvider serviceProvider)
@@ -181,13 +181,13 @@ namespace RegressionTestingFramework
         {
             // A separate application manager gives this run its own assembly manager, apart from
             // the host's service provider.
-            IServiceProvider serviceProvider2 = new ApplicationManager(null);
+            IServiceProvider runServiceProvider = new ApplicationManager(null);
             // Each run starts without the types and graphs of an earlier one.
             modifiedTypes.Clear();
             instructionGraphs.Clear();
-            IAssemblyManager assemblyManager = (IAssemblyManager)serviceProvider2.GetService(typeof(IAssemblyManager));
+            IAssemblyManager assemblyManager = (IAssemblyManager)runServiceProvider.GetService(typeof(IAssemblyManager));
             IAssembly modifiedAssembly = assemblyManager.LoadFile(modifiedAssemblyPath);
-            referredAssemblied = getReferenceAssemblies(modifiedAssembly, 1); // to store all the reffered assemnlies...
+            referredAssemblies = getReferenceAssemblies(modifiedAssembly, 1); // to store all the referred assemblies...
             drawGraphForMethod(assemblyManager, modifiedAssemblyPath, "Parser", "ParseAttributeModifiers");
             ITypeDeclaration classUnderTestDecl = null;
             drawGraphForMethod(assemblyManager, modifiedAssemblyPath, "ExpressionParser", "ParseFactor");
@@ -220,14 +220,11 @@ namespace RegressionTestingFramework
             Dictionary<IMethodDeclaration, List<DiffResultSpan>> differences = diffFinder.Differences;
             // get the final modified assembly..
             IAssembly assembly = diffFinder.getAssembly;
-            int count = methodsInChangedClass.Count;
-            int b = 0;
             Dictionary<IMethodDeclaration, IMethodDeclaration> mod2Orig = diffFinder.getMod2Orig;
             List<IMethodDeclaration> getMethodsInModifiedClass = diffFinder.getMethodsInModifiedAssembly[classUnderTestDecl];
             // just for the particular class in which we are making changes to...(Changed Class)
             foreach (IMethodDeclaration modifiedMethod in methodsInChangedClass)
             {
-                String methodName = modifiedMethod.Name;
                 /*
                  * only the main method is processed here,
                  * all other methods are skipped
@@ -246,7 +243,6 @@ namespace RegressionTestingFramework
                     //orig method could be the modifiedMethod
                     mod2Orig.TryGetValue(modifiedMethod, out origMethod);
 
-                    string methodNameee = modifiedMethod.Name;
                     if (origMethod == null)
                         throw new Exception("Orig Cannot be null here");
 
@@ -271,8 +267,8 @@ namespace RegressionTestingFramework
             }
             // Graphs from every drawGraphForMethod and Main call above end up in instructionGraphs
             // and are passed on together.
-            AssemblyGraphTraversal assGraph = new AssemblyGraphTraversal(instructionGraphs, modifiedTypes,
-                diffFinder, referredAssemblied);
+            AssemblyGraphTraversal traversal = new AssemblyGraphTraversal(instructionGraphs, modifiedTypes,
+                diffFinder, referredAssemblies);
 
         }
         private void makeInstructionGraph(IMethodDeclaration modifiedMethod, Microsoft.Msagl.Drawing.Graph g,
@@ -283,8 +279,7 @@ namespace RegressionTestingFramework
             // just building the graph....
             graphPopulator.BuildGraphFromMethod(modifiedMethod);
             // making a new dictionary of modified methods and the instruction graph...
-            instructionGraphs.Add(modifiedMethod, graphPopulator.Graph); // Putting the whole mstuff together...
-            int i = graphPopulator.Graph.ChangedVertices.Count;
+            instructionGraphs.Add(modifiedMethod, graphPopulator.Graph); // Putting the whole stuff together...
             // One viewer instance is shared: each call swaps in the new graph and moves the
             // control into a fresh form.
             graphViewer.Graph = g;
@@ -314,7 +309,7 @@ namespace RegressionTestingFramework
             // The window is added under a fixed key and then looked up by that key; a failure to
             // show it is reported in a message box instead of being thrown.
             this.windowManager.Windows.Add("Reflector.SilverlightBrowser",
-                new NewProject.expressUI(_serviceProvider, this), "eXpress");
+                new RegressionTestingFramework.ui.expressUI(_serviceProvider, this), "eXpress");
 
 
             try

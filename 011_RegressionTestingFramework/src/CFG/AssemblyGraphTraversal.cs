@@ -34,8 +34,8 @@ namespace RegressionTestingFramework.CFG
          /// exactly when their type, method, offset, next and not-next strings match.
          /// </summary>
          Dictionary<Edge, Edge> callReturnEdgeMap = new Dictionary<Edge, Edge>();
-        HashSet<String> relavantBranches = new HashSet<string>();
-        HashSet<String> irrelavantBranchesForPropagation = new HashSet<string>();
+        HashSet<String> relevantBranches = new HashSet<string>();
+        HashSet<String> irrelevantBranchesForPropagation = new HashSet<string>();
          NewDifferenceFinder diff;
          IMethodDeclaration currentMethod;
          ITypeDeclaration currentType;
@@ -65,7 +65,7 @@ namespace RegressionTestingFramework.CFG
          List<String> callStack = new List<string>();
         private bool isChangedMethodEncounteredFirstTime = true;
         private bool isChangedMethodEncountered = false;
-        public HashSet<String> IrrelavantBranchesWithNextBranch = new HashSet<string>();
+        public HashSet<String> IrrelevantBranchesWithNextBranch = new HashSet<string>();
         /// <summary>
         /// Set by every GetType call. It tells whether the last type that was found came from a
         /// referenced assembly rather than from declaredTypes.
@@ -143,7 +143,7 @@ namespace RegressionTestingFramework.CFG
 
 
 
-            // Also fills relavantBranches and irrelavantBranchesForPropagation, which the next
+            // Also fills relevantBranches and irrelevantBranchesForPropagation, which the next
             // write and the statistics depend on.
             HashSet<String> temp = getIrrelevantBranchesInGraphUsigDFS(entryGraph);
 
@@ -153,15 +153,15 @@ namespace RegressionTestingFramework.CFG
 
             // Each write uses File.CreateText, so an existing file at that path is overwritten,
             // not appended to.
-            writeIrrelavantBranchesToFile(temp);
-            writeIrrelavantBranchesToFile(irrelavantBranchesForPropagation,"c:\\irrelavantBranchesForPropagation.diff");
+            writeIrrelevantBranchesToFile(temp);
+            writeIrrelevantBranchesToFile(irrelevantBranchesForPropagation,"c:\\irrelavantBranchesForPropagation.diff");
              end = DateTime.Now;
              total = end - start;
              totalMilliSec = end.Millisecond - start.Millisecond;
 
 
 
-             MessageBox.Show("Stats: \n Graph size = " + vertices + "," + edges + "\n#Changed Vertices = " + entryGraph.ChangedVertices.Count + "\n #Relevant Branches = " + relavantBranches.Count+ "\n #Irrelevant Branches = " + temp.Count + "\nTotal Time Taken: " + total);
+             MessageBox.Show("Stats: \n Graph size = " + vertices + "," + edges + "\n#Changed Vertices = " + entryGraph.ChangedVertices.Count + "\n #Relevant Branches = " + relevantBranches.Count+ "\n #Irrelevant Branches = " + temp.Count + "\nTotal Time Taken: " + total);
         }
 
         /// <summary>
@@ -510,10 +510,10 @@ namespace RegressionTestingFramework.CFG
             graph = g;
             HashSet<InstructionVertex> branchingNodes = g.Branches;
             HashSet<InstructionVertex> changedVertices = g.ChangedVertices;
-            HashSet<String> irrelavantBranches = new HashSet<string>();
+            HashSet<String> irrelevantBranches = new HashSet<string>();
             DepthFirstSearch depthFirstSearch = new DepthFirstSearch(g);
             DepthFirstSearchFromChange depthFirstSearchFromChange = new DepthFirstSearchFromChange(g);
-            HashSet<String> relavantBranch = new HashSet<string>();
+            HashSet<String> relevantBranch = new HashSet<string>();
             float perc = 0;
             foreach (InstructionVertex v in branchingNodes)
             {
@@ -540,10 +540,10 @@ namespace RegressionTestingFramework.CFG
                         else
                             notNextOffset = target.Instruction.Offset;
                     }
-                    AddIrrelaventBranch(irrelavantBranches, v, nextOffset, notNextOffset);
-                    AddIrrelaventBranch(irrelavantBranches, v, notNextOffset, nextOffset);
-                    CheckIrrelavantforPropagation(g, depthFirstSearchFromChange, v, nextOffset, notNextOffset);
-                    CheckIrrelavantforPropagation(g, depthFirstSearchFromChange, v, notNextOffset, nextOffset);
+                    AddIrrelevantBranch(irrelevantBranches, v, nextOffset, notNextOffset);
+                    AddIrrelevantBranch(irrelevantBranches, v, notNextOffset, nextOffset);
+                    CheckIrrelevantforPropagation(g, depthFirstSearchFromChange, v, nextOffset, notNextOffset);
+                    CheckIrrelevantforPropagation(g, depthFirstSearchFromChange, v, notNextOffset, nextOffset);
                     continue;
                 }
 
@@ -579,8 +579,8 @@ namespace RegressionTestingFramework.CFG
                     {
                         // Keys are recorded as (next = side taken, notNext = side removed). Here
                         // taking edge2 cannot reach a change.
-                        AddIrrelaventBranch(irrelavantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
-                        CheckIrrelavantforPropagation(g, depthFirstSearchFromChange, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
+                        AddIrrelevantBranch(irrelevantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
+                        CheckIrrelevantforPropagation(g, depthFirstSearchFromChange, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
                         // Must be restored before edge2 is tested, or v would have no out-edges
                         // and the degree check would throw.
                         Edge e = g.AddEdge(v, nextVertexAfterBranch);
@@ -590,7 +590,7 @@ namespace RegressionTestingFramework.CFG
                     }
                     else
                     {
-                            AddRelaventBranch(relavantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
+                            AddRelevantBranch(relevantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
                         Edge e = g.AddEdge(v, nextVertexAfterBranch);
 
                         if (v.Populator.Graph.OutDegree(v) != 2)
@@ -606,8 +606,8 @@ namespace RegressionTestingFramework.CFG
                     depthFirstSearch.resetDFS();
                     if (!isReachableToChangedRegion(g, v,depthFirstSearch))
                     {
-                            AddIrrelaventBranch(irrelavantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
-                            CheckIrrelavantforPropagation(g, depthFirstSearchFromChange, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
+                            AddIrrelevantBranch(irrelevantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
+                            CheckIrrelevantforPropagation(g, depthFirstSearchFromChange, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
                             Edge e = g.AddEdge(v, nextVertexAfterBranch);
 
                             if (g.OutDegree(v) != 2)
@@ -615,41 +615,41 @@ namespace RegressionTestingFramework.CFG
                     }
                     else
                     {
-                        relavantBranch.Add(v + "");
-                        AddRelaventBranch(relavantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
+                        relevantBranch.Add(v + "");
+                        AddRelevantBranch(relevantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
                         Edge e = g.AddEdge(v, nextVertexAfterBranch);
 
                     }
                 }
             }
 
-            // A key found relevant anywhere wins. relavantBranches is a field, so the keys it
+            // A key found relevant anywhere wins. relevantBranches is a field, so the keys it
             // removes include those added by earlier calls.
-            IEnumerator t = relavantBranches.GetEnumerator();
+            IEnumerator t = relevantBranches.GetEnumerator();
             while (t.MoveNext())
             {
                 string s = (string)t.Current;
-                if (irrelavantBranches.Contains(s))
-                    irrelavantBranches.Remove(s);
-                if (irrelavantBranchesForPropagation.Contains(s))
-                    irrelavantBranchesForPropagation.Remove(s);
+                if (irrelevantBranches.Contains(s))
+                    irrelevantBranches.Remove(s);
+                if (irrelevantBranchesForPropagation.Contains(s))
+                    irrelevantBranchesForPropagation.Remove(s);
             }
-            return irrelavantBranches;
+            return irrelevantBranches;
         }
         /// <summary>
-        /// The key is built the same way as in AddRelaventBranch, so the same branch side produces
+        /// The key is built the same way as in AddRelevantBranch, so the same branch side produces
         /// an equal string.
         /// </summary>
-        private bool isRelavant(HashSet<string> relavantBranches, InstructionVertex v, int nextOffset, int notNextOffset)
+        private bool isRelevant(HashSet<string> relevantBranches, InstructionVertex v, int nextOffset, int notNextOffset)
         {
             BranchingNode b = new BranchingNode(v.ContainingType, v.ContainingMethod, v.Instruction.Offset);
 
             b.NextOffset = nextOffset;
             b.NotNextOffset = notNextOffset;
-            return relavantBranches.Contains(b.ToString());
+            return relevantBranches.Contains(b.ToString());
 
         }
-        private void writeIrrelavantBranchesToFile(HashSet<string> branches)
+        private void writeIrrelevantBranchesToFile(HashSet<string> branches)
         {
                StreamWriter SW = File.CreateText(fileName);
                IEnumerator i = branches.GetEnumerator();
@@ -658,7 +658,7 @@ namespace RegressionTestingFramework.CFG
                SW.Close();
 
         }
-        private void writeIrrelavantBranchesToFile(HashSet<string> branches,string file)
+        private void writeIrrelevantBranchesToFile(HashSet<string> branches,string file)
         {
             StreamWriter SW = File.CreateText(file);
             IEnumerator i = branches.GetEnumerator();
@@ -667,28 +667,28 @@ namespace RegressionTestingFramework.CFG
             SW.Close();
 
         }
-        private void AddRelaventBranch(HashSet<string> relavantBranches, InstructionVertex v, int nextOffset, int notNextOffset)
+        private void AddRelevantBranch(HashSet<string> relevantBranches, InstructionVertex v, int nextOffset, int notNextOffset)
         {
             BranchingNode b = new BranchingNode(v.ContainingType, v.ContainingMethod, v.Instruction.Offset);
 
             b.NextOffset = nextOffset;
             b.NotNextOffset = notNextOffset;
-            relavantBranches.Add(b.ToString());
+            relevantBranches.Add(b.ToString());
         }
 
-        private bool containsBranch(HashSet<string> relavantBranches, InstructionVertex v, int nextOffset, int notNextOffset)
+        private bool containsBranch(HashSet<string> relevantBranches, InstructionVertex v, int nextOffset, int notNextOffset)
         {
             BranchingNode b = new BranchingNode(v.ContainingType, v.ContainingMethod, v.Instruction.Offset);
 
             b.NextOffset = nextOffset;
             b.NotNextOffset = notNextOffset;
-            if (relavantBranches.Contains(b.ToString()))
+            if (relevantBranches.Contains(b.ToString()))
                 return true;
             else
                 return false;
 
         }
-        private void AddIrrelaventBranch(HashSet<string> branches, InstructionVertex v, int nextOffset, int notNextOffset)
+        private void AddIrrelevantBranch(HashSet<string> branches, InstructionVertex v, int nextOffset, int notNextOffset)
         {
             BranchingNode b = new BranchingNode(v.ContainingType, v.ContainingMethod, v.Instruction.Offset);
 
@@ -732,19 +732,19 @@ namespace RegressionTestingFramework.CFG
         /// Records the branch side when no changed vertex has a path to v, meaning effects of the
         /// change cannot flow into this branch.
         /// </summary>
-        private void CheckIrrelavantforPropagation(InstructionGraph g, DepthFirstSearchFromChange DFS, InstructionVertex v, int offset1, int offset2)
+        private void CheckIrrelevantforPropagation(InstructionGraph g, DepthFirstSearchFromChange DFS, InstructionVertex v, int offset1, int offset2)
         {
             DFS.resetDFS();
             // Unreachable caches vertices already proved unreachable from every change, which
             // saves the searches.
             if (DFS.Unreachable.Contains(v))
-                AddIrrelaventForPropagationBranch(irrelavantBranchesForPropagation, v, offset1, offset2);
+                AddIrrelevantForPropagationBranch(irrelevantBranchesForPropagation, v, offset1, offset2);
             else {
                 if (!isChangedRegionReachable(g, v, DFS))
-                    AddIrrelaventForPropagationBranch(irrelavantBranchesForPropagation, v, offset1, offset2);
+                    AddIrrelevantForPropagationBranch(irrelevantBranchesForPropagation, v, offset1, offset2);
             }
         }
-        private static void AddIrrelaventForPropagationBranch(HashSet<string> branches, InstructionVertex v, int nextOffset, int notNextOffset)
+        private static void AddIrrelevantForPropagationBranch(HashSet<string> branches, InstructionVertex v, int nextOffset, int notNextOffset)
         {
             BranchingNode b = new BranchingNode(v.ContainingType, v.ContainingMethod, v.Instruction.Offset);
 
@@ -929,24 +929,22 @@ namespace RegressionTestingFramework.CFG
 
             //also search through external libraries
             IEnumerator<IAssembly> i = referencedAssemblies.GetEnumerator();
-            int f = 0;
             while (i.MoveNext())
             {
                 
-                f++;
-                IAssembly ass = i.Current;
+                IAssembly assembly = i.Current;
                 // Null entries in referencedAssemblies are skipped.
-                if (ass == null)
+                if (assembly == null)
                 { 
                     continue;
                 }
-                foreach (IModule module in ass.Modules)
+                foreach (IModule module in assembly.Modules)
                 {
-                    foreach (ITypeDeclaration j in module.Types)
+                    foreach (ITypeDeclaration typeDeclaration in module.Types)
                     {
-                        if (j.Name.Equals(type))
+                        if (typeDeclaration.Name.Equals(type))
                         {
-                            methodIn = j;
+                            methodIn = typeDeclaration;
                             isExternalType = true;
                             return true;
                         }
@@ -958,7 +956,7 @@ namespace RegressionTestingFramework.CFG
 
         }
         /// <summary>
-        /// Irrelavant branches are the branches which do not affect the flow in the modified part interprocedurally.
+        /// Irrelevant branches are the branches which do not affect the flow in the modified part interprocedurally.
         /// </summary>
         /// <returns></returns>
         private Dictionary<string, BranchingNode> getIrrelevantBranches(InstructionGraph graph)
@@ -1084,7 +1082,7 @@ namespace RegressionTestingFramework.CFG
 
         /// <summary>
         /// Unit weights make any finite Dijkstra distance mean the vertex is reachable. A branch
-        /// with infinite distance to every changed vertex goes into irrelavantNodes.
+        /// with infinite distance to every changed vertex goes into irrelevantNodes.
         /// </summary>
         private void doesPathExist(InstructionGraph g,Reflector.Graph.Graphs.InstructionVertex u, Reflector.Graph.Graphs.InstructionVertex t)
         {
@@ -1099,7 +1097,7 @@ namespace RegressionTestingFramework.CFG
             }
 
 
-            List<InstructionVertex> irrelavantNodes = new List<InstructionVertex>();
+            List<InstructionVertex> irrelevantNodes = new List<InstructionVertex>();
 
             //Find out all the branch inctructions for which the distance from the changes nodes is infinity
             foreach (InstructionVertex v in branchingNodes)
@@ -1126,7 +1124,7 @@ namespace RegressionTestingFramework.CFG
                 }
 
                 if (!isChanged)
-                    irrelavantNodes.Add(v);
+                    irrelevantNodes.Add(v);
 
             }
         }
@@ -1139,7 +1137,7 @@ namespace RegressionTestingFramework.CFG
             HashSet<Reflector.Graph.Graphs.InstructionVertex> branchingNodes = g.Branches;
             HashSet<Reflector.Graph.Graphs.InstructionVertex> changedVertices = g.ChangedVertices;
 
-            List<InstructionVertex> irrelavantNodes = new List<InstructionVertex>();
+            List<InstructionVertex> irrelevantNodes = new List<InstructionVertex>();
             DepthFirstSearch depthFirstSearch = new DepthFirstSearch(g);
 
             //Find out all the branch inctructions from which no changed node can be reached
@@ -1162,7 +1160,7 @@ namespace RegressionTestingFramework.CFG
                 }
                 
                 if (!isPathExist)
-                    irrelavantNodes.Add(v);
+                    irrelevantNodes.Add(v);
 
             }
         }
@@ -1195,7 +1193,7 @@ namespace RegressionTestingFramework.CFG
         {
             HashSet<Reflector.Graph.Graphs.InstructionVertex> branchingNodes = g.Branches;
             HashSet<Reflector.Graph.Graphs.InstructionVertex> changedVertices = g.ChangedVertices;
-            HashSet<String> irrelavantBranches = new HashSet<string>();
+            HashSet<String> irrelevantBranches = new HashSet<string>();
             QuickGraph.Collections.EdgeDoubleDictionary weights = new EdgeDoubleDictionary();
 
 
@@ -1227,8 +1225,8 @@ namespace RegressionTestingFramework.CFG
                             else
                                 notNextOffset = target.Instruction.Offset;
                         }
-                        AddIrrelaventBranch(irrelavantBranches, v, nextOffset, notNextOffset);
-                        AddIrrelaventBranch(irrelavantBranches, v, notNextOffset, nextOffset);
+                        AddIrrelevantBranch(irrelevantBranches, v, nextOffset, notNextOffset);
+                        AddIrrelevantBranch(irrelevantBranches, v, notNextOffset, nextOffset);
                     }
                     else
                     {
@@ -1258,8 +1256,8 @@ namespace RegressionTestingFramework.CFG
                         {
                             // Here the edge1 side is recorded as relevant and the edge2 side as
                             // irrelevant, with keys in the (taken, removed) order.
-                            AddRelaventBranch(relavantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
-                            AddIrrelaventBranch(irrelavantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex) edge1.Target).Instruction.Offset);
+                            AddRelevantBranch(relevantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
+                            AddIrrelevantBranch(irrelevantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex) edge1.Target).Instruction.Offset);
                             Edge e = g.AddEdge(v, nextVertexAfterBranch); 
                             weights.Add(e, 1);
                             if (v.Populator.Graph.OutDegree(v) != 2)
@@ -1279,8 +1277,8 @@ namespace RegressionTestingFramework.CFG
                                 throw new Exception("Degree of v expected to Be 1");
                             if (!isReachableToChangedRegion(g, v, shortestPathD))
                             {
-                                AddRelaventBranch(relavantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
-                                AddIrrelaventBranch(irrelavantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex) edge2.Target).Instruction.Offset);
+                                AddRelevantBranch(relevantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex)edge1.Target).Instruction.Offset);
+                                AddIrrelevantBranch(irrelevantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex) edge2.Target).Instruction.Offset);
                                 e = g.AddEdge(v, nextVertexAfterBranch);
                                 weights.Add(e, 1);
                                 if (g.OutDegree(v) != 2)
@@ -1290,8 +1288,8 @@ namespace RegressionTestingFramework.CFG
                             {
                                 // Both sides can reach a change on their own, so both orderings
                                 // are relevant.
-                                AddRelaventBranch(relavantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
-                                AddRelaventBranch(relavantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex) edge1.Target).Instruction.Offset);
+                                AddRelevantBranch(relevantBranches, v, ((InstructionVertex)edge1.Target).Instruction.Offset, ((InstructionVertex)edge2.Target).Instruction.Offset);
+                                AddRelevantBranch(relevantBranches, v, ((InstructionVertex)edge2.Target).Instruction.Offset, ((InstructionVertex) edge1.Target).Instruction.Offset);
                                 e = g.AddEdge(v, nextVertexAfterBranch);
                                 weights.Add(e, 1);
 
@@ -1300,7 +1298,7 @@ namespace RegressionTestingFramework.CFG
                     }
                 }
             
-            return irrelavantBranches;
+            return irrelevantBranches;
         }
 
         /// <summary>

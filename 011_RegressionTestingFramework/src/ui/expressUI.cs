@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using RegressionTestingFramework;
 
-namespace NewProject
+namespace RegressionTestingFramework.ui
 {
     /// <summary>
     /// The add-in's window: the original and the modified assembly, the class under test, the
