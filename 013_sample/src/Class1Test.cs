@@ -23,8 +23,7 @@ namespace sample
         [PexMethod]
         public int sum(int a, int b)
         {
-            int c = Class1.sum(a, b);
-            return c;
+            return Class1.sum(a, b);
         }
 
         /// <summary>
