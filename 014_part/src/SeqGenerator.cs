@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Reflector;
 using Reflector.CodeModel;
 
@@ -17,7 +16,7 @@ internal class SeqGenerator : IPackage
 
         // The handler is kept in a field so the exact delegate instance given to AddButton stays
         // reachable by the package.
-        this.evtSearch = new System.EventHandler(SequenceGenButton_Click);
+        this.evtSearch = new EventHandler(SequenceGenButton_Click);
 
         // The separator is added before the button, so it sits between the existing Tools entries
         // and "Generate Sequence".
