@@ -25,7 +25,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Part014ItemShowsItsMessageAndUnloads()
+        public void SeqGeneratorItemShowsItsMessageAndUnloads()
         {
             var window = new Form();
             var packages = ReflectorHost.Program.Load(System.Reflection.Assembly.Load("SeqGenerator"), new ApplicationManager(window));
