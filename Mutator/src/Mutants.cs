@@ -160,8 +160,7 @@ namespace Mutator
                         Target= new TargetExpression() { Definition = addedType.Fields.ElementAt(fieldCount - 2) },
                         Source = mutantFileCreation
                     };
-                    var s1 = new ExpressionStatement { Expression = writeMutated };
-                    newBlockStatement.Statements.Add(s1);
+                    newBlockStatement.Statements.Add(new ExpressionStatement { Expression = writeMutated });
 
 
                     var origFileCreation = new CreateObjectInstance();
@@ -173,8 +172,7 @@ namespace Mutator
                         Target = new TargetExpression() { Definition = addedType.Fields.ElementAt(fieldCount - 1) },
                         Source = origFileCreation
                     };
-                    var s2 = new ExpressionStatement { Expression = writeOrig };
-                    newBlockStatement.Statements.Add(s2);
+                    newBlockStatement.Statements.Add(new ExpressionStatement { Expression = writeOrig });
 
                 }
 
