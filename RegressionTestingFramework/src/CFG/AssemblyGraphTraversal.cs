@@ -651,20 +651,20 @@ namespace RegressionTestingFramework.CFG
         }
         private void writeIrrelevantBranchesToFile(HashSet<string> branches)
         {
-               StreamWriter SW = File.CreateText(fileName);
+               StreamWriter writer = File.CreateText(fileName);
                IEnumerator i = branches.GetEnumerator();
                while (i.MoveNext())
-                   SW.WriteLine(i.Current);
-               SW.Close();
+                   writer.WriteLine(i.Current);
+               writer.Close();
 
         }
         private void writeIrrelevantBranchesToFile(HashSet<string> branches,string file)
         {
-            StreamWriter SW = File.CreateText(file);
+            StreamWriter writer = File.CreateText(file);
             IEnumerator i = branches.GetEnumerator();
             while (i.MoveNext())
-                SW.WriteLine(i.Current);
-            SW.Close();
+                writer.WriteLine(i.Current);
+            writer.Close();
 
         }
         private void AddRelevantBranch(HashSet<string> relevantBranches, InstructionVertex v, int nextOffset, int notNextOffset)

@@ -166,20 +166,20 @@ namespace RegressionTestingFramework.Diff
         /// </summary>
         private bool AreArgsEqual(IParameterDeclarationCollection args1, IParameterDeclarationCollection args2)
         {
-            var Iterator1 = args1.GetEnumerator();
-            var Itertator2 = args2.GetEnumerator();
+            var iterator1 = args1.GetEnumerator();
+            var iterator2 = args2.GetEnumerator();
 
-            while (Iterator1.MoveNext())
+            while (iterator1.MoveNext())
             {
-                IParameterDeclaration param1 = (IParameterDeclaration)Iterator1.Current;
+                IParameterDeclaration param1 = (IParameterDeclaration)iterator1.Current;
                 IType paramType1 = param1.ParameterType;
                 string paramTypeName1 = paramType1.ToString();
 
                 // The second list ran out first, so it is shorter.
-                if (!Itertator2.MoveNext())
+                if (!iterator2.MoveNext())
                     return false;
 
-                IParameterDeclaration param2 = (IParameterDeclaration)Itertator2.Current;
+                IParameterDeclaration param2 = (IParameterDeclaration)iterator2.Current;
 
                 IType paramType2 = param2.ParameterType;
                 string paramTypeName2 = paramType2.ToString();
@@ -189,7 +189,7 @@ namespace RegressionTestingFramework.Diff
             }
 
             // Anything left in the second list means it is longer.
-            if (Itertator2.MoveNext())
+            if (iterator2.MoveNext())
                 return false;
 
             return true;
@@ -330,8 +330,8 @@ namespace RegressionTestingFramework.Diff
         {
             // A new manager per call, and the assembly is unloaded before returning, so the
             // collected declarations are used after their assembly is unloaded.
-            IServiceProvider Service = new ApplicationManager(null);
-            IAssemblyManager assemblyManager = (IAssemblyManager)Service.GetService(typeof(IAssemblyManager));
+            IServiceProvider serviceProvider = new ApplicationManager(null);
+            IAssemblyManager assemblyManager = (IAssemblyManager)serviceProvider.GetService(typeof(IAssemblyManager));
             assembly = assemblyManager.LoadFile(assemblyPath);
             Console.WriteLine("Assembly: " + assembly);
 
