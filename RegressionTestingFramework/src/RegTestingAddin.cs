@@ -103,8 +103,8 @@ namespace RegressionTestingFramework
                             // file name. For example, "C:\lib\Foo.dll" with name "Foo" gives
                             // "C:\lib\".
                             string path = assembly.Location;
-                            string nameAss = assembly.Name + ".dll";
-                            int index = path.IndexOf(nameAss);
+                            string assemblyFileName = assembly.Name + ".dll";
+                            int index = path.IndexOf(assemblyFileName);
                             string folderLocation = path.Substring(0, index);
                             // The list is reread for every reference. A missing file throws here,
                             // and the starting assembly's own folder is always searched as well.
@@ -120,9 +120,9 @@ namespace RegressionTestingFramework
                     }
                 }
 
-                foreach (IAssembly ass in newSet)
+                foreach (IAssembly referencedAssembly in newSet)
                 {
-                    helperList.Add(ass);
+                    helperList.Add(referencedAssembly);
                 }
 
                 // A pass that adds no new assembly means the reference closure is complete, so

@@ -145,7 +145,7 @@ namespace RegressionTestingFramework.CFG
 
             // Also fills relevantBranches and irrelevantBranchesForPropagation, which the next
             // write and the statistics depend on.
-            HashSet<String> temp = getIrrelevantBranchesInGraphUsigDFS(entryGraph);
+            HashSet<String> irrelevantBranches = getIrrelevantBranchesInGraphUsingDFS(entryGraph);
 
 
 
@@ -153,7 +153,7 @@ namespace RegressionTestingFramework.CFG
 
             // Each write uses File.CreateText, so an existing file at that path is overwritten,
             // not appended to.
-            writeIrrelevantBranchesToFile(temp);
+            writeIrrelevantBranchesToFile(irrelevantBranches);
             writeIrrelevantBranchesToFile(irrelevantBranchesForPropagation,"c:\\irrelavantBranchesForPropagation.diff");
              end = DateTime.Now;
              total = end - start;
@@ -161,7 +161,7 @@ namespace RegressionTestingFramework.CFG
 
 
 
-             MessageBox.Show("Stats: \n Graph size = " + vertices + "," + edges + "\n#Changed Vertices = " + entryGraph.ChangedVertices.Count + "\n #Relevant Branches = " + relevantBranches.Count+ "\n #Irrelevant Branches = " + temp.Count + "\nTotal Time Taken: " + total);
+             MessageBox.Show("Stats: \n Graph size = " + vertices + "," + edges + "\n#Changed Vertices = " + entryGraph.ChangedVertices.Count + "\n #Relevant Branches = " + relevantBranches.Count+ "\n #Irrelevant Branches = " + irrelevantBranches.Count + "\nTotal Time Taken: " + total);
         }
 
         /// <summary>
@@ -417,7 +417,7 @@ namespace RegressionTestingFramework.CFG
                     v.Populator = graph.Populator;
                     graph.AddVertex(v);
                     // Conditional branches collected here become the candidates in
-                    // getIrrelevantBranchesInGraphUsigDFS.
+                    // getIrrelevantBranchesInGraphUsingDFS.
                     if(v.Populator.flow(v.Instruction.Code) == FlowControl.Cond_Branch)
                         graph.Branches.Add(v);
                 }
@@ -504,7 +504,7 @@ namespace RegressionTestingFramework.CFG
         /// Every removed edge is added back, so the graph has the same shape afterwards, though
         /// with new Edge objects.
         /// </summary>
-        public HashSet<String> getIrrelevantBranchesInGraphUsigDFS(InstructionGraph g)
+        public HashSet<String> getIrrelevantBranchesInGraphUsingDFS(InstructionGraph g)
         {
             // Stored in the field graph because FindNextBranchingNode reads it.
             graph = g;

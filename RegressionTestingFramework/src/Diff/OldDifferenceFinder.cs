@@ -191,10 +191,10 @@ namespace RegressionTestingFramework.Diff
                 differences = new List<DiffResultSpan>();
 
                 // getDiff returns null on failure, and the method then has no spans.
-                ArrayList arr = getDiff(origMethod, modMethod);
+                ArrayList spans = getDiff(origMethod, modMethod);
 
-                if (arr != null)
-                foreach (DiffResultSpan drs in arr)
+                if (spans != null)
+                foreach (DiffResultSpan drs in spans)
 
                 {
 
@@ -204,15 +204,15 @@ namespace RegressionTestingFramework.Diff
 
 
 
-                List<DiffResultSpan> tmp;
+                List<DiffResultSpan> existing;
 
 
 
                 // Adds only the first diff list for each original method; the check guards
                 // Dictionary.Add against a duplicate key.
-                this.differenceMap.TryGetValue(origMethod,out tmp);
+                this.differenceMap.TryGetValue(origMethod,out existing);
 
-                if (tmp == null)
+                if (existing == null)
 
                 {
 
