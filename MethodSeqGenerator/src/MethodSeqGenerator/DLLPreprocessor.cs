@@ -154,10 +154,10 @@ namespace MethodSeqGenerator
         {
             try
             {
-                ITypeReference fieldTypeRef = ((IFieldReference)value).FieldType as ITypeReference;
+                ITypeReference fieldTypeRef = value.FieldType as ITypeReference;
                 DLLPreprocessor.AddToExternalClassList(fieldTypeRef.Namespace.ToString() + "." + fieldTypeRef.Name.ToString(), fieldTypeRef.Namespace.ToString());                
             }
-            catch (Exception e1)
+            catch (Exception)
             {
             }
 
@@ -168,10 +168,10 @@ namespace MethodSeqGenerator
         {
             try
             {
-                ITypeReference fieldTypeRef = value.PropertyType as ITypeReference;
-                DLLPreprocessor.AddToExternalClassList(fieldTypeRef.Namespace.ToString() + "." + fieldTypeRef.Name.ToString(), fieldTypeRef.Namespace.ToString());                
+                ITypeReference propertyTypeRef = value.PropertyType as ITypeReference;
+                DLLPreprocessor.AddToExternalClassList(propertyTypeRef.Namespace.ToString() + "." + propertyTypeRef.Name.ToString(), propertyTypeRef.Namespace.ToString());                
             }
-            catch (Exception e1)
+            catch (Exception)
             {
             }
 
