@@ -112,9 +112,9 @@ namespace Microsoft.Pex.Fitness.Implementation
 
         public IFiniteSet<MethodDefinition> GetMethodsOfTargetHash(int target)
         {
-            SafeSet<MethodDefinition> hash;
-            if (targetHashMethods.TryGetValue(target, out hash))
-                return hash;
+            SafeSet<MethodDefinition> methods;
+            if (targetHashMethods.TryGetValue(target, out methods))
+                return methods;
 
             // An unknown target yields an empty set, never null.
             return Set.Empty<MethodDefinition>();

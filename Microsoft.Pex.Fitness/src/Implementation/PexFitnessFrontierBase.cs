@@ -206,10 +206,10 @@ namespace Microsoft.Pex.Fitness.Implementation
             IFiniteSet<MethodDefinition> methodsForTarget = fitnessExplorationManager.GetMethodsOfTargetHash(target);
             foreach (MethodDefinition m in methodsForTarget)
             {
-                int up;
-                if (fitnessExplorationManager.TryGetUserPriority(m, out up))
+                int userPriority;
+                if (fitnessExplorationManager.TryGetUserPriority(m, out userPriority))
                 {
-                    return up;
+                    return userPriority;
                 }
             }
             return 0;
@@ -677,20 +677,20 @@ namespace Microsoft.Pex.Fitness.Implementation
             /// <param name="target">New target id</param>
             private void addTargetToPriorityList(int target)
             {
-                int p;
+                int priority;
                 // A known target keeps its current, possibly adjusted, priority; only a new target
                 // starts from its user-defined priority.
-                if (!targetsToPriorities.TryGetValue(target, out p))
+                if (!targetsToPriorities.TryGetValue(target, out priority))
                 {
-                    p = GetUserDefinedPriority(target);
-                    targetsToPriorities.Add(target, p);
+                    priority = GetUserDefinedPriority(target);
+                    targetsToPriorities.Add(target, priority);
                 }
 
                 SafeSet<int> targets;
-                if (!priorityToTargets.TryGetValue(p, out targets))
+                if (!priorityToTargets.TryGetValue(priority, out targets))
                 {
                     targets = new SafeSet<int>();
-                    priorityToTargets.Add(p, targets);
+                    priorityToTargets.Add(priority, targets);
                 }
                 // Re-adding a target that is already listed only adds it again to the set it is
                 // already in.
@@ -699,17 +699,17 @@ namespace Microsoft.Pex.Fitness.Implementation
 
             private void removeTargetFromPriorityList(int target)
             {
-                int p;
-                if (targetsToPriorities.TryGetValue(target, out p))
+                int priority;
+                if (targetsToPriorities.TryGetValue(target, out priority))
                 {
                     targetsToPriorities.Remove(target);
-                    SafeSet<int> targets = priorityToTargets[p];
+                    SafeSet<int> targets = priorityToTargets[priority];
                     targets.Remove(target);
 
                     if (targets.Count == 0)
                     {
                         // Given priority does not have any target
-                        priorityToTargets.Remove(p);
+                        priorityToTargets.Remove(priority);
                     }
                 }
             }
