@@ -346,7 +346,7 @@ namespace Mutator
                 // Add condition to ConditionStatement
 
 
-                NotEquality neofEq = new NotEquality() { LeftOperand = p.original, RightOperand = p.mutated };
+                NotEquality valuesDiffer = new NotEquality() { LeftOperand = p.original, RightOperand = p.mutated };
                 //condition1=a!=b?
 
                 Division d = p.mutated as Division;
@@ -359,7 +359,7 @@ namespace Mutator
                 {
                     //condition3=b==0? true : a!=b;
                     //Do something only when mutant and main will not terminate with ArithmeticException
-                    Conditional condition3 = new Conditional() { Condition = new Equality() { LeftOperand = d.RightOperand, RightOperand = new CompileTimeConstant() { Value = 0, Type = d.RightOperand.Type } }, ResultIfTrue = new CompileTimeConstant() { Value = true, Type = host.PlatformType.SystemBoolean }, ResultIfFalse = neofEq };
+                    Conditional condition3 = new Conditional() { Condition = new Equality() { LeftOperand = d.RightOperand, RightOperand = new CompileTimeConstant() { Value = 0, Type = d.RightOperand.Type } }, ResultIfTrue = new CompileTimeConstant() { Value = true, Type = host.PlatformType.SystemBoolean }, ResultIfFalse = valuesDiffer };
 
                     //Do something only when executing mutant gives different output as original    
                     condition.Condition = condition3;
@@ -368,14 +368,14 @@ namespace Mutator
                 else if (m != null)
                 {
                     //Exactly above
-                    Conditional condition3 = new Conditional() { Condition = new Equality() { LeftOperand = m.RightOperand, RightOperand = new CompileTimeConstant() { Value = 0, Type = m.RightOperand.Type } }, ResultIfTrue = new CompileTimeConstant() { Value = true, Type = host.PlatformType.SystemBoolean }, ResultIfFalse = neofEq };
+                    Conditional condition3 = new Conditional() { Condition = new Equality() { LeftOperand = m.RightOperand, RightOperand = new CompileTimeConstant() { Value = 0, Type = m.RightOperand.Type } }, ResultIfTrue = new CompileTimeConstant() { Value = true, Type = host.PlatformType.SystemBoolean }, ResultIfFalse = valuesDiffer };
                     // Same guard as for Division: a zero divisor on the mutated modulus counts as
                     // differing without evaluating either operand pair.
                     condition.Condition = condition3;
                 }
                 else
                 {
-                    condition.Condition = neofEq;
+                    condition.Condition = valuesDiffer;
                 }
 
                 MethodCall weakKilledCountCall = new MethodCall();
