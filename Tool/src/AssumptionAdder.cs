@@ -283,18 +283,18 @@ namespace Tool
                 notEqual.RightOperand = constr1;
                 notEqual.LeftOperand = constr2;
 
-                ConditionalStatement conditionalStatment = new ConditionalStatement();
-                conditionalStatment.Condition = notEqual;
+                ConditionalStatement conditionalStatement = new ConditionalStatement();
+                conditionalStatement.Condition = notEqual;
                 
-                ConditionalStatement conditionalStatment2 = new ConditionalStatement();
-                conditionalStatment2.Condition = clause;
-                conditionalStatment2.TrueBranch = new EmptyStatement();
-                conditionalStatment2.FalseBranch = new EmptyStatement();
+                ConditionalStatement conditionalStatement2 = new ConditionalStatement();
+                conditionalStatement2.Condition = clause;
+                conditionalStatement2.TrueBranch = new EmptyStatement();
+                conditionalStatement2.FalseBranch = new EmptyStatement();
 
-                conditionalStatment.TrueBranch = conditionalStatment2;
-                conditionalStatment.FalseBranch = new EmptyStatement();
+                conditionalStatement.TrueBranch = conditionalStatement2;
+                conditionalStatement.FalseBranch = new EmptyStatement();
 
-                stmntList.Add(conditionalStatment);
+                stmntList.Add(conditionalStatement);
 
             }
 
