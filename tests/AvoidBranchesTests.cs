@@ -62,7 +62,7 @@ namespace Tests
             object both = typeof(SearchFrontierExcludeAttribute).GetMethod("getBranchInfo", Any).Invoke(attribute, new object[] { "Ns.Type-Run()42--1;50" });
             Assert.Equal(new[] { 42, -1, 50 }, new[] { "BranchOffset", "NextOffset", "NotNextOffset" }.Select(p => (int)Property(both, p)));
 
-            object branches = typeof(SearchFrontierExcludeAttribute).GetField("irralevantBranches", Any).GetValue(attribute);
+            object branches = typeof(SearchFrontierExcludeAttribute).GetField("irrelevantBranches", Any).GetValue(attribute);
             var all = ((IEnumerable)branches.GetType().GetMethod("getAllBranches").Invoke(branches, null)).Cast<object>().ToList();
             // The two sides of m's branch merge into one entry for both; n's repeated line stays twice.
             Assert.Equal(new[] { -1, 9, 9 }, all.Select(b => (int)Property(b, "NextOffset")));

@@ -30,8 +30,8 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
     public sealed class SearchFrontierExcludeAttribute : PexSearchFrontierAttributeBase, IPexExplorationPackage
     {
         private readonly string fileName = @"c:\IrrelavanrBranches.diff";
-        IrrelevantBranches irralevantBranches;
-        IrrelevantBranches irralevantBranchesForPropagation;
+        IrrelevantBranches irrelevantBranches;
+        IrrelevantBranches irrelevantBranchesForPropagation;
         IPexExplorationEngine explorationEngine;
 
         #region IExecutionPackage Members
@@ -42,14 +42,14 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
         }
         #endregion    
 
-        private readonly string pfileName = @"c:\irrelavantBranchesForPropagation.diff";
+        private readonly string propagationFileName = @"c:\irrelavantBranchesForPropagation.diff";
         //Constructor
         public SearchFrontierExcludeAttribute(string name) : base (false)
         {
-            //get the irrelavant branches from the default file path
-            irralevantBranches = getIrrelavantBranchesFromFile(fileName);
-            //get the irrelavant branches to consider state difference
-            irralevantBranchesForPropagation = getIrrelavantBranchesFromFile(pfileName);                       
+            //get the irrelevant branches from the default file path
+            irrelevantBranches = getIrrelevantBranchesFromFile(fileName);
+            //get the irrelevant branches to consider state difference
+            irrelevantBranchesForPropagation = getIrrelevantBranchesFromFile(propagationFileName);                       
             
             //now modify the parameter
             this.fileName = name;
@@ -65,11 +65,11 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
         {
             // A fresh random instance is passed to each default frontier created, so exploration
             // order can differ between runs.
-            return new SearchFrontier(builtinSearchFrontiers.Default(RandomHelper.CreateRandom()), fileName, irralevantBranches, irralevantBranchesForPropagation, this.explorationEngine);
+            return new SearchFrontier(builtinSearchFrontiers.Default(RandomHelper.CreateRandom()), fileName, irrelevantBranches, irrelevantBranchesForPropagation, this.explorationEngine);
         }
 
-        //Function to get the irrelavant branches from the file line by line
-        private IrrelevantBranches getIrrelavantBranchesFromFile(String fileName)
+        //Function to get the irrelevant branches from the file line by line
+        private IrrelevantBranches getIrrelevantBranchesFromFile(String fileName)
         {
             IrrelevantBranches irBranches = new IrrelevantBranches();
             String line;
@@ -167,13 +167,13 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
                 // present the result here is null and the next line throws.
                 StateInfection stateInfection = explorationEngine.GetService<StateInfection>();
                 if (!stateInfection.IsStateInfected)
-                    return !isIrrelavant(node, irrelevantBranches);
+                    return !isIrrelevant(node, irrelevantBranches);
                 else
                 {
                     //If we consider the state
                     //Use different set of irrelevant branches
                     explorationEngine.Log.LogMessage("AvoidBranch", "State Infected");
-                    return !isIrrelavant(node, irrelevantBranchesForPropagation);
+                    return !isIrrelevant(node, irrelevantBranchesForPropagation);
 
                 }
             }
@@ -240,8 +240,8 @@ namespace Microsoft.Pex.CS.Tests.Parameterized
             {
                 innerFrontier.DumpStatistics(writer, depth);
             }
-            //Checks if the node is irrelavant
-            protected bool isIrrelavant(IExecutionNode node, IrrelevantBranches irrelevantBranches)
+            //Checks if the node is irrelevant
+            protected bool isIrrelevant(IExecutionNode node, IrrelevantBranches irrelevantBranches)
             {
                 //get branch coverage
                 IBranchCoverage coverage = node.BranchCoverage;
