@@ -42,7 +42,7 @@ namespace Microsoft.Pex.Fitness.Implementation
         /// <summary>
         /// For real target, I use threshold to flip for virtual target even if there is some unfruitful flipping(That means flipped nodes does not help to increase fitness value)
         /// </summary>
-        private const int ThresholdForUnfruitfulFlipsForRealTargetsBeforeFlippingForVirttualTarget = 2;
+        private const int ThresholdForUnfruitfulFlipsForRealTargetsBeforeFlippingForVirtualTarget = 2;
 
         /// <summary>
         /// Random number generator
@@ -979,7 +979,7 @@ namespace Microsoft.Pex.Fitness.Implementation
                             // short-circuiting, TryRemove is only tried when the first condition
                             // fails.
                             if (CounterForUnfruitfulFlipsForRealTargets <
-                                ThresholdForUnfruitfulFlipsForRealTargetsBeforeFlippingForVirttualTarget
+                                ThresholdForUnfruitfulFlipsForRealTargetsBeforeFlippingForVirtualTarget
                                 && (this.defaultFrontierWrapper == null
                                        ||
                                        defaultFrontierWrapper.Nodes.Count < nodesTargetFitness.Count)
